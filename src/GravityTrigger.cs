@@ -1,0 +1,42 @@
+using UnityEngine;
+
+/// <summary>
+/// Sets a kart's gravity multiplier when one of its colliders enters and resets it to 1 on exit.
+/// The change is immediate, and exit always restores 1 rather than any earlier value.
+/// </summary>
+public class GravityTrigger : MonoBehaviour
+{
+    public float gravityMultiplier = 0;
+    private KartPhysicsSettings settings;
+
+    void OnTriggerEnter(Collider other)
+    {
+        settings = other.GetComponentInParent<KartPhysicsSettings>();
+
+        if (settings != null)
+        {
+            LerpToMultiplier();
+        }
+    }
+
+    void OnTriggerExit(Collider other)
+    {
+        settings = other.GetComponentInParent<KartPhysicsSettings>();
+
+        if (settings != null)
+        {
+            LerpToDefault();
+        }
+    }
+
+    void LerpToMultiplier()
+    {
+        settings.gravityMultiplier = gravityMultiplier;
+    }
+
+
+    void LerpToDefault()
+    {
+        settings.gravityMultiplier = 1;
+    }
+}

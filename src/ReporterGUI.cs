@@ -1,0 +1,16 @@
+using UnityEngine;
+
+public class ReporterGUI : MonoBehaviour
+{
+	Reporter reporter;
+	
+	void Awake ()
+	{
+		reporter = gameObject.GetComponent<Reporter>() as Reporter;
+	}
+	
+	void OnGUI ()
+	{
+		reporter.OnGUIDraw ();
+	}
+}
