@@ -276,7 +276,7 @@ public class Backend : MonoSingleton<Backend>
     }
     else
     {
-      response = ResponseCache[url] = new CachedItem<HttpRequest>(null);
+      response = ResponseCache[url] = new CachedItem<HttpRequest>((HttpRequest)null);
       response.CacheTimeSeconds = 30;
     }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using VallaNex.Easing;
+using static VallaNex.Easing;
 using VallaNex;
 
 /// <summary>

@@ -1,5 +1,5 @@
 using VallaNex;
-using VallaNex.Easing;
+using static VallaNex.Easing;
 using UnityEngine;
 
 /// <summary>

@@ -1,0 +1,10 @@
+public enum GameType
+{
+    SINGLE_PLAYER,
+    MULTIPLAYER,
+    TIME_TRIAL,
+    GHOST,
+    CAREER,
+    CHALLENGE,
+    DRIFT_CHALLENGE
+}

@@ -1,0 +1,7 @@
+public enum HttpRequestState
+{
+    INIT,
+    STARTED,
+    SUCCESS,
+    ERROR
+}
