@@ -117,11 +117,12 @@ public class CareerCupMenuController : MonoBehaviour
             
             // Indexes the list directly, not currentCup; same cup since i is shared.
             int attemptsneeded = LevelManager.Instance.CareerCups[i].careerLevelDefs.Count;
-            int currentMedalCount;
+            int cupMedalCount;
 
-            // attemptsRemaining is the total the call returns minus the collected medals it
-            // outputs, e.g. 9 returned and 4 collected gives 5.
-            int attemptsRemaining = RaceGoalManager.Instance.GetCupCollectedMedals(i, out currentMedalCount) - currentMedalCount;
+            // attemptsRemaining is the cup's total medal count that the call outputs minus the
+            // collected medals it returns, e.g. 9 in total and 4 collected gives 5.
+            int currentMedalCount = RaceGoalManager.Instance.GetCupCollectedMedals(i, out cupMedalCount);
+            int attemptsRemaining = cupMedalCount - currentMedalCount;
             Sprite levelImage  = null;
             for (int j = 0; j < levels.Count; j++)
             {

@@ -8,6 +8,7 @@ public class CoinCollectController : MonoBehaviour
 {
     public float normalRadius = 1.5f;
     public float coinMagnetRadius = 8f;
+    public float coinCharge = 1f;
     void Start()
     {
         GetComponent<SphereCollider>().radius = normalRadius;
@@ -28,6 +29,28 @@ public class CoinCollectController : MonoBehaviour
                 GetComponent<SphereCollider>().radius = normalRadius;
                 magnet = false;
             }
+        }
+    }
+
+    /// <summary>
+    /// The pickup sphere collects coins for every kart, charging only the local ones, and clocks
+    /// for the player.
+    /// </summary>
+    void OnTriggerEnter(Collider other)
+    {
+        Player player = GetComponentInParent<MultiplayerCar>().Player;
+        BaseCollectable item = other.GetComponent<BaseCollectable>();
+        if (item is CoinController && !player.IsGhost)
+        {
+            item.Collect(gameObject);
+            if (player.IsLocal)
+            {
+                GetComponentInParent<KartBatteryController>().ReceiveCharge(coinCharge);
+            }
+        }
+        else if (item is ClockItemController && player.IsMe)
+        {
+            item.Collect(gameObject);
         }
     }
 

@@ -294,7 +294,7 @@ public class GameHelper : NetHelper<GameHelper>
 
     void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
-        if (scene.name == "mainmenu")
+        if (scene.name == LevelManager.Instance.menuScene)
         {
             Reset();
         }
@@ -377,7 +377,7 @@ public class GameHelper : NetHelper<GameHelper>
             botCount = GameManager.careerLevel.opponents.Count;
             ghostCount = GameManager.careerLevel.ghosts.Count;
         }
-        else if (GameManager.gameType == GameType.SINGLEPLAYER)
+        else if (GameManager.gameType == GameType.SINGLE_PLAYER)
         {
             if (SinglePlayerMenuController.settings != null)
             {

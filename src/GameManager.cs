@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
 /// What the next level is played as, carried from the menu to the track scene.
@@ -13,5 +14,14 @@ public class GameManager : MonoSingleton<GameManager>
     public void BackToMenu()
     {
         LevelManager.Instance.LoadMenu();
+    }
+
+    /// <summary>
+    /// The leader's lead over the second racer, in track units; ghosts do not count.
+    /// </summary>
+    public float GetDistanceBetweenFirstAndSecond()
+    {
+        var laps = GameHelper.Instance.Karts.Where(k => !k.multiplayerCar.Player.IsGhost).OrderByDescending(k => k.GetProgress()).ToList();
+        return laps.Count < 2 ? 0f : (laps[0].GetProgress() - laps[1].GetProgress()) * laps[0].splineLength;
     }
 }

@@ -27,4 +27,51 @@ public static class JsonExtensions
     {
         return JObject.Parse(json);
     }
+
+    public static void Clear(this JObject o)
+    {
+        o.RemoveAll();
+    }
+
+    /// <summary>
+    /// The properties of current that differ from previous, with null for the removed ones; null
+    /// when nothing changed.
+    /// </summary>
+    public static JObject Diff(this JObject previous, JObject current)
+    {
+        var diff = new JObject();
+        foreach (var property in current.Properties())
+        {
+            if (!JToken.DeepEquals(previous[property.Name], property.Value))
+            {
+                diff[property.Name] = property.Value.DeepClone();
+            }
+        }
+        foreach (var property in previous.Properties())
+        {
+            if (!current.ContainsKey(property.Name))
+            {
+                diff[property.Name] = JValue.CreateNull();
+            }
+        }
+        return diff.Count > 0 ? diff : null;
+    }
+
+    /// <summary>
+    /// Applies a Diff: a null value removes its key.
+    /// </summary>
+    public static void ApplyDiff(this JObject o, JObject diff)
+    {
+        foreach (var property in diff.Properties())
+        {
+            if (property.Value.Type == JTokenType.Null)
+            {
+                o.Remove(property.Name);
+            }
+            else
+            {
+                o[property.Name] = property.Value.DeepClone();
+            }
+        }
+    }
 }

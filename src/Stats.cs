@@ -83,7 +83,7 @@ public class Stats : MonoSingleton<Stats>
 
     void OnRoomDataChanged()
     {
-        double startTime = GameHelper.Instance.GetRoom().RoomData.GetValue("startTime", 0.0);
+        double startTime = GameHelper.Instance.GetRoom().RoomData.GetValue<double>("startTime", 0.0);
         if (startTime > 0)
         {
             this.Log("StartTime: " + startTime.ToString(), "#0061ff", true);

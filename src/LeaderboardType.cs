@@ -1,0 +1,5 @@
+public enum LeaderboardType
+{
+    HIGHSCORE,
+    SKILL_RATING
+}

@@ -1,0 +1,7 @@
+public enum NodeType
+{
+    MATCH,
+    LOCK,
+    REWARD,
+    CORNER
+}

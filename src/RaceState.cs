@@ -1,0 +1,7 @@
+public enum RaceState
+{
+    INTRO,
+    COUNTDOWN,
+    RACE,
+    FINISHED
+}
