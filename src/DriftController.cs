@@ -202,6 +202,7 @@ public class DriftController : MonoBehaviour
         {
             return;
         }
+        UpdateWheels();
 
         if (kartPhysics.IsGrounded)
         {

@@ -294,7 +294,7 @@ public class GameHelper : NetHelper<GameHelper>
 
     void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
-        if (scene.name == LevelManager.Instance.menuScene)
+        if (scene.name == "mainmenu")
         {
             Reset();
         }

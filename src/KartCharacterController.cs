@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// The driver on the kart: holds the character model under characterRoot and leans it into the
-/// turns.
+/// The driver on the kart: the character model under characterRoot leans and turns into the
+/// steering.
 /// </summary>
 public class KartCharacterController : MonoBehaviour
 {
@@ -17,22 +17,6 @@ public class KartCharacterController : MonoBehaviour
     void Start()
     {
         settings = GetComponentInParent<KartPhysicsSettings>();
-    }
-
-    /// <summary>
-    /// Replaces the model under characterRoot with one built from the player's character.
-    /// </summary>
-    public void SetCharacter(CharacterDef def)
-    {
-        for (int i = characterRoot.childCount - 1; i >= 0; i--)
-        {
-            Destroy(characterRoot.GetChild(i).gameObject);
-        }
-        CharacterBuilder builder = MonoSingleton<CharacterBuilder>.Instance;
-        GameObject character = builder.GetHardInstance(def, builder.GetSoftInstance(def));
-        character.transform.SetParent(characterRoot, false);
-        character.transform.localPosition = Vector3.zero;
-        character.transform.localRotation = Quaternion.identity;
     }
 
     void LateUpdate()

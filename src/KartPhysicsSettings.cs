@@ -33,7 +33,7 @@ public class KartPhysicsSettings : MonoBehaviour
 
     [Header("Friction")]
     public float normalFriction = 0.25f;
-    public float driftFriction = 0.06f;
+    public float driftFriction = 0.15f;
     public float friction = 0.25f;
     public float frictionMultiplier = 1f;
     public float airFriction = 0.02f;

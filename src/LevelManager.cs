@@ -10,7 +10,7 @@ public class LevelManager : MonoSingleton<LevelManager>
 {
     public static CareerCupDef selectedCup;
 
-    public string menuScene = "MainMenu";
+    public string menuScene = "mainmenu";
     public List<TrackDef> Levels = new List<TrackDef>();
     public List<CareerCupDef> CareerCups = new List<CareerCupDef>();
     public TrackDef SelectedLevel;

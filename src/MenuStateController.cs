@@ -266,7 +266,7 @@ public class MenuStateController : MonoBehaviour
 
         // load main menu if starting a new race
         if (!MonoSingleton<LevelManager>.Instance.IsMainmenu()) {
-            LevelManager.Instance.LoadMenu(() => { OpenMenu(menuState); });
+            LevelManager.Instance.LoadMenu(() => { Instance.OpenMenu(menuState); });
             return;
         }
 

@@ -36,6 +36,7 @@ public class MultiplayerCar : MonoBehaviour
 
     void OnDestroy()
     {
+        KartCollisionManager.Unregister(this);
         for (int i = 0; i < LinkedItems.Count; i++)
         {
             if (LinkedItems[i] != null)

@@ -26,6 +26,7 @@ public class RaceController : MonoSingleton<RaceController>
 
     readonly RaceStartHelper startHelper = new RaceStartHelper();
     readonly List<GameObject> karts = new List<GameObject>();
+    readonly List<PlayerItem> kartItems = new List<PlayerItem>();
     LapCheck playerLap;
     CameraFollowController cam;
     float introTimer;
@@ -150,7 +151,7 @@ public class RaceController : MonoSingleton<RaceController>
         kart.transform.rotation = spawn.rotation;
         kart.GetComponent<MultiplayerCar>().Player = player;
         player.Kart = kart;
-        player.PlayerItems[(long)ItemIDs.Player] = new PlayerItem
+        var item = new PlayerItem
         {
             ItemId = (long)ItemIDs.Player,
             Owner = player,
@@ -161,6 +162,8 @@ public class RaceController : MonoSingleton<RaceController>
             GetBytes = () => PoseBytes(kart.transform),
             OnReceiveData = (data, offset) => SetPose(kart, data, offset)
         };
+        player.PlayerItems[item.ItemId] = item;
+        kartItems.Add(item);
         kart.SetActive(true);
         if (namePlatePrefab != null && !player.IsMe)
         {
@@ -245,6 +248,10 @@ public class RaceController : MonoSingleton<RaceController>
     void Update()
     {
         startHelper.Update();
+        foreach (PlayerItem item in kartItems)
+        {
+            item.Update(Time.deltaTime);
+        }
         if (raceState == RaceState.INTRO)
         {
             if (startHelper.CanStartCountdown)

@@ -16,7 +16,7 @@ public class Room
     public JObject RoomData = new JObject();
     public List<Player> Clients = new List<Player>();
     public bool HasJoinedRoom;
-    public DateTime JoinedAt;
+    public DateTime JoinedAt = DateTime.UtcNow;
 
     public event Action OnJoinedRoom;
     public event Action OnRoomDataChanged;

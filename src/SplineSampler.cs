@@ -24,14 +24,6 @@ public class SplineSampler : MonoBehaviour
         }
     }
 
-    /// <summary>
-    /// Drops the samples so the next use reads the points again.
-    /// </summary>
-    public void Rebuild()
-    {
-        samples = null;
-    }
-
     private void Sample()
     {
         if (samples != null)

@@ -13,7 +13,7 @@ public class StressTestClient : MonoBehaviour
     void Update()
     {
         timer += Time.deltaTime;
-        if (timer < interval || !Backend.Instance.HasLoggedIn || ServerHelper.Instance.BestServer == null)
+        if (timer < interval || MatchmakingHelper.Instance == null || !Backend.Instance.HasLoggedIn || ServerHelper.Instance.BestServer == null)
         {
             return;
         }

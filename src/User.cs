@@ -50,6 +50,10 @@ public class User
                 UserData = profile.UserData;
                 callback(this);
             }
+            else
+            {
+                callback(null);
+            }
         });
     }
 

@@ -30,7 +30,7 @@ public class StartTests : IDisposable
         StandIn.Reset();
         PlayerPrefs.StandInFile = prefs;
         StartScene.Build();
-        Assert.True(StandIn.RunUntil(() => Backend.Instance.HasLoggedIn && SceneManager.GetActiveScene().name == "MainMenu", 20f));
+        Assert.True(StandIn.RunUntil(() => Backend.Instance.HasLoggedIn && SceneManager.GetActiveScene().name == "mainmenu", 20f));
     }
 
     static HttpRequest Call(Action<Action<HttpRequest>> request)

@@ -95,8 +95,8 @@ namespace Servers
         {
             if (json["ClientData"] is JObject clientData)
             {
-                // The master sends its bots' data under their ids; a client's own data has its id.
-                uint id = (uint?)json["ID"] ?? client.Id;
+                // The master also sends its bots' data, under their ids.
+                uint id = client == room.Master ? (uint?)json["ID"] ?? client.Id : client.Id;
                 Merge(room.Clients.FirstOrDefault(c => c.Id == id)?.Data ?? new JObject(), clientData);
                 Broadcast(room, Wire.Frame(new JObject { ["Client"] = new JObject { ["ID"] = id, ["ClientData"] = clientData } }), client, false);
             }
@@ -131,6 +131,7 @@ namespace Servers
             {
                 room = rooms[name] = new Room { Name = name, Data = json["RoomData"] as JObject ?? new JObject() };
             }
+            clients.Remove(client.Id);
             client.Id = nextId++;
             clients[client.Id] = client;
             client.Room = room;

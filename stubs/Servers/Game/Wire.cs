@@ -167,13 +167,7 @@ namespace Servers
                     var frames = Wire.Split(buffer, filled += count, out int used);
                     lock (sync)
                     {
-                        foreach (var (type, payload) in frames)
-                        {
-                            if (type == Wire.Ping)
-                                peer.Send(Wire.Pong(payload));
-                            else
-                                OnFrame(peer, type, payload);
-                        }
+                        frames.ForEach(frame => Handle(peer, frame.Type, frame.Payload));
                     }
                     Buffer.BlockCopy(buffer, used, buffer, 0, filled - used);
                     filled -= used;
@@ -190,6 +184,22 @@ namespace Servers
             {
                 peers.Remove(peer);
                 OnClosed(peer);
+            }
+        }
+
+        // A command that fails (a bad value in it) is dropped; the connection stays.
+        void Handle(Peer peer, byte type, byte[] payload)
+        {
+            try
+            {
+                if (type == Wire.Ping)
+                    peer.Send(Wire.Pong(payload));
+                else
+                    OnFrame(peer, type, payload);
+            }
+            catch (Exception e) when (e is InvalidCastException || e is FormatException || e is ArgumentException || e is NullReferenceException)
+            {
+                Console.WriteLine(GetType().Name + ": dropped a frame: " + e.Message);
             }
         }
 

@@ -12,14 +12,7 @@ namespace Servers
     {
         public const string Project = "kartmm";
 
-        class Joiner
-        {
-            public Peer Peer;
-            public JObject Data;
-            public int GroupSize;
-        }
-
-        readonly List<Joiner> waiting = new List<Joiner>();
+        readonly List<(Peer Peer, JObject Data, int GroupSize)> waiting = new List<(Peer, JObject, int)>();
         readonly Random random = new Random();
 
         public List<GameServerInfo> GameServers;
@@ -49,7 +42,7 @@ namespace Servers
                 return;
             }
             var data = json["ClientData"] as JObject ?? new JObject();
-            var joiner = new Joiner { Peer = peer, Data = data, GroupSize = Math.Max(1, (int?)data["PlayerCount"] ?? 2) };
+            var joiner = (Peer: peer, Data: data, GroupSize: Math.Max(1, (int?)data["PlayerCount"] ?? 2));
             waiting.RemoveAll(j => j.Peer == peer);
             waiting.Add(joiner);
             var group = waiting.Where(j => j.GroupSize == joiner.GroupSize).Take(joiner.GroupSize).ToList();
@@ -61,7 +54,7 @@ namespace Servers
         }
 
         // The game server with the lowest summed ping of the group (ClientData "Pings": [{host, id, ping}]).
-        void Match(List<Joiner> group)
+        void Match(List<(Peer Peer, JObject Data, int GroupSize)> group)
         {
             var server = GameServers.OrderBy(s => group.Sum(j => (j.Data["Pings"] as JArray)?.FirstOrDefault(p => (string)p["id"] == s.Id)?.Value<int?>("ping") ?? 10000)).First();
             var game = new JObject
