@@ -111,15 +111,15 @@ public class LapCheck : MonoBehaviour
     MySplineResult ProjectNear(Vector3 pos)
     {
         float w = searchDistance / splineLength;
-        MySplineResult best = sampler.Project(pos, Mathf.Clamp01(percent - w), Mathf.Clamp01(percent + w));
+        MySplineResult best = sampler.Project(pos, Mathf.Clamp01(percent - w), Mathf.Clamp01(percent + w), true);
         // Near the line the search also covers the other end of the spline.
         if (percent + w > 1f)
         {
-            best = Closer(pos, best, sampler.Project(pos, 0f, percent + w - 1f));
+            best = Closer(pos, best, sampler.Project(pos, 0f, percent + w - 1f, true));
         }
         if (percent - w < 0f)
         {
-            best = Closer(pos, best, sampler.Project(pos, percent - w + 1f, 1f));
+            best = Closer(pos, best, sampler.Project(pos, percent - w + 1f, 1f, true));
         }
         return best;
     }

@@ -114,6 +114,17 @@ public static class MenuScene
         lobby.menuBG = StartScene.Child<CanvasGroup>(lobby, "MenuBG").gameObject;
         lobby.spawnPointsRoot = StartScene.Child<Transform>(lobby, "Spawns");
         lobby.displayCamera = lobby.GetComponentInChildren<Camera>(true);
+        StartScene.Child<ActionHandler>(lobby.spawnPointsRoot, "Spawn1");
+        StartScene.Child<ActionHandler>(lobby.spawnPointsRoot, "Spawn2");
+        new GameObject("Characters").AddComponent<CharacterBuilder>().bodies.Add(StandIn.Prefab("Body"));
+        var nameTag = StandIn.Prefab("NameTag");
+        var name = nameTag.AddComponent<PlayerNameController>();
+        name.normalRoot = StartScene.Child<Transform>(name, "Normal").gameObject;
+        name.bossRoot = StartScene.Child<Transform>(name, "Boss").gameObject;
+        name.backgroundRendererNormal = StartScene.Child<SpriteRenderer>(name.normalRoot.transform, "Background");
+        name.backgroundRendererNormal.sprite = Sprite.Create(new Texture2D(64, 16), new Rect(0, 0, 64, 16), Vector2.zero);
+        name.playerNameTextNormal = StartScene.Child<TextMeshPro>(name.normalRoot.transform, "Name");
+        lobby.playerNamePrefab = nameTag;
         lobby.gameObject.SetActive(true);
 
         var menu = StartScene.Root<MenuStateController>("Menu");

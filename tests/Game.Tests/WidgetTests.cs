@@ -128,4 +128,35 @@ public class WidgetTests
         Assert.True(first.gameObject.activeSelf);
         Assert.Equal(3, system.GetComponentsInChildren<UIParticle>(true).Count(p => p.gameObject.name.EndsWith("(Clone)")));
     }
+
+    [Fact]
+    public void HitNoticeSlidesInHoldsAndSlidesOut()
+    {
+        var weapon = ScriptableObject.CreateInstance<WeaponDef>();
+        weapon.weaponID = "ROCKET";
+        weapon.weaponIcon = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+        new GameObject("WeaponManager").AddComponent<WeaponManager>().weapons.Add(weapon);
+        var ui = new GameObject("HitUI");
+        ui.AddComponent<VallaNex.ActionHandler>();
+        var hits = ui.AddComponent<UIHitController>();
+        var root = new GameObject("Hit");
+        root.AddComponent<RectTransform>();
+        root.AddComponent<CanvasGroup>();
+        hits.hitRoot = root.AddComponent<UIHitHelper>();
+        hits.hitRoot.name = new GameObject("Name").AddComponent<TMPro.TextMeshProUGUI>();
+        hits.hitRoot.icon = new GameObject("Icon").AddComponent<Image>();
+        root.SetActive(false);
+        StandIn.Frame();
+
+        hits.ShowHit("Bob", "ROCKET");
+        Assert.True(root.activeSelf);
+        Assert.Equal("Bob", hits.hitRoot.name.text);
+        Assert.Same(weapon.weaponIcon, hits.hitRoot.icon.sprite);
+        StandIn.Run(0.4f);
+        Assert.Equal(1f, root.GetComponent<CanvasGroup>().alpha, 3);
+        Assert.Equal(0f, root.GetComponent<RectTransform>().anchoredPosition.y, 3);
+        StandIn.Run(0.7f);
+        Assert.False(root.activeSelf);
+        Assert.Equal(100f, root.GetComponent<RectTransform>().anchoredPosition.y, 3);
+    }
 }
