@@ -58,6 +58,14 @@ public class MatchmakingDisplayController : MonoSingleton<MatchmakingDisplayCont
         ClearCharacters();
         displayRoot.SetActive(false);
         actionHandler = GetComponent<ActionHandler>();
+        GameHelper.OnPlayerJoined += SpawnCharacter;
+        GameHelper.OnPlayerLeft += RemoveCharacter;
+    }
+
+    void OnDestroy()
+    {
+        GameHelper.OnPlayerJoined -= SpawnCharacter;
+        GameHelper.OnPlayerLeft -= RemoveCharacter;
     }
 
     #endregion

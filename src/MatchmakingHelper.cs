@@ -30,6 +30,7 @@ public class MatchmakingHelper : NetHelper<MatchmakingHelper>
     {
         base.OnAwake();
         MenuStateController.OnBackButton += OnBackButton;
+        MatchmakingDisplayController.OnCancelMatchmaking += Disconnect;
     }
 
     public override void OnDestroy()
@@ -37,6 +38,7 @@ public class MatchmakingHelper : NetHelper<MatchmakingHelper>
         base.OnDestroy();
         Disconnect();
         MenuStateController.OnBackButton -= OnBackButton;
+        MatchmakingDisplayController.OnCancelMatchmaking -= Disconnect;
     }
 
     void OnBackButton(string obj)

@@ -245,6 +245,7 @@ public class DrivingTests
         Assert.True(cam.fieldOfView < 56);
 
         // Spectating, it circles the kart farther out, looking straight at it.
+        UnityEngine.Random.InitState(3);
         camera.SetSpectate();
         StandIn.Run(.3f);
         Assert.InRange(toKart().magnitude, 7, 10);
