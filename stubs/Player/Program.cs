@@ -14,6 +14,7 @@ public static class Program
         PlayerPrefs.StandInFile = Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
         StandIn.RealTime = true;
         StartScene.Build();
+        StartScene.Network();
         StandIn.Run(seconds);
         Debug.Log("Player stopping after " + seconds + " s");
         return 0;

@@ -10,6 +10,19 @@ public static class StartScene
     // The project's layers, as the engine's settings name them.
     public static readonly string[] Layers = { "player", "weapons", "ground", "dynamic_ground", "garage", "3D_UI" };
 
+    // The network managers that live on in the start scene: sockets, the main-thread dispatcher, the game room and
+    // matchmaking (ServerHelper asks for the server list when it wakes, so it belongs after the login).
+    public static void Network()
+    {
+        var network = new GameObject("Network");
+        network.SetActive(false);
+        network.AddComponent<SocketHelper>();
+        network.AddComponent<UnityThreadDispatcher>();
+        network.AddComponent<GameHelper>();
+        network.AddComponent<MatchmakingHelper>();
+        network.SetActive(true);
+    }
+
     public static void Build()
     {
         for (var i = 0; i < Layers.Length; i++)
