@@ -89,6 +89,7 @@ namespace UnityEngine.Networking
                 throw new InvalidOperationException("UnityWebRequest has already been sent; cannot begin request");
             }
             operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            Interlocked.Increment(ref InFlight);
             Task.Run(Send);
             return operation;
         }
@@ -154,7 +155,11 @@ namespace UnityEngine.Networking
             result = res;
             if (downloadHandler != null) downloadHandler.received = body;
             done = true;
+            Interlocked.Decrement(ref InFlight);
         }
+
+        // Requests under way, for the host: a wait for a condition goes on while one is still out.
+        internal static int InFlight;
 
         public void Dispose() { }
     }

@@ -120,9 +120,11 @@ namespace UnityEngine
             }
         }
 
+        // Waits at most maxSeconds of game time, and longer while a web request is still out (up to 30 s of real time).
         public static bool RunUntil(Func<bool> condition, float maxSeconds = 10f, float dt = 1f / 60f)
         {
-            for (var t = 0f; t < maxSeconds; t += dt)
+            var began = DateTime.UtcNow;
+            for (var t = 0f; t < maxSeconds || (Networking.UnityWebRequest.InFlight > 0 && DateTime.UtcNow - began < TimeSpan.FromSeconds(30)); t += dt)
             {
                 if (condition())
                 {

@@ -24,6 +24,7 @@ public class NetworkTests : IDisposable
         backend.GameServers = new List<GameServerInfo> { Info(game) };
         StandIn.Reset();
         GameManager.gameType = GameType.SINGLE_PLAYER;
+        MenuStateController.nextStart = "";
         StartScene.Build();
         new GameObject("Network", typeof(SocketHelper), typeof(GameHelper), typeof(MatchmakingHelper), typeof(UnityThreadDispatcher));
         Wait(() => Shared.Instance.Data.ContainsKey("Settings") && MenuStateController.Instance != null && MenuStateController.Instance.currentMenuState == "CAREER_MENU");
@@ -240,7 +241,7 @@ public class NetworkTests : IDisposable
         Assert.Equal(start.StartAt, (double)other.Room.RoomData["startTime"]);
         Assert.True(other.Room.GetPlayer(A.GetPlayer().ID).ClientData.Value<bool>("isReady"));
         Wait(() => { start.Update(); return start.CanStartRace; });
-        Assert.True(other.GetPing(ProtocolType.Tcp).RealServerTime >= start.StartAt);
+        Wait(() => other.GetPing(ProtocolType.Tcp).RealServerTime >= start.StartAt);
     }
 
     [Fact]

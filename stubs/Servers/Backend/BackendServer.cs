@@ -44,8 +44,13 @@ namespace Servers
             Store = store ?? new BackendStore();
         }
 
+        // One backend per process: a new one replaces one left running (a test whose setup failed).
+        static BackendServer running;
+
         public void Start()
         {
+            running?.Stop();
+            running = this;
             // "localhost" binds the first address it resolves to (127.0.0.1 or ::1); loopback only.
             listener.Prefixes.Add("http://localhost:" + Port + "/");
             listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");

@@ -111,8 +111,16 @@ namespace Servers
             Port = port;
         }
 
+        // One server per fixed port in this process: a new one replaces one left running (a test whose setup failed).
+        static readonly Dictionary<int, FrameServer> running = new Dictionary<int, FrameServer>();
+
         public virtual void Start()
         {
+            if (Port != 0 && running.TryGetValue(Port, out var old))
+            {
+                old.Stop();
+            }
+            running[Port] = this;
             listener = new TcpListener(IPAddress.Loopback, Port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
