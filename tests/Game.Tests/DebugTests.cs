@@ -13,6 +13,8 @@ public class DebugTests : IDisposable
     public DebugTests()
     {
         StandIn.Reset();
+        GameManager.gameType = GameType.SINGLE_PLAYER;
+        GameManager.careerLevel = null;
     }
 
     public void Dispose()

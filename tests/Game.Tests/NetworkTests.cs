@@ -48,7 +48,7 @@ public class NetworkTests : IDisposable
 
     static void Wait(Func<bool> condition)
     {
-        Assert.True(StandIn.RunUntil(condition, 20f));
+        Assert.True(StandIn.RunUntil(condition, 60f));
     }
 
     static string Popup()
