@@ -46,9 +46,14 @@ public class NetworkTests : IDisposable
 
     static GameHelper A => GameHelper.Instance;
 
+    // Sockets answer in real time: wait up to 30 s of it, however many frames that takes.
     static void Wait(Func<bool> condition)
     {
-        Assert.True(StandIn.RunUntil(condition, 60f));
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (!StandIn.RunUntil(condition, 1f) && DateTime.UtcNow < until)
+        {
+        }
+        Assert.True(condition());
     }
 
     static string Popup()
@@ -85,9 +90,12 @@ public class NetworkTests : IDisposable
     // Both clients through matchmaking; the game's client joins the matched room first.
     MatchmakingResult Match()
     {
-        var servers = new GameObject("Servers").AddComponent<ServerHelper>();
-        matchmaking = new MatchmakingServer(6001, backend.GameServers);
-        matchmaking.Start();
+        var servers = ServerHelper.Instance != null ? ServerHelper.Instance : new GameObject("Servers").AddComponent<ServerHelper>();
+        if (matchmaking == null)
+        {
+            matchmaking = new MatchmakingServer(6001, backend.GameServers);
+            matchmaking.Start();
+        }
         Wait(() => servers.BestServer != null);
         MatchmakingHelper.Instance.Connect();
         Join(6001, "kartmm", "queue");
@@ -123,6 +131,18 @@ public class NetworkTests : IDisposable
     public void MatchmakingFindsAMatchAndTheLobbyShowsThePlayers()
     {
         var display = MatchmakingDisplayController.Instance;
+        var servers = new GameObject("Servers").AddComponent<ServerHelper>();
+        Wait(() => servers.BestServer != null);
+        matchmaking = new MatchmakingServer(6001, backend.GameServers);
+        matchmaking.Start();
+
+        // Leaving the lobby while queued cancels matchmaking.
+        display.Open();
+        MatchmakingHelper.Instance.Connect();
+        Wait(() => MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
+        display.Close();
+        Wait(() => !MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
+
         display.Open();
         var result = Match();
         Assert.Equal(new[] { game.TcpPort, game.UdpPort }, new[] { result.Game.TcpPort, result.Game.UdpPort });
@@ -130,12 +150,6 @@ public class NetworkTests : IDisposable
         Assert.False(MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
         var names = display.spawnPointsRoot.GetComponentsInChildren<PlayerNameController>().Select(n => n.playerNameTextNormal.text);
         Assert.Equal(new[] { User.Me.Username, "Rival" }, names);
-
-        // Leaving the lobby while still queued cancels matchmaking.
-        MatchmakingHelper.Instance.Connect();
-        Wait(() => MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
-        display.Close();
-        Wait(() => !MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
     }
 
     [Fact]
