@@ -199,6 +199,51 @@ public class NetworkTests : IDisposable
         Assert.True(items[0] != null);
     }
 
+    // J7 in a race on TestTrack (RaceTests.cs): the rival's kart pose, its rocket's spawn and the rocket's lock on me.
+    [Fact]
+    public void TheRivalsKartPoseAndRocketLockReachTheRace()
+    {
+        var weapon = ScriptableObject.CreateInstance<WeaponDef>();
+        var prefab = weapon.itemPrefab = StandIn.Prefab("ROCKET");
+        prefab.AddComponent<InterpolateData>();
+        prefab.AddComponent<RocketController>().model = prefab.transform;
+        var go = new GameObject("RaceManagers");
+        go.SetActive(false);
+        go.AddComponent<WeaponManager>().weapons.Add(weapon);
+        var karts = go.AddComponent<KartManager>();
+        karts.sharedKart = TestTrack.KartPrefab();
+        karts.karts.Add(StandIn.Prefab("kart01").AddComponent<KartDef>());
+        karts.karts[0].kartID = "kart01";
+        go.SetActive(true);
+        LevelManager.Instance.Levels.Add(new TrackDef { trackID = TestTrack.Id });
+        var lockOn = new GameObject("Locked");
+        StandIn.RegisterScene(TestTrack.Id, () =>
+        {
+            TestTrack.Build(1);
+            (UIController.Instance.targetLockController = new GameObject("Lock").AddComponent<TargetLockController>()).lockIndicator = lockOn;
+        });
+        Room("race");
+        LevelManager.Instance.Load(TestTrack.Id, GameType.MULTIPLAYER);
+        var rival = A.GetRoom().GetPlayer(other.Me.ID);
+        Wait(() => rival.Kart != null);
+
+        var pose = new byte[28];
+        Buffer.BlockCopy(new[] { 1f, 2f, 3f, 0f, 0.6f, 0f, 0.8f }, 0, pose, 0, 28);
+        var packet = new Message(NetUtils.Concat(BitConverter.GetBytes((long)ItemIDs.Player), pose), Message.Type.RelayPacket);
+        packet.AddClientId(other.Me.ID);
+        other.Send(packet);
+        var data = rival.Kart.GetComponent<InterpolateData>();
+        Wait(() => data.interpolatePositionTo == new Vector3(1f, 2f, 3f));
+        Assert.Equal(new Quaternion(0f, 0.6f, 0f, 0.8f), data.interpolateRotationTo);
+
+        other.Send(RPCHelper.CreateRPC("SpawnItem", other.Me.ID, (ushort)1, (ushort)0, 0f, 1f, 0f, 0f, 0f, 0f, 1f));
+        RocketController rocket = null;
+        Wait(() => (rocket = GameObject.FindObjectOfType<RocketController>()) != null);
+        lockOn.SetActive(false);
+        other.Send(RPCHelper.CreateRPC("SetTarget", rocket.itemId, A.GetPlayer().ID, A.ServerTimeTcp + 1d));
+        Wait(() => lockOn.activeSelf);
+    }
+
     [Fact]
     public void PingsGiveTcpAndUdpLatencyAndServerTime()
     {
