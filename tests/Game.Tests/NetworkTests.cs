@@ -153,6 +153,20 @@ public class NetworkTests : IDisposable
     }
 
     [Fact]
+    public void StressClientKeepsEnteringMatchmaking()
+    {
+        var servers = new GameObject("Servers").AddComponent<ServerHelper>();
+        matchmaking = new MatchmakingServer(6001, backend.GameServers);
+        matchmaking.Start();
+        Wait(() => servers.BestServer != null);
+        new GameObject("StressTest").AddComponent<StressTestClient>();
+        Wait(() => MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
+        MatchmakingHelper.Instance.Disconnect();
+        Wait(() => !MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
+        Wait(() => MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
+    }
+
+    [Fact]
     public void MatchedClientsShareTheRoomAndTheMasterLoadsTheLevel()
     {
         var result = Match();
