@@ -30,6 +30,7 @@ public class MatchmakingHelper : NetHelper<MatchmakingHelper>
     {
         base.OnAwake();
         MenuStateController.OnBackButton += OnBackButton;
+        MenuStateController.OnMenuStateChanged += OnMenuStateChanged;
         MatchmakingDisplayController.OnCancelMatchmaking += Disconnect;
     }
 
@@ -38,12 +39,22 @@ public class MatchmakingHelper : NetHelper<MatchmakingHelper>
         base.OnDestroy();
         Disconnect();
         MenuStateController.OnBackButton -= OnBackButton;
+        MenuStateController.OnMenuStateChanged -= OnMenuStateChanged;
         MatchmakingDisplayController.OnCancelMatchmaking -= Disconnect;
     }
 
     void OnBackButton(string obj)
     {
         latestResult = null;
+    }
+
+    // Opening the lobby state enters matchmaking; leaving it cancels (OnCancelMatchmaking).
+    void OnMenuStateChanged(string state)
+    {
+        if (state == "MATCHMAKING")
+        {
+            Connect();
+        }
     }
 
 
@@ -217,6 +228,7 @@ public class MatchmakingHelper : NetHelper<MatchmakingHelper>
         // 0.042 becomes 42.
         netClient.Me.ClientData["Pings"] = JArray.FromObject(
             ServerHelper.Instance.Servers
+                .Where(srv => srv.IsDone)
                 .Select(srv => new { host = srv.Host, id = srv.Id, ping = (int)(srv.LatencyHistory.Min() * 1000) }) // convert to ms
                 .OrderBy(srv => srv.ping));
 

@@ -10,6 +10,12 @@ public class StressTestClient : MonoBehaviour
     public float interval = 5f;
     float timer;
 
+    void Awake()
+    {
+        // Made in the start scene (the "stress" argument), it lives on across scene loads.
+        DontDestroyOnLoad(gameObject);
+    }
+
     void Update()
     {
         timer += Time.deltaTime;

@@ -11,7 +11,7 @@ public static class StartScene
     public static readonly string[] Layers = { "player", "weapons", "ground", "dynamic_ground", "garage", "3D_UI" };
 
     // The network managers that live on in the start scene: sockets, the main-thread dispatcher, the game room and
-    // matchmaking (ServerHelper asks for the server list when it wakes, so it belongs after the login).
+    // matchmaking (ServerHelper asks for the server list when it wakes, so the menu scene holds it, after the login).
     public static void Network()
     {
         var network = new GameObject("Network");
@@ -116,6 +116,8 @@ public static class MenuScene
         State("TIME_TRIAL", "MULTIPLAYER");
         State("GARAGE", "MULTIPLAYER").isMultiLink = true;
         State("CAREER_LEVELS", "CAREER_MENU").requireBackendLogin = true;
+        State("MATCHMAKING", "MULTIPLAYER").showMatchmakingDisplay = true;
+        new GameObject("ServerHelper").AddComponent<ServerHelper>();
 
         var garage = new GameObject("Garage").AddComponent<GarageController>();
         garage.garageRoot = StartScene.Child<Transform>(garage, "Root").gameObject;

@@ -21,7 +21,13 @@ public class NetworkTests : IDisposable
     {
         backend.Start();
         game.Start();
-        backend.GameServers = new List<GameServerInfo> { Info(game) };
+        Start(new List<GameServerInfo> { Info(game) });
+    }
+
+    // The program's start; its menu scene's ServerHelper asks for these servers after the login.
+    void Start(List<GameServerInfo> servers)
+    {
+        backend.GameServers = servers;
         StandIn.Reset();
         GameManager.gameType = GameType.SINGLE_PLAYER;
         MenuStateController.nextStart = "";
@@ -90,14 +96,13 @@ public class NetworkTests : IDisposable
     // Both clients through matchmaking; the game's client joins the matched room first.
     MatchmakingResult Match()
     {
-        var servers = ServerHelper.Instance != null ? ServerHelper.Instance : new GameObject("Servers").AddComponent<ServerHelper>();
         if (matchmaking == null)
         {
             matchmaking = new MatchmakingServer(6001, backend.GameServers);
             matchmaking.Start();
         }
-        Wait(() => servers.BestServer != null);
-        MatchmakingHelper.Instance.Connect();
+        Wait(() => ServerHelper.Instance.BestServer != null);
+        MenuStateController.Instance.OpenMenu("MATCHMAKING");
         Join(6001, "kartmm", "queue");
         var result = Await(other, m => m.Json?.ContainsKey("Matchmaking") == true).Json["Matchmaking"].ToObject<MatchmakingResult>();
         Wait(() => A.netClient.Room.HasJoinedRoom && A.GetRoom().Name == result.Game.Room);
@@ -115,8 +120,8 @@ public class NetworkTests : IDisposable
             second.Start();
             closed.Start();
             closed.Stop();
-            backend.GameServers.Clear();
-            var helper = new GameObject("Servers").AddComponent<ServerHelper>();
+            Start(new List<GameServerInfo>());
+            var helper = ServerHelper.Instance;
             StandIn.Run(1f);
             Assert.Empty(helper.Servers);
             backend.GameServers = new List<GameServerInfo> { Info(game), Info(closed), Info(second) };
@@ -124,6 +129,9 @@ public class NetworkTests : IDisposable
             Assert.False(helper.Servers[1].IsDone);
             Assert.All(helper.Servers.Where(s => s.IsDone), s => Assert.Equal(3, s.LatencyHistory.Count(l => l > 0 && l < 1)));
             Assert.Same(helper.Servers.Where(s => s.IsDone).OrderBy(s => s.LatencyHistory.Min()).First(), helper.BestServer);
+
+            // A server still pinging (the closed one) is left out of the pings that matchmaking gets.
+            Assert.NotEqual(closed.TcpPort, Match().Game.TcpPort);
         }
     }
 
@@ -131,19 +139,18 @@ public class NetworkTests : IDisposable
     public void MatchmakingFindsAMatchAndTheLobbyShowsThePlayers()
     {
         var display = MatchmakingDisplayController.Instance;
-        var servers = new GameObject("Servers").AddComponent<ServerHelper>();
-        Wait(() => servers.BestServer != null);
+        Wait(() => ServerHelper.Instance.BestServer != null);
         matchmaking = new MatchmakingServer(6001, backend.GameServers);
         matchmaking.Start();
 
-        // Leaving the lobby while queued cancels matchmaking.
-        display.Open();
-        MatchmakingHelper.Instance.Connect();
-        Wait(() => MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
-        display.Close();
+        // The MULTIPLAYER tab's link to the lobby enters matchmaking; leaving the lobby while queued cancels it.
+        var link = new GameObject("Link").AddComponent<MenuLink>();
+        link.menuState = "MATCHMAKING";
+        link.ActivateLink();
+        Wait(() => MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp) && display.displayRoot.activeSelf);
+        MenuStateController.Instance.OpenMenu("MULTIPLAYER");
         Wait(() => !MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
 
-        display.Open();
         var result = Match();
         Assert.Equal(new[] { game.TcpPort, game.UdpPort }, new[] { result.Game.TcpPort, result.Game.UdpPort });
         Assert.Equal(new[] { 7777, User.Me.Id }.OrderBy(i => i), result.Clients.Select(u => u.Id).OrderBy(i => i));
@@ -155,11 +162,12 @@ public class NetworkTests : IDisposable
     [Fact]
     public void StressClientKeepsEnteringMatchmaking()
     {
-        var servers = new GameObject("Servers").AddComponent<ServerHelper>();
         matchmaking = new MatchmakingServer(6001, backend.GameServers);
         matchmaking.Start();
-        Wait(() => servers.BestServer != null);
+        Wait(() => ServerHelper.Instance.BestServer != null);
+        // Made in the start scene ("stress" argument), it lives on when a scene loads.
         new GameObject("StressTest").AddComponent<StressTestClient>();
+        LevelManager.Instance.LoadMenu();
         Wait(() => MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
         MatchmakingHelper.Instance.Disconnect();
         Wait(() => !MatchmakingHelper.Instance.netClient.IsConnected(ProtocolType.Tcp));
