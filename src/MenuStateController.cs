@@ -228,8 +228,8 @@ public class MenuStateController : MonoBehaviour
             return;
         }
 
-        // Cleared on every open, so Start falls back to the default unless a race start below sets
-        // it again.
+        // Cleared on every open, so Start falls back to the default unless a race start below, or a
+        // state asked for from a level, sets it again.
         nextStart = "";
 
         //Whichever buttons we close we want to go to garageForwardMenu instead
@@ -266,7 +266,8 @@ public class MenuStateController : MonoBehaviour
 
         // load main menu if starting a new race
         if (!MonoSingleton<LevelManager>.Instance.IsMainmenu()) {
-            LevelManager.Instance.LoadMenu(() => { Instance.OpenMenu(menuState); });
+            nextStart = menuState;
+            LevelManager.Instance.LoadMenu();
             return;
         }
 

@@ -120,8 +120,13 @@ public class MenuTests : IDisposable
         User.Me.UserData["CAREER"] = new JArray { new JArray(0, 0, 0, 0, 0, 0, 0, 1) };
         changes.Clear();
         Menu.OpenMenu("SINGLE_RACE");
+        Assert.True(StandIn.RunUntil(() => changes.Count == 1, 5f));
+        StandIn.Run(1f);
+        Assert.Equal(new[] { "SINGLE_RACE" }, changes);
+        // With no state asked for, a return from a level starts on MULTIPLAYER, by the career bits.
+        LevelManager.Instance.LoadMenu();
         Assert.True(StandIn.RunUntil(() => changes.Count == 2, 5f));
-        Assert.Equal(new[] { "SINGLE_RACE", "MULTIPLAYER" }, changes);
+        Assert.Equal("MULTIPLAYER", Menu.currentMenuState);
         StandIn.Run(0.5f);
 
         StandIn.SetKey(KeyCode.Escape, true);

@@ -296,8 +296,12 @@ public class NetworkTests : IDisposable
         Wait(() => other.Me.IsMaster);
         A.Connect("localhost", game.TcpPort, 0, "kartgame", "kick");
         Wait(() => other.Room.Clients.Count == 2);
+        LevelManager.Instance.Load("Track01", GameType.MULTIPLAYER);
+        Wait(() => SceneManager.GetActiveScene().name == "Track01");
         other.Send(new Message(new JObject { ["Kick"] = A.GetPlayer().ID }, Message.Type.CommandPacket));
-        Wait(() => MenuStateController.Instance.currentMenuState == "MULTIPLAYER");
+        Wait(() => SceneManager.GetActiveScene().name == "mainmenu" && MenuStateController.Instance.currentMenuState != "");
+        StandIn.Run(1f);
+        Assert.Equal("MULTIPLAYER", MenuStateController.Instance.currentMenuState);
         Assert.False(A.netClient.IsConnected(ProtocolType.Tcp));
         Assert.Equal("YOU WERE KICKED FROM THE ROOM.", Popup());
 
