@@ -18,11 +18,13 @@ public class GamePerformanceDebug : MonoBehaviour
         this.gameObject.SetActive(!this.gameObject.activeInHierarchy);
     }
 
+    // GameObject.Find only finds active objects, so the object found is kept for the next press.
+    GameObject hudRoot, props;
+
     public void ToggleUI()
     {
-        // GameObject.Find only finds active objects. Calling this a second time finds nothing and
-        // throws.
-        GameObject.Find("HUDRoot").SetActive(false);
+        hudRoot = hudRoot ? hudRoot : GameObject.Find("HUDRoot");
+        hudRoot.SetActive(!hudRoot.activeSelf);
     }
 
     public void ToggleAI()
@@ -91,7 +93,8 @@ public class GamePerformanceDebug : MonoBehaviour
 
     public void ToggleProps()
     {
-        GameObject.Find("Props").SetActive(false);
+        props = props ? props : GameObject.Find("Props");
+        props.SetActive(!props.activeSelf);
     }
 
     /// <summary>

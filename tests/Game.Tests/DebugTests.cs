@@ -192,6 +192,10 @@ public class DebugTests : IDisposable
         Assert.All(new[] { "Wall", "Fence" }, n => Assert.False(GameObject.Find(n).GetComponent<BoxCollider>().enabled));
         Assert.True(GameObject.Find("Road").GetComponent<MeshCollider>().enabled);
         Assert.False(KartCollisionManager.collisionEnabled);
+        // The HUD and the props toggle back on at the second press.
+        panel.ToggleUI();
+        panel.ToggleProps();
+        Assert.True(On("HUDRoot") && On("Props"));
         Assert.Empty(StandIn.Errors);
     }
 
