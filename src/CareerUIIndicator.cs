@@ -31,7 +31,7 @@ public class CareerUIIndicator : MonoBehaviour
 
 		int completableCups = 0;//Amount of non-completed cups for trophies
 
-		int trophies = User.Me.SkillRating;
+		int trophies = (int?)User.Me.UserData.SelectToken("PlayerStats.HighestTrophies") ?? User.Me.SkillRating;
 
 		int placeholder = 0;
 		for (int i = 0; i < MonoSingleton<LevelManager>.Instance.CareerCups.Count; i++) {

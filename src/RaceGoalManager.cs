@@ -118,7 +118,7 @@ public class RaceGoalManager : MonoSingleton<RaceGoalManager>
     bool IsCareerRace()
     {
         CareerLevelDef level = GameManager.careerLevel;
-        return level != null && (multiplayerCareer ? GameManager.gameType == GameType.MULTIPLAYER : GameManager.gameType == level.gameType && level.gameType != GameType.MULTIPLAYER);
+        return level != null && (multiplayerCareer && GameManager.gameType == GameType.MULTIPLAYER || GameManager.gameType == level.gameType && level.gameType != GameType.MULTIPLAYER);
     }
 
     void OnRaceStart()

@@ -37,7 +37,7 @@ public class CareerTests : IDisposable
             Node(NodeType.LOCK, 0, 4, 3), Node(NodeType.REWARD, 0, 5), Node(NodeType.MATCH, 2));
         Cup("Pro", 100, levels.Skip(3), Node(NodeType.MATCH, 0));
         LevelManager.Instance.CareerCups.AddRange(cups);
-        MenuState("MATCHMAKING");
+        MenuState("MATCHMAKING").GetComponent<MenuStateItem>().parentID = "CAREER_LEVELS";
     }
 
     public void Dispose()
@@ -254,9 +254,10 @@ public class CareerTests : IDisposable
     public void CareerRaceEndStoresTheGoalsMetClaimsThemAndTheIndicatorCountsANewCup()
     {
         new GameObject("GameHelper").AddComponent<GameHelper>();
-        server.Store.Change(User.Me.Id, u => u.SkillRating = 150);
+        // The badge counts by the highest trophies, as the cup menu does, not by the dropped rating.
+        server.Store.Change(User.Me.Id, u => (u.SkillRating, u.UserData["PlayerStats"]["HighestTrophies"]) = (50, 150));
         Race(levels[0], GameType.CAREER, true, b => b.StartPadBoost());
-        Assert.True(StandIn.RunUntil(() => User.Me.SkillRating == 150, 20f));
+        Assert.True(StandIn.RunUntil(() => User.Me.SkillRating == 50, 20f));
         Assert.Equal(3, RaceGoalManager.Instance.GetCareerBits(0, 0));
         Assert.Equal("[[3]]", server.Store.GetUser(User.Me.Id).UserData["CAREER"].ToString(Newtonsoft.Json.Formatting.None));
         Assert.Equal(2, RaceGoalManager.Instance.GetCupCollectedMedals(0, out _));
@@ -280,10 +281,22 @@ public class CareerTests : IDisposable
         Assert.Equal(0, RaceGoalManager.Instance.GetCareerBits(0, 0) + RaceGoalManager.Instance.GetCareerBits(1, 0));
 
         GameManager.careerLevel = levels[3];
-        new GameObject("Lobby").AddComponent<CareerLobbyController>().StartCareerRace();
+        var lobby = new GameObject("Lobby").AddComponent<CareerLobbyController>();
+        lobby.StartCareerRace();
         Race(levels[3], GameType.MULTIPLAYER, true, b => { });
         Assert.Equal(7, RaceGoalManager.Instance.GetCareerBits(1, 0));
         Assert.True(StandIn.RunUntil(() => server.Store.GetUser(User.Me.Id).UserData["CAREER"]?.ToString(Newtonsoft.Json.Formatting.None) == "[[],[7]]", 20f));
+
+        // Leaving matchmaking with Escape keeps the multiplayer flag; the next offline career race still counts.
+        lobby.StartCareerRace();
+        MenuStateController.Instance.OpenMenu("MATCHMAKING");
+        Assert.True(Opened("MATCHMAKING"));
+        StandIn.SetKey(KeyCode.Escape, true);
+        StandIn.Frame();
+        StandIn.SetKey(KeyCode.Escape, false);
+        Assert.True(Opened("CAREER_LEVELS"));
+        Race(levels[1], GameType.CAREER, true, b => { });
+        Assert.Equal(7, RaceGoalManager.Instance.GetCareerBits(0, 1));
         Assert.Empty(StandIn.Errors);
     }
 }

@@ -271,5 +271,16 @@ public class GarageTests : IDisposable
         quest.ClaimMainQuest();
         Assert.True(StandIn.RunUntil(() => chests.chestRoot.activeSelf, 20f));
         Assert.Equal(("QUESTCHEST", "0 / 10", 0f), (chests.chestName.text, quest.progressText.text, server.Store.GetUser(User.Me.Id).QuestCounter));
+
+        // A finished quest is claimed once: the counter grows by one, a second claim is refused.
+        var item = Make<QuestItemHelper>("Quest");
+        (item.description, item.progressText, item.progressBar, item.claimButton) = (Text("Task"), Text("Done"), Make<Image>("Fill"), new GameObject("Claim"));
+        item.SetData(new QuestDef { id = 3, progress = 1 });
+        item.OnClaimButton();
+        Assert.True(StandIn.RunUntil(() => quest.progressText.text == "1 / 10", 20f));
+        Assert.Equal((false, 1f), (item.claimButton.activeSelf, server.Store.GetUser(User.Me.Id).QuestCounter));
+        item.OnClaimButton();
+        Assert.True(StandIn.RunUntil(() => PopupManager.Instance.popupRoot.GetComponentInChildren<PopupController>().content.text == "CLAIMING QUEST FAILED!", 20f));
+        Assert.Equal(1f, server.Store.GetUser(User.Me.Id).QuestCounter);
     }
 }

@@ -203,6 +203,15 @@ namespace Servers
                 }
                 return Chest(user, parts[3], () => user.ClaimedChests.Add(parts[3]));
             }
+            if (parts.Length == 4 && path.StartsWith("/user/quest/claim/"))
+            {
+                if (!user.ClaimedQuests.Add(parts[3]))
+                {
+                    return (400, "Quest already claimed");
+                }
+                user.QuestCounter++;
+                return Ok("User", user.ToJson(true));
+            }
             if (parts.Length == 5 && path.StartsWith("/economy/career/"))
             {
                 return Career(user, int.Parse(parts[2]), int.Parse(parts[3]), int.Parse(parts[4]));

@@ -20,6 +20,7 @@ namespace Servers
         public float QuestCounter;
         public List<double> QuestTimers = new List<double>();
         public List<string> ClaimedChests = new List<string>();
+        public HashSet<string> ClaimedQuests = new HashSet<string>();
         public JObject UserData;
         public bool Banned;
 
