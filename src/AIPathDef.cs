@@ -122,7 +122,7 @@ public class AIPathDef : MonoBehaviour
         // Equal t on the two neighbouring points divides by zero.
         float percent = (p1.t - t) / (p1.t - p2.t);
 
-        Vector3 offset = Vector3.Slerp(p2.offset, p1.offset, percent);
+        Vector3 offset = Vector3.Slerp(p1.offset, p2.offset, percent);
 
         return result.GetPosition() + offset;
     }
@@ -165,7 +165,7 @@ public class AIPathDef : MonoBehaviour
 
 
         // Linear blend of the offsets, whereas GetPointFromPath uses Slerp.
-        return p2.offset + (p1.offset - p2.offset) * percent;
+        return p1.offset + (p2.offset - p1.offset) * percent;
     }
 
     private void OnDrawGizmos()

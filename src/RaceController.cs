@@ -65,12 +65,13 @@ public class RaceController : MonoSingleton<RaceController>
     }
 
     /// <summary>
-    /// The ghost raced in a time trial joins the ghosts; ghosts of other tracks are dropped.
+    /// The ghost chosen in the ghost popup is the only one watched or raced; one of another track is dropped.
     /// </summary>
     static void PrepareGhosts()
     {
         HighscoreItem data = GameManager.timeTrialData;
-        if (data != null && !GameManager.ghosts.Contains(data))
+        GameManager.ghosts.Clear();
+        if (data != null)
         {
             GameManager.ghosts.Add(data);
         }
@@ -92,7 +93,8 @@ public class RaceController : MonoSingleton<RaceController>
         {
             GhostData ghost = player.IsGhost ? LoadGhost(ghostIndex++) : null;
             Transform spawn = spawnPoints[Mathf.Clamp(order.IndexOf(player.ID), 0, spawnPoints.Count - 1)];
-            GameObject kart = BuildKart(player, KartID(player, ghost), spawn);
+            GameObject kart = BuildKart(player, KartID(player, ghost, out int[] upgrades), spawn);
+            kart.GetComponent<KartPhysicsSettings>().upgradeLevels = upgrades;
             if (player.IsBot && IsCareer() && botIndex < GameManager.careerLevel.opponents.Count)
             {
                 kart.GetComponentInChildren<KartAIController>().aiDef = GameManager.careerLevel.opponents[botIndex++];
@@ -175,9 +177,10 @@ public class RaceController : MonoSingleton<RaceController>
         return kart;
     }
 
-    static string KartID(Player player, GhostData ghost)
+    static string KartID(Player player, GhostData ghost, out int[] upgrades)
     {
         JObject kart = ghost != null ? ghost.kartJson : player.User?.UserData.GetValue<JObject>("KART");
+        upgrades = kart.GetValue("upgrades", new int[4]);
         if (kart != null)
         {
             return PlayerDataHelper.LoadKartID(kart);

@@ -40,8 +40,10 @@ public class TNTController : BaseSpawnable
         Vector3 maxScaleCompress = new Vector3(oldLocalScale.x * 1.2f, oldLocalScale.y * 0.6f, oldLocalScale.z * 1.2f);
 
         // Spawn position initial offset
-        if (IsOwner() && player.IsMe) {
+        if (IsOwner()) {
             transform.position = player.Kart.transform.position;
+        }
+        if (IsOwner() && player.IsMe) {
             // UI
             UIController.Instance.GetComponentInChildren<MinimapController>().AddWeaponIcon(transform);
         }

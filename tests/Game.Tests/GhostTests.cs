@@ -175,10 +175,10 @@ public class GhostTests : IDisposable
     public void ALeaderboardGhostIsWatchedThenRacedBesideThePlayer()
     {
         Track();
-        var row = new HighscoreItem { Id = server.Store.PostScore(server.Store.Login("rival", ""), TestTrack.Id, "kart01", 12f, Ghost(true), out int rank).Id };
-        Func<GhostPopupHelper> popup = () => PopupManager.Instance.OpenPopup("GhostPopup", p => p.GetComponent<GhostPopupHelper>().SetData(row)).GetComponent<GhostPopupHelper>();
+        var rows = new[] { "rival", "second" }.Select(name => new HighscoreItem { Id = server.Store.PostScore(server.Store.Login(name, ""), TestTrack.Id, "kart01", 12f, Ghost(true), out int rank).Id }).ToList();
+        Func<int, GhostPopupHelper> popup = i => PopupManager.Instance.OpenPopup("GhostPopup", p => p.GetComponent<GhostPopupHelper>().SetData(rows[i])).GetComponent<GhostPopupHelper>();
 
-        popup().OnWatchButton();
+        popup(0).OnWatchButton();
         Assert.True(Race(RaceState.RACE));
         Assert.Equal(GameType.GHOST, GameManager.gameType);
         GameObject ghost = GameHelper.Instance.GetRoom().Clients.Single().Kart;
@@ -192,7 +192,8 @@ public class GhostTests : IDisposable
         // Out of samples, the ghost race returns to the menu.
         Assert.True(StandIn.RunUntil(() => LevelManager.Instance.IsMainmenu(), 20f));
 
-        popup().OnRaceButton();
+        // Another ghost raced is the only one beside the player.
+        popup(1).OnRaceButton();
         Assert.True(StandIn.RunUntil(() => MenuStateController.Instance.currentMenuState == "GARAGE" && LevelManager.Instance.SelectedLevelId == TestTrack.Id, 5f));
         var forward = new GameObject("GarageForward").AddComponent<MenuLink>();
         forward.menuState = "GARAGE_FORWARD";

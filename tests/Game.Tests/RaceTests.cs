@@ -139,7 +139,7 @@ public static class TestTrack
     }
 }
 
-// J28, J29, J31: races on the test track, loaded as the menu loads it.
+// J28, J29, J31 (and J25's saved upgrades): races on the test track, loaded as the menu loads it.
 public class RaceTests : IDisposable
 {
     static readonly Dictionary<string, GameObject> items = new Dictionary<string, GameObject>();
@@ -304,6 +304,24 @@ public class RaceTests : IDisposable
         // The skilled bot keeps to the inner racing line, the weak one to the outside.
         Assert.True((inward[1] - inward[0]) / frames > 3f);
         Assert.All(offLane, d => Assert.InRange(d / frames, 0f, 2.5f));
+        // At difficulty 1 and no side offset the lane passes through the recorded racing line.
+        var path = SceneReferences.Instance.defaultSpline.GetComponentInChildren<AIPathDef>();
+        Assert.All(path.points, p => Assert.InRange((path.GetAdjustedTarget(sampler.Evaluate(p.t), 1f, 0f) - p.position).magnitude, 0f, 0.1f));
+    }
+
+    // J25: the kart's max speed is that of the speed upgrade saved with it.
+    [Fact]
+    public void TheSavedKartsSpeedUpgradeRaisesItsMaxSpeed()
+    {
+        TestTrack.Managers(laps: 1);
+        foreach (var (level, max) in new[] { (5, 35f * 1.1f), (0, 35f) })
+        {
+            User.Me.UserData["KART"] = PlayerDataHelper.GetKartJson("kart01", "", new[] { level, 0, 0, 0 });
+            var kart = Load(GameType.TIME_TRIAL).GetComponent<KartPhysicsController>();
+            float top = 0f;
+            Assert.True(StandIn.RunUntil(() => (top = Mathf.Max(top, kart.GetVelocity().magnitude)) < 0f || RaceController.Instance.raceState == RaceState.FINISHED, 30f));
+            Assert.InRange(top, max, max + 2f); // the top speed over the lap settles about 1.4 above the limit
+        }
     }
 
     static T Item<T>(string name) where T : BaseCollectable

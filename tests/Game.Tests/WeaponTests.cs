@@ -305,6 +305,15 @@ public class WeaponTests : IDisposable
         var used = new List<string>();
         var times = new List<float>();
         bot.OnWeaponChanged += (w, phase) => { times.Add(Time.time); used.AddRange(w != null ? new[] { w.weaponID + phase } : new string[0]); };
+        // A rival stops beside the bot as it drops its TNT.
+        bot.OnWeaponChanged += (w, phase) =>
+        {
+            if (w?.weaponID + phase == "TNT1")
+            {
+                Kart(3).GetComponent<KartPhysicsController>().enabled = false;
+                Kart(3).transform.position = bot.transform.position + bot.transform.right * 3f;
+            }
+        };
         bot.ReceiveItem("EXP_BOOST");
         Assert.True(StandIn.RunUntil(() => used.Count == 2, 10f));
         float explodeTime = ((ExplosiveBoostController)bot.GetSpawnedItem()).ExplodeTime;
@@ -316,9 +325,9 @@ public class WeaponTests : IDisposable
                 bot.ReceiveItem(next);
             }
         }
-        // The explosive boost is set off again just before it would blow, the TNT dropped then blown, the horn sounded.
+        // The explosive boost is set off again just before it would blow, the TNT dropped then blown on the rival, the horn sounded.
         Assert.InRange(times[2] - times[1], explodeTime - 1f, explodeTime);
-        Assert.DoesNotContain("EXP_BOOST>2", hits);
+        Assert.Equal(new[] { "TNT>3" }, hits);
         Assert.Equal(new[] { "EXP_BOOST0", "EXP_BOOST1", "TNT0", "TNT1", "HORN0" }, used);
     }
 
