@@ -92,9 +92,10 @@ public class GarageTests : IDisposable
             u.UserData["KART"] = PlayerDataHelper.GetKartJson("kart02", "flame", new int[4]);
             u.UserData["Karts"] = JObject.Parse("{'kart02': {'Blueprints': 7, 'Upgrades': [2, 1, 0, 0]}}");
             User.Me.UserData = (JObject)u.UserData.DeepClone();
+            u.UserData.Remove("KART");
         });
         PlayerPrefs.SetString("kart02", "flame");
-        StandIn.Frame();
+        Assert.True(StandIn.RunUntil(() => (string)SavedKart()?["id"] == "kart02"));
         Assert.Equal((1, "kart02flame", LayerMask.NameToLayer("garage")), (garage.kartRoot.childCount, Shown(garage.kartRoot).name, garage.kartRoot.GetChild(0).gameObject.layer));
 
         var menu = Inactive<KartSelectMenuController>("KartMenu", m =>

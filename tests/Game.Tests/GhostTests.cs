@@ -110,7 +110,9 @@ public class GhostTests : IDisposable
         Assert.True(Race(RaceState.COUNTDOWN));
         GameObject me = GameHelper.Instance.GetPlayer().Kart;
         me.GetComponent<KartInputController>().EnableAI(false);
-        Assert.True(StandIn.RunUntil(() => server.Store.Board(TestTrack.Id, "", "").Count == 1, 90f));
+        Assert.True(StandIn.RunUntil(() => me.GetComponent<LapCheck>().GetPlayerResult().finished, 90f));
+        Vector3 end = me.transform.position;
+        Assert.True(StandIn.RunUntil(() => server.Store.Board(TestTrack.Id, "", "").Count == 1, 20f));
 
         var score = server.Store.Board(TestTrack.Id, "", "")[0];
         float time = me.GetComponent<LapCheck>().GetPlayerResult().totalTime;
@@ -123,7 +125,7 @@ public class GhostTests : IDisposable
         Assert.InRange(samples.Length / 29, time / 0.06f - 1f, time / 0.06f + 2f);
         GhostData ghost = GhostDataProcessor.ParseJSON(json);
         Assert.Equal((TestTrack.Id, time, 1), (ghost.trackName, ghost.totalTime, ghost.lapTimes.Length));
-        Assert.InRange(Vector3.Distance(ghost.data.Last().position, me.transform.position), 0f, 3f);
+        Assert.InRange(Vector3.Distance(ghost.data.Last().position, end), 0f, 3f);
     }
 
     [Fact]
@@ -140,11 +142,10 @@ public class GhostTests : IDisposable
         server = new BackendServer(5000, store);
         server.Start();
         Start();
-        Assert.True(StandIn.RunUntil(() => store.Board("Track01", "", "").Count == 1, 20f));
+        Assert.True(StandIn.RunUntil(() => store.Board("Track01", "", "").Count == 1 && PlayerPrefs.GetString("highscoreCache") == "[]", 20f));
         var score = store.Board("Track01", "", "")[0];
         Assert.Equal((User.Me.Id, "kart01", 42.5f), (score.UserId, score.Filter, score.Score));
         Assert.Equal(201, GhostDataProcessor.ParseJSON(JObject.Parse(score.Metadata)).data.Count);
-        Assert.Equal("[]", PlayerPrefs.GetString("highscoreCache"));
     }
 
     [Fact]
