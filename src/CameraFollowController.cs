@@ -87,6 +87,7 @@ public class CameraFollowController : MonoBehaviour {
 
 	public void SetOrbit() {
 		currentMode = CameraMode.ORB;
+		orbTimer = 0;
 	}
 
 	public void SetFollow(bool setPosition = false) {
@@ -128,7 +129,7 @@ public class CameraFollowController : MonoBehaviour {
 
 	private void GetRandomSpectateMode() {
 		int index = Random.Range(0, spectatorCameraModes.Count);
-		if (currentMode != spectatorCameraModes[index]) {
+		if (currentMode != spectatorCameraModes[index] || spectatorCameraModes.Count == 1) {
 			currentMode = spectatorCameraModes[index];
 			if (currentMode == CameraMode.SPECTATE_FOLLOW) {
 				SetNewSpectateFollow();
@@ -136,11 +137,12 @@ public class CameraFollowController : MonoBehaviour {
 				SetLookAtPlayer();
 			} else if (currentMode == CameraMode.SPECTATE_TRACK) {
 				spectateTrackTimer = 0;
+				lastClosestPointIndex = -1;
 			}
 
 		} else {
-			// A repeat pick of the current mode rolls again; with a single entry equal to the
-			// current mode this recursion never ends, and an empty list throws on the index.
+			// A repeat pick of the current mode rolls again; a single entry restarts its mode
+			// instead, and an empty list throws on the index.
 			GetRandomSpectateMode();
 		}
 	}
@@ -224,6 +226,7 @@ public class CameraFollowController : MonoBehaviour {
 	public void SetTarget(GameObject newTarget) {
 		DetachEvents();
 		target = newTarget.transform;
+		targetInterpolateController = target.GetComponentInChildren<MyInterpolateController>(); lapCheck = target.GetComponent<LapCheck>(); physicsController = target.GetComponent<KartPhysicsController>();
 		AttachEvents();
 	}
 
@@ -278,8 +281,8 @@ public class CameraFollowController : MonoBehaviour {
 							(ogPos - transform.position).normalized
 						, forwardLookLerp), Vector3.up);
 				orbTimer += Time.fixedDeltaTime;
-				// The orbit blends from a side view into the follow pose over 1.5 seconds;
-				// orbTimer is never reset here, so a second orbit starts fully blended.
+				// The orbit blends from a side view into the follow pose over 1.5 seconds from
+				// SetOrbit.
 				float t = Mathf.Clamp01(orbTimer / (1.5F));
 				transform.position = Vector3.Lerp(orbPosition, followPosition, t);
 				transform.rotation = Quaternion.Slerp(orbRotation, followRotation, t);

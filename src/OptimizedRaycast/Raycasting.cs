@@ -142,9 +142,7 @@ namespace OptimizedRaycast
                 pointDir.y = t * rayDir.y;
                 pointDir.z = t * rayDir.z;
                 pointSqDist = pointDir.x * pointDir.x + pointDir.y * pointDir.y + pointDir.z * pointDir.z;
-                // Compares a squared length with closestDist, which holds a plain distance after
-                // the first hit; the two only agree when they are on the same scale.
-                if (pointSqDist > closestDist) continue;
+                if (pointSqDist > closestDist * closestDist) continue;
                 point.x = start.x + pointDir.x;
                 point.y = start.y + pointDir.y;
                 point.z = start.z + pointDir.z;
@@ -255,7 +253,7 @@ namespace OptimizedRaycast
             diffY = pointOnPlane.y - rayOrigin.y;
             diffZ = pointOnPlane.z - rayOrigin.z;
             t = 0;
-            if (denom >= float.Epsilon)
+            if (denom >= 0)
             {
                 return;
             }
@@ -315,10 +313,9 @@ namespace OptimizedRaycast
                     }
 
                     t.surfaceData = surfaceData;
-                    // Reads the flag by the index this triangle will take in the list; if the
-                    // scene has more triangles than the stored data, this throws before the check
-                    // below.
-                    t.hasTrianglesOnTop = triangleContainer.hasTrianglesOnTop[triList.Count];
+                    // Reads the flag by the index this triangle will take in the list; triangles
+                    // beyond the stored data are left to the count check below.
+                    t.hasTrianglesOnTop = triList.Count < triangleContainer.hasTrianglesOnTop.Length && triangleContainer.hasTrianglesOnTop[triList.Count];
 
                     triList.Add(t);
                 }

@@ -158,6 +158,16 @@ public class DrivingTests
         Assert.True(kart.transform.forward.x > .5f);
     }
 
+    // A ray down through the ramp meets the road below it first, then the nearer ramp.
+    [Fact]
+    public void TheGroundRayStopsAtTheHighestOfStackedSurfaces()
+    {
+        Track();
+        var hit = new OptimizedRaycast.RaycastHit();
+        Assert.True(Raycast.DoRaycast(new Vector3(-50, 10, 69), new Vector3(-50, -1, 69), ref hit));
+        Assert.Equal(5.7f, hit.point.y, 2);
+    }
+
     [Fact]
     public void AHardTurnDriftsBuildsSparksAndReleaseBoostsAsPadsAndItemsDo()
     {
@@ -244,12 +254,23 @@ public class DrivingTests
         Assert.InRange(toKart().z, 3, 7);
         Assert.True(cam.fieldOfView < 56);
 
-        // Spectating, it circles the kart farther out, looking straight at it.
+        // Spectating, it circles the kart farther out, looking straight at it, still after the 8 second
+        // switch with one mode listed; the track view turns to a kart it is switched to.
         UnityEngine.Random.InitState(3);
         camera.SetSpectate();
         StandIn.Run(.3f);
         Assert.InRange(toKart().magnitude, 7, 10);
         Assert.InRange(Vector3.Angle(rig.transform.forward, toKart() + Vector3.up * 1.3f), 0, 3);
+        kart.GetComponent<KartPhysicsController>().enabled = false; // parked before the road ends
+        StandIn.Run(8);
+        Assert.InRange(toKart().magnitude, 7, 10);
+        camera.spectatorCameraModes[0] = CameraFollowController.CameraMode.SPECTATE_TRACK;
+        camera.SetSpectate();
+        StandIn.Run(.1f);
+        var other = Kart(60, new Player(2) { IsBot = true }, k => Child<MyInterpolateController>(k.transform, "Visual"));
+        camera.SetTarget(other);
+        StandIn.Run(.5f);
+        Assert.InRange(Vector3.Angle(rig.transform.forward, other.transform.position - rig.transform.position), 0, 3);
 
         var path = new GameObject("Run").AddComponent<CameraPathHelper>();
         path.moveSpline = Spline(new Vector3(0, 10, 0), new Vector3(0, 10, 100));
