@@ -226,7 +226,9 @@ public class CameraFollowController : MonoBehaviour {
 	public void SetTarget(GameObject newTarget) {
 		DetachEvents();
 		target = newTarget.transform;
-		targetInterpolateController = target.GetComponentInChildren<MyInterpolateController>(); lapCheck = target.GetComponent<LapCheck>(); physicsController = target.GetComponent<KartPhysicsController>();
+		targetInterpolateController = target.GetComponentInChildren<MyInterpolateController>();
+		lapCheck = target.GetComponent<LapCheck>();
+		physicsController = target.GetComponent<KartPhysicsController>();
 		AttachEvents();
 	}
 
