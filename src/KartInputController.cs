@@ -79,7 +79,7 @@ public class KartInputController : MonoBehaviour
                     {
                         if (Input.touches[i].position.x < (float)Screen.width / 2f)
                         {
-                            if (this.lastSteerInput > 0f)
+                            if (this.lastSteerInput * (float)this.mirrored > 0f)
                             {
                                 this.sameInputTimer = 0f;
                             }
@@ -92,7 +92,7 @@ public class KartInputController : MonoBehaviour
                         }
                         else
                         {
-                            if (this.steerInputTo < 0f)
+                            if (this.lastSteerInput * (float)this.mirrored < 0f)
                             {
                                 this.sameInputTimer = 0f;
                             }
@@ -175,7 +175,7 @@ public class KartInputController : MonoBehaviour
     /// </summary>
     public bool InpuHasChanged()
     {
-        return (int)Mathf.Sign(this.oldSteerInputTo) != (int)Mathf.Sign(this.steerInputTo) && Mathf.Abs(this.steerInputTo) > 0f;
+        return Math.Sign(this.oldSteerInputTo) != Math.Sign(this.steerInputTo) && Mathf.Abs(this.steerInputTo) > 0f;
     }
 
     public float GetNoInputTime()

@@ -289,7 +289,6 @@ public class KartPhysicsController : MonoBehaviour
 				{
 					this.dynamicRoot = wheelController.wheelData.dynamicRoot;
 					flag = true;
-					this.hasDynamicRoot = true;
 				}
 				SurfaceDef surfaceDef = wheelController.wheelData.GetSurfaceDef();
 				num += surfaceDef.speedMultiplier;
@@ -320,6 +319,7 @@ public class KartPhysicsController : MonoBehaviour
 		if (flag && !this.hasDynamicRoot)
 		{
 			this.kartTransform.SetParent(this.dynamicRoot, true);
+			this.hasDynamicRoot = true;
 		}
 		if (!flag && this.hasDynamicRoot)
 		{
@@ -531,9 +531,8 @@ public class KartPhysicsController : MonoBehaviour
 		{
 			num3 = num * this.physicsSettings.GetFriction(false);
 		}
-		// The road friction factor is applied a second time here on top of the grounded branch, so
-		// on the ground it counts squared. The factor 50 scales per-step friction to a 50 Hz step.
-		this.velocity -= vector * (num3 * fixedDeltaTime * 50f * this.GetRoadFrictionMultiplier());
+		// The factor 50 scales per-step friction to a 50 Hz step.
+		this.velocity -= vector * (num3 * fixedDeltaTime * 50f);
 	}
 
 	/// <summary>

@@ -420,7 +420,7 @@ public class KartVisualController : MonoBehaviour
         Vector3 meanForward = (right + backward).normalized;
         Vector3 meanRight = (left + forward).normalized * -1;
 
-        return Vector3.Cross(meanRight, meanForward);
+        return Vector3.Cross(meanForward, meanRight);
     }
 
     public Vector3 GetGroundForward()

@@ -29,9 +29,7 @@ public class RotateController : MonoBehaviour
         data.interpolatePositionFrom = oldPosition;
         data.interpolatePositionTo = transform.position;
 
-        // Stores local position but the next call uses it as the world-space "from" value, so the
-        // two match only when the parent has no offset.
-        oldPosition = transform.localPosition;
+        oldPosition = transform.position;
         oldRotation = transform.rotation;
     }
 }

@@ -148,14 +148,27 @@ public class DrivingTests
     }
 
     [Fact]
-    public void OnAMirroredTrackTheLeftKeyTurnsRight()
+    public void OnAMirroredTrackTheLeftKeyOrTouchTurnsRight()
     {
         Track(true);
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         var kart = Kart(0);
         StandIn.Run(1);
         Key(KeyCode.LeftArrow, true);
         StandIn.Run(.5f);
         Assert.True(kart.transform.forward.x > .5f);
+
+        // A touch on the left half steers at full strength once held; a switch to the right half
+        // restarts the soft start.
+        Key(KeyCode.LeftArrow, false);
+        var touched = Kart(50);
+        StandIn.Run(1);
+        Input.StandInSetTouches(new Touch { position = new Vector2(100, 100) });
+        StandIn.Run(.5f);
+        Assert.True(touched.transform.forward.x > .5f);
+        Input.StandInSetTouches(new Touch { position = new Vector2(1800, 100) });
+        StandIn.Frame();
+        Assert.Equal(.3f, touched.GetComponent<KartPhysicsSettings>().steeringMultiplier, 2);
     }
 
     // A ray down through the ramp meets the road below it first, then the nearer ramp.
@@ -217,6 +230,28 @@ public class DrivingTests
         Assert.False(onGrass.GetComponent<DriftController>().IsDrifting());
         Assert.Equal(new[] { false }, ends);
         Assert.False(intoGrass.GetComponent<KartBoostController>().IsBoosting());
+    }
+
+    // Without a collision tree the wheels cast against colliders: a platform sliding sideways under
+    // a parent set off from the origin carries the kart, and its blended visual stays on it.
+    [Fact]
+    public void AMovingPlatformCarriesTheKartAndBlendsSmoothly()
+    {
+        new GameObject("SceneReferences").AddComponent<SceneReferences>().defaultSplineSampler = Spline(new Vector3(0, 0, -20), new Vector3(0, 0, 300));
+        new GameObject("Mirroring").AddComponent<TrackMirroringController>();
+        var platform = Child<BoxCollider>(new GameObject("Platforms").transform, "Platform");
+        platform.transform.parent.position = new Vector3(0, -.5f, 50);
+        platform.size = new Vector3(40, 1, 200);
+        platform.gameObject.AddComponent<InterpolateData>();
+        platform.gameObject.AddComponent<RotateController>();
+        var surface = platform.gameObject.AddComponent<SurfaceData>();
+        (surface.surfaceDef, surface.isDynamic, surface.dynamicRoot) = (ScriptableObject.CreateInstance<SurfaceDef>(), true, platform.transform);
+        var visual = Child<MyInterpolateController>(platform.transform, "Visual").transform;
+        var kart = Kart(0, null, k => k.GetComponent<KartPhysicsController>().wheels.ForEach(w => w.layerMask = 1));
+        StandIn.Run(1);
+        Assert.InRange(kart.transform.position.x, 9, 11);
+        Assert.True(Vector3.Distance(platform.transform.position, visual.position) < .5f);
+        Assert.Empty(StandIn.Errors);
     }
 
     [Fact]
