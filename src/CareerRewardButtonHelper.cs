@@ -56,8 +56,7 @@ public class CareerRewardButtonHelper : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The claiming flag blocks duplicate requests until the callback returns. While a claim is in
-	/// progress, a tap shows the "must be online" popup even when logged in.
+	/// The claiming flag blocks duplicate requests until the callback returns.
 	/// </summary>
 	public void TryClaimReward()
 	{
@@ -80,7 +79,7 @@ public class CareerRewardButtonHelper : MonoBehaviour
 				claiming = false;
 			});
 		} 
-		else 
+		else if (!MonoSingleton<Backend>.Instance.HasLoggedIn)
 		{
 			MonoSingleton<PopupManager>.Instance.ErrorPopup ("Must be online to claim the reward!", "Error", null);
 		}

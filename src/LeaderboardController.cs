@@ -23,6 +23,7 @@ public class LeaderboardController : MonoBehaviour
     private bool skillInit;
     private bool requesting;
     private bool reachedEnd;
+    private int requests;
 
     /// <summary>
     /// Country and filter are static, so the global or local choice is shared by every leaderboard
@@ -119,9 +120,13 @@ public class LeaderboardController : MonoBehaviour
     private void RequestSkillRatings(bool resetContainers)
     {
         requesting = true;
+        int request = ++requests;
 
         MonoSingleton<Backend>.Instance.ListRanks(country, start, count, req =>
         {
+            // A reload since this request was sent makes its answer stale.
+            if (request != requests)
+                return;
             this.highscores.text = "";
 
             if (req.IsSuccess)
@@ -160,9 +165,12 @@ public class LeaderboardController : MonoBehaviour
     private void RequestHighScores(bool resetContainers)
     {
         requesting = true;
+        int request = ++requests;
 
         MonoSingleton<Backend>.Instance.ListHighscores(currentLeaderboardID, filter, country, start, count, req =>
         {
+            if (request != requests)
+                return;
             this.highscores.text = "";
 
             if (req.IsSuccess)

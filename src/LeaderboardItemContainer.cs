@@ -38,10 +38,11 @@ public class LeaderboardItemContainer : InfiniteScrollContainer<HighscoreItem>
         this.name.text = data.User.Username;
         this.position.text = data.Position + ". ";
 
-        // A negative score marks a skill rating row, which shows the rating and leaves the laps
-        // field as it was.
+        // A negative score marks a skill rating row, which shows the rating and hides the laps
+        // field.
         if (data.Score < 0)
         {
+            this.laps.gameObject.SetActive(false);
             this.time.text = data.User.SkillRating.ToString();
             return;
         }

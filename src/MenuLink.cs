@@ -39,11 +39,10 @@ public class MenuLink : MonoBehaviour
             // Drops any garage forward set earlier, so the garage won't redirect later.
             if (clearGarage)
                 MenuStateController.Instance.SetGarageForward("");
+            string state = menuState;
             if (menuState == "START_CAREER_RACE" && GameManager.careerLevel.gameType == GameType.MULTIPLAYER)
             {
-                // This overwrites the field, so every later activation of this link also opens
-                // MATCHMAKING.
-                menuState = "MATCHMAKING";
+                state = "MATCHMAKING";
             }
             
             if(menuState == "BACK")
@@ -54,7 +53,7 @@ public class MenuLink : MonoBehaviour
             }
             else
             {
-                MenuStateController.Instance.OpenMenu(menuState);
+                MenuStateController.Instance.OpenMenu(state);
             }
         }
     }

@@ -118,7 +118,7 @@ public class ParticleSystemUI : MonoBehaviour
 				// burst waits until enough particles are free.
 				for (int i = 0; i < pooledParticles.Count; i++)
 				{
-					if (!pooledParticles[i].gameObject.activeInHierarchy)
+					if (!pooledParticles[i].gameObject.activeInHierarchy && !burstParticles.Contains(pooledParticles[i]))
 					{
 						burstParticles.Add(pooledParticles[i]);
 						if (burstParticles.Count >= burstParticleCount)

@@ -58,9 +58,9 @@ public class PopupManager : MonoSingleton<PopupManager>
         // Clearing pending actions cancels a running close, whose delayed step would otherwise
         // disable the canvas and the new popup.
         actionHandler.ClearActions();
-        // The background fade and input blocking start only when the canvas was off; opening over
-        // an open popup just swaps content.
-        bool oldState = canvas.enabled;
+        // The background fade and input blocking start unless a popup is open and not closing;
+        // opening over an open popup just swaps content.
+        bool oldState = canvas.enabled && canvasGroup.blocksRaycasts;
         camera.enabled = true;
         canvas.enabled = true;
 
@@ -90,6 +90,8 @@ public class PopupManager : MonoSingleton<PopupManager>
         popup.GetComponent<RectTransform>().localRotation = Quaternion.identity;
         popup.GetComponent<RectTransform>().localScale = Vector3.one;
         popup.gameObject.SetActive(true);
+        // A cached popup opens unforced, with both buttons, whatever an earlier opening forced.
+        popup.EnableOkButton(true).EnableCloseButton(true).ForceKeepOpen = false;
 
         ShowOpenAnimation(popup.gameObject);
 
@@ -120,8 +122,9 @@ public class PopupManager : MonoSingleton<PopupManager>
         // The extra 0.05 s lets the fades finish before the canvas and popups are disabled.
         actionHandler.Delay(animationDuration + 0.05f).Func(gameObject, delegate
         {
-            camera.enabled = false;
-            canvas.enabled = false;
+            // A quest notification still showing keeps the canvas on.
+            canvas.enabled = notificationTemplate.activeSelf;
+            camera.enabled = canvas.enabled;
             foreach (var p in popups)
             {
                 p.gameObject.SetActive(false);
@@ -224,12 +227,13 @@ public class PopupManager : MonoSingleton<PopupManager>
             camera.enabled = true;
             // Slides in, holds 2.5 s per quest, slides out, then hides. Example: 3 quests give 0.5
             // + 7.5 + 0.5 + 1 = 9.5 s before the canvas turns off.
-            actionHandler.MoveTo(notificationTemplate, new Vector3(0, 200, 0), rootPos, 0.5f, Easing.EasingType.SINE_OUT).Delay(2.5f * progressedQuests.Count)
+            // The notification runs on its own handler, so opening or closing a popup does not cancel it.
+            notificationRoot.gameObject.GetActionHandler().MoveTo(notificationTemplate, new Vector3(0, 200, 0), rootPos, 0.5f, Easing.EasingType.SINE_OUT).Delay(2.5f * progressedQuests.Count)
                 .MoveTo(notificationTemplate, rootPos, new Vector3(0, 200, 0),0.5f, Easing.EasingType.SINE_IN).Delay(1f)
                 .Func(canvas.gameObject, delegate { 
-                    // Turns the canvas off even if a popup opened meanwhile.
-                    canvas.enabled = false; 
-                    camera.enabled = false;
+                    // Leaves the canvas on for a popup opened meanwhile.
+                    canvas.enabled = IsPopupActive(); 
+                    camera.enabled = canvas.enabled;
                     notificationTemplate.SetActive(false);
                 }, (go, time) => { });
             rect.anchoredPosition = new Vector3(0, 200, 0);
@@ -245,7 +249,7 @@ public class PopupManager : MonoSingleton<PopupManager>
     {
         // Staggers each quest by the same 2.5 s slot used for the hold time.
         float delaytime = index * 2.5f;
-        actionHandler.Delay(delaytime).Func(notification,
+        notificationRoot.gameObject.GetActionHandler().Delay(delaytime).Func(notification,
             delegate
             {
                 notification.GetComponent<NotificationHelper>().SetData(quest, quest.previousProgressTemp);

@@ -4,8 +4,8 @@ using UnityEngine.SceneManagement;
 public class SettingsApplyController : MonoSingleton<SettingsApplyController>
 {
     /// <summary>
-    /// Defaults until OnAwake overwrites them with the screen size at startup; resolution presets
-    /// scale from these.
+    /// Defaults until OnAwake overwrites them with the display's largest resolution; resolution
+    /// presets scale from these.
     /// </summary>
     public static int nativeWidth = 1280;
     public static int nativeHeight = 720;
@@ -20,8 +20,8 @@ public class SettingsApplyController : MonoSingleton<SettingsApplyController>
         Application.runInBackground = true;
         Application.targetFrameRate = 60;
 
-        nativeWidth = Screen.width;
-        nativeHeight = Screen.height;
+        nativeWidth = Screen.resolutions[Screen.resolutions.Length - 1].width;
+        nativeHeight = Screen.resolutions[Screen.resolutions.Length - 1].height;
 
         ApplySettings();
         SettingsManager.OnSettingChanged += OnSettingChanged;

@@ -209,6 +209,19 @@ public class CareerTests : IDisposable
         Assert.Equal("CAREER_LEVELS", MenuStateController.nextStart);
     }
 
+    [Fact]
+    public void ACareerRaceLinkGoesToMatchmakingOnlyForAMultiplayerLevel()
+    {
+        var start = new GameObject("Start").AddComponent<MenuLink>();
+        start.menuState = "START_CAREER_RACE";
+        GameManager.careerLevel = levels[3];
+        start.ActivateLink();
+        Assert.True(Opened("MATCHMAKING"));
+        GameManager.careerLevel = levels[1];
+        start.ActivateLink();
+        Assert.True(StandIn.RunUntil(() => SceneManager.GetActiveScene().name == "Track02", 5f));
+    }
+
     static void Raise(string raceEvent)
     {
         ((Action)typeof(RaceController).GetField(raceEvent, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))?.Invoke();

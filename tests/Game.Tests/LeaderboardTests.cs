@@ -158,6 +158,12 @@ public class LeaderboardTests : IDisposable
         Rows(times)[1].OnClick();
         Assert.Equal("GHOST", OpenPopup().header.text);
         Assert.Equal("WATCH OR RACE AGAINST THE GHOST?", OpenPopup().content.text);
+
+        // The same rows, reused for ratings, hide the laps they showed.
+        times.type = LeaderboardType.SKILL_RATING;
+        times.OnGlobal();
+        Assert.True(StandIn.RunUntil(() => Rows(times).Length == 2 && Rows(times)[0].time.text == "30", 20f));
+        Assert.False(Rows(times)[0].laps.gameObject.activeSelf || Rows(times)[1].laps.gameObject.activeSelf);
     }
 
     static Sprite Icon(string name)
@@ -232,8 +238,11 @@ public class LeaderboardTests : IDisposable
         var times = Leaderboard(LeaderboardType.HIGHSCORE);
         Assert.True(StandIn.RunUntil(() => Rows(times).Length == 2, 20f));
         User.Me.Country = "SE";
+        // Pressed again while its page is on the way, the list fills from the last press only.
+        times.OnLocal();
         times.OnLocal();
         Assert.True(StandIn.RunUntil(() => Rows(times).Length == 1, 20f));
+        Assert.False(StandIn.RunUntil(() => Rows(times).Length != 1, 1f));
         Assert.Equal("1. Bob 1:01.000 ", Row(times, 0));
         times.OnGlobal();
         Assert.True(StandIn.RunUntil(() => Rows(times).Length == 2, 20f));

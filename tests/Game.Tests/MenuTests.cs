@@ -153,6 +153,8 @@ public class MenuTests : IDisposable
         var error = popups.ErrorPopup("No connection", "Error", ok => results.Add(ok));
         StandIn.Run(0.3f);
         Assert.True(canvas.enabled && error.gameObject.activeSelf);
+        // Opened within the close delay of the last one: the background comes back and blocks input again.
+        Assert.True(popups.popupBG.GetComponent<CanvasGroup>().blocksRaycasts);
         Assert.Equal("NO CONNECTION", error.content.text);
         error.OnClosePopup();
         StandIn.Run(0.3f);
@@ -167,6 +169,10 @@ public class MenuTests : IDisposable
         popups.ClosePopup();
         StandIn.Run(0.3f);
         Assert.False(waiting.gameObject.activeSelf);
+        // Opened again normally, the same popup is no longer forced.
+        popups.WaitingPopup("Searching", "Matchmaking").OkButton();
+        StandIn.Run(0.3f);
+        Assert.True(waiting.okButton.activeSelf && !waiting.gameObject.activeSelf);
 
         var input = popups.InputPopup("Your name", "Rename", name => results.Add(name));
         input.input.text = "Speedy";
@@ -186,8 +192,11 @@ public class MenuTests : IDisposable
         Assert.Equal(0f, rect.anchoredPosition.y);
         Assert.Equal("2 / 3", note.progressText.text);
         Assert.Equal(2f / 3f, note.progressBar.fillAmount, 3);
+        // A popup opened and closed meanwhile neither stops nor hides the notification.
+        popups.TextPopup("Saved", "Done").OkButton();
         StandIn.Run(1.5f);
         Assert.Equal("DRIFT", note.description.text);
+        Assert.True(canvas.enabled);
         StandIn.Run(3f);
         Assert.Equal(200f, rect.anchoredPosition.y);
         StandIn.Run(1.2f);

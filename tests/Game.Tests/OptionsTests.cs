@@ -25,9 +25,12 @@ public class OptionsTests : IDisposable
         File.Delete(prefs);
     }
 
+    // The engine starts at the resolution set last.
     void Start()
     {
+        var last = Screen.currentResolution;
         StandIn.Reset();
+        Screen.SetResolution(last.width, last.height, true);
         PlayerPrefs.StandInFile = prefs;
         StartScene.Build();
         Assert.True(StandIn.RunUntil(() => MenuStateController.Instance != null && MenuStateController.Instance.currentMenuState != "", 20f));
@@ -95,5 +98,7 @@ public class OptionsTests : IDisposable
         Assert.Equal(1, settings.GetSetting("TEXTURE_QUALITY").CurrentSelection);
         Assert.Equal(0.5f, Volume<SoundManager>(), 3);
         Assert.Equal(0.125f, Volume<MusicManager>(), 3);
+        // Presets still scale from the display's size, not from the reduced one restored.
+        Assert.Equal(1920, SettingsApplyController.nativeWidth);
     }
 }
