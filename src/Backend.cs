@@ -243,7 +243,7 @@ public class Backend : MonoSingleton<Backend>
         HandleResponse(req);
       }
 
-      if (req.Request.responseCode != 401)
+      if (req.Request.responseCode != 401 || request.path == "/user/login")
       {
         if (request.callback != null)
           request.callback.Invoke(req);
@@ -431,6 +431,7 @@ public class Backend : MonoSingleton<Backend>
         }
 
         Debug.Log("Successfully posted highscore from cache!");
+        cache = PostScoreCache;
         cache.RemoveAt(0);
         PostScoreCache = cache;
         PostCachedScores();

@@ -342,7 +342,7 @@ public class GameHelper : NetHelper<GameHelper>
     }
 
     /// <summary>
-    /// Lazy setup: an empty client list, as after Reset, rebuilds the offline room on the next
+    /// Lazy setup: a room not joined yet, as after Reset, builds the offline room on the next
     /// access.
     /// </summary>
     void UpdateOffline()
@@ -352,7 +352,7 @@ public class GameHelper : NetHelper<GameHelper>
             offlinePlayer.Init();
         }
 
-        if (offlineRoom.Clients.Count == 0)
+        if (!offlineRoom.HasJoinedRoom)
         {
             InitOfflineRoom();
         }

@@ -71,6 +71,7 @@ public class HttpRequest
   public int RunCount { get; private set; }
 
   public int RetryWaitSeconds = 2;
+  public Func<UnityWebRequest> Renew;
 
   public HttpRequest(UnityWebRequest req, Action<HttpRequest> callback)
   {
@@ -103,6 +104,7 @@ public class HttpRequest
         Debug.Log("Waiting " + RetryWaitSeconds + " seconds before trying again...");
       yield return new WaitForSeconds(RetryWaitSeconds);
       RetryCount--;
+      Request = Renew();
       MonoSingleton<HttpHelper>.Instance.StartRequest(this);
     }
     else
@@ -146,7 +148,7 @@ public class HttpHelper : MonoSingleton<HttpHelper>
 
     webRequest.SetRequestHeader("accept-encoding", "gzip");
 
-    return new HttpRequest(webRequest, callback);
+    return new HttpRequest(webRequest, callback) { Renew = () => CreateWebRequest(url, callback, body, headers, postContentType).Request };
   }
 
   public void Request(string url,

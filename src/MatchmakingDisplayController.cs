@@ -102,7 +102,7 @@ public class MatchmakingDisplayController : MonoSingleton<MatchmakingDisplayCont
             if (OnCancelMatchmaking != null)
                 OnCancelMatchmaking();
             menuBG.SetActive(true);
-            // Stops any spawn or leave animation still running on each slot.
+            // Stops any spawn animation still running on each slot.
             for (int i = 0; i < spawnPoints.Count; i++)
             {
                 spawnPoints[i].GetComponent<ActionHandler>().ClearActions();
@@ -199,8 +199,10 @@ public class MatchmakingDisplayController : MonoSingleton<MatchmakingDisplayCont
 
                 #region Lobby animation
 
-                ActionHandler pointHandler = spawnPoints[i].GetComponent<ActionHandler>();
-                pointHandler.ClearActions();
+                // The leave runs on the character's own handler, so a player taking the slot meanwhile
+                // cannot cancel it.
+                ActionHandler pointHandler = tempCharacter.AddComponent<ActionHandler>();
+                spawnPoints[i].GetComponent<ActionHandler>().ClearActions();
                 // Squashes flat in 0.15s and then stretches thin in 0.2s. At the same time it dips
                 // 1.5 down, rises to 6 and then to 50, and the object is destroyed after about
                 // 0.65s.

@@ -163,6 +163,7 @@ public class NetClient {
         if(OnBeginConnect != null) {
             OnBeginConnect(this, ProtocolType.Udp);
         }
+        Udp?.Disconnect();
         Udp = SocketHelper.Instance.CreateConnection(host, port, ProtocolType.Udp);
     }
     public void ConnectTcp(string host, int port) {
@@ -173,6 +174,7 @@ public class NetClient {
         if(OnBeginConnect != null) {
             OnBeginConnect(this, ProtocolType.Tcp);
         }
+        Tcp?.Disconnect();
         Tcp = SocketHelper.Instance.CreateConnection(host, port, ProtocolType.Tcp);
     }
     /// <summary>

@@ -197,7 +197,7 @@ public class Stats : MonoSingleton<Stats>
 }
 
 /// <summary>
-/// Keeps timestamped samples and drops those older than keepValuesSeconds before each query.
+/// Keeps timestamped samples and drops those older than keepValuesSeconds before each add and query.
 /// </summary>
 public class StatCounter
 {
@@ -224,6 +224,7 @@ public class StatCounter
 
     public void AddValue(double val)
     {
+        RemoveOld();
         values.Add(new StatValue(val));
         TotalCount++;
     }
@@ -232,8 +233,8 @@ public class StatCounter
     {
         if (this.values.Count == 0) return;
         var limit = System.DateTime.UtcNow.Subtract(System.TimeSpan.FromSeconds(this.keepValuesSeconds));
-        // Builds a new list on every query, so the cost grows with the number of samples in the
-        // window.
+        // Builds a new list on every add and query, so the cost grows with the number of samples in
+        // the window.
         this.values = this.values.Where(i => i.timestamp >= limit).ToList();
     }
 

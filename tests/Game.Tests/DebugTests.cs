@@ -122,6 +122,13 @@ public class DebugTests : IDisposable
         StandIn.Frame();
         Assert.False(stats.canvas.activeSelf);
         Assert.Empty(StandIn.Errors);
+
+        // While the overlay is hidden nothing asks for the figures: a sample past the window goes as the next comes.
+        var counter = new StatCounter(0.05f);
+        counter.AddValue(1);
+        System.Threading.Thread.Sleep(100);
+        counter.AddValue(1);
+        Assert.Single((System.Collections.IList)typeof(StatCounter).GetField("values", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(counter));
     }
 
     [Fact]

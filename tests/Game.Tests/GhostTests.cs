@@ -179,6 +179,13 @@ public class GhostTests : IDisposable
         var rows = new[] { "rival", "second" }.Select(name => new HighscoreItem { Id = server.Store.PostScore(server.Store.Login(name, ""), TestTrack.Id, "kart01", 12f, Ghost(true), out int rank).Id }).ToList();
         Func<int, GhostPopupHelper> popup = i => PopupManager.Instance.OpenPopup("GhostPopup", p => p.GetComponent<GhostPopupHelper>().SetData(rows[i])).GetComponent<GhostPopupHelper>();
 
+        // A ghost race with no ghost of this track races an empty room.
+        LevelManager.Instance.Load(TestTrack.Id, GameType.GHOST);
+        Assert.True(Race(RaceState.RACE));
+        Assert.Empty(GameHelper.Instance.GetRoom().Clients);
+        LevelManager.Instance.LoadMenu();
+        Assert.True(StandIn.RunUntil(() => LevelManager.Instance.IsMainmenu(), 20f));
+
         popup(0).OnWatchButton();
         Assert.True(Race(RaceState.RACE));
         Assert.Equal(GameType.GHOST, GameManager.gameType);

@@ -160,6 +160,20 @@ public class NetworkTests : IDisposable
     }
 
     [Fact]
+    public void ALeavingPlayersModelGoesWhenANewPlayerTakesItsSlotDuringTheLeave()
+    {
+        Room("lobby");
+        var slot = MatchmakingDisplayController.Instance.spawnPointsRoot.GetChild(1);
+        // Short frames: the new player joins within the leave animation's 0.65 s.
+        other.Disconnect();
+        Assert.True(StandIn.RunUntil(() => A.GetRoom().Clients.Count == 1, 0.3f, 0.0001f));
+        Join(game.TcpPort, "kartgame", "lobby");
+        Assert.True(StandIn.RunUntil(() => slot.childCount == 2, 0.3f, 0.0001f));
+        StandIn.Run(1f);
+        Assert.Equal(1, slot.childCount);
+    }
+
+    [Fact]
     public void StressClientKeepsEnteringMatchmaking()
     {
         matchmaking = new MatchmakingServer(6001, backend.GameServers);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using Newtonsoft.Json.Linq;
 using Servers;
 using UnityEngine;
@@ -95,6 +96,25 @@ public class StartTests : IDisposable
             Backend.Instance.SaveUserData(new JObject(), req => throw new Exception("a 401 reaches no callback"));
             Assert.True(StandIn.RunUntil(() => unauthorized == 1, 20f));
             User.Me.Token = token;
+
+            // A login answered 401 still ends the login, so a request queued behind it is sent.
+            using (var refuse = new HttpListener())
+            {
+                refuse.Prefixes.Add("http://localhost:5000/user/login/");
+                refuse.Start();
+                refuse.GetContextAsync().ContinueWith(t => { t.Result.Response.StatusCode = 401; t.Result.Response.Close(); });
+                Startup.Instance.BackendLogin();
+                Assert.True(Call(cb => Backend.Instance.GetShared(cb)).IsSuccess);
+            }
+
+            // A failed request with a retry left is sent again, and its callback then gets the answer.
+            var retried = Call(cb =>
+            {
+                var req = HttpHelper.Instance.CreateWebRequest(Backend.Instance.BaseUrl + "/shared", cb);
+                req.RetryCount = 1;
+                HttpHelper.Instance.StartRequest(req);
+            });
+            Assert.Equal((2, 401L), (retried.RunCount, retried.Request.responseCode));
 
             server.Store.Ban(User.Me.Id);
             Assert.False(Call(cb => Backend.Instance.SaveUserData(new JObject(), cb)).IsSuccess);
