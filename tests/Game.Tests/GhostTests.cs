@@ -179,7 +179,7 @@ public class GhostTests : IDisposable
         var rows = new[] { "rival", "second" }.Select(name => new HighscoreItem { Id = server.Store.PostScore(server.Store.Login(name, ""), TestTrack.Id, "kart01", 12f, Ghost(true), out int rank).Id }).ToList();
         Func<int, GhostPopupHelper> popup = i => PopupManager.Instance.OpenPopup("GhostPopup", p => p.GetComponent<GhostPopupHelper>().SetData(rows[i])).GetComponent<GhostPopupHelper>();
 
-        // A ghost race with no ghost of this track races an empty room.
+        // A ghost race with no ghost chosen races an empty room.
         LevelManager.Instance.Load(TestTrack.Id, GameType.GHOST);
         Assert.True(Race(RaceState.RACE));
         Assert.Empty(GameHelper.Instance.GetRoom().Clients);
