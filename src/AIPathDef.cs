@@ -104,10 +104,12 @@ public class AIPathDef : MonoBehaviour
         // The index lookup assumes points are ordered and evenly spread in t. The upper index
         // wraps to 0 past the end, and the lower one wraps to the last point.
         int ceilIndex = Mathf.CeilToInt(t * points.Count);
+        float wrap = 0f;
 
         if (ceilIndex >= points.Count)
         {
             ceilIndex = 0;
+            wrap = 1f;
         }
 
         int floorIndex = ceilIndex - 1;
@@ -120,7 +122,7 @@ public class AIPathDef : MonoBehaviour
         var p2 = points[floorIndex];
 
         // Equal t on the two neighbouring points divides by zero.
-        float percent = (p1.t - t) / (p1.t - p2.t);
+        float percent = (p1.t + wrap - t) / (p1.t + wrap - p2.t);
 
         Vector3 offset = Vector3.Slerp(p1.offset, p2.offset, percent);
 
@@ -146,10 +148,12 @@ public class AIPathDef : MonoBehaviour
         // Truncation plus one always picks the next index. With 10 points, t = 0.25 gives index 3
         // and lower index 2.
         int ceilIndex = (int)(t * points.Count) + 1;
+        float wrap = 0f;
 
         if (ceilIndex >= points.Count)
         {
             ceilIndex = 0;
+            wrap = 1f;
         }
 
         int floorIndex = ceilIndex - 1;
@@ -161,7 +165,7 @@ public class AIPathDef : MonoBehaviour
         AIPathPoint p1 = points[ceilIndex];
         AIPathPoint p2 = points[floorIndex];
 
-        float percent = (p1.t - t) / (p1.t - p2.t);
+        float percent = (p1.t + wrap - t) / (p1.t + wrap - p2.t);
 
 
         // Linear blend of the offsets, whereas GetPointFromPath uses Slerp.

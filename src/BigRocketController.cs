@@ -251,6 +251,7 @@ public class BigRocketController : BaseSpawnable
         }
         else if (state == RocketState.LOCK)
         {
+            searchTimer += Time.fixedDeltaTime;
             if (target == null && searchTimer >= retargetTime)
             {
                 SearchForTarget();
@@ -496,7 +497,7 @@ public class BigRocketController : BaseSpawnable
             missilesOnPlayer++;
             UIController.Instance.targetLockController.ShowTargetLock();
         }
-        else
+        else if (missilesOnPlayer <= 0)
         {
             UIController.Instance.targetLockController.HideTargetLock();
         }

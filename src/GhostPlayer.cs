@@ -235,10 +235,14 @@ public class GhostPlayer : MonoBehaviour
 
 
     /// <summary>
-    /// Draws the path and a marker at each sample; needs ghost data assigned.
+    /// Draws the path and a marker at each sample, once ghost data is assigned.
     /// </summary>
     public void OnDrawGizmos()
     {
+        if (ghostData == null)
+        {
+            return;
+        }
         for (int i = 0; i < ghostData.data.Count; i++)
         {
             int next = i + 1;

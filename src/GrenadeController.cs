@@ -95,6 +95,11 @@ public class GrenadeController : BaseSpawnable
 
     public void Explode()
     {
+        if (hasHit)
+        {
+            return;
+        }
+        hasHit = true;
         Vector3 source = transform.position;
         float radius = 7f;
         var clients = GameHelper.Instance.GetRoom().Clients;

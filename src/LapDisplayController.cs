@@ -24,6 +24,11 @@ public class LapDisplayController : MonoBehaviour
 
     }
 
+    void OnDestroy()
+    {
+        LapCheck.OnFinishedLap -= OnLapCompleted;
+    }
+
 
     public void OnLapCompleted(LapCheck sender)
     {

@@ -77,7 +77,7 @@ public class MathHelper : MonoBehaviour
 
         // 4.4.10 - First solve:
         // c + bt + a*t*t = 0
-        // Two real roots makes the spheres collide 
+        // Two real roots make the spheres collide when the first lies within the motion (0..1)
         if (QuadraticFormula(t_a, t_b, t_c, ref u0, ref u1))
         {
             // Order the roots so that u0 is less than u1, and pass the information to the values
@@ -88,7 +88,7 @@ public class MathHelper : MonoBehaviour
                 u1 = tmp;
             }
 
-            return true;
+            return u0 >= 0f && u0 <= 1f;
         }
 
         return false;

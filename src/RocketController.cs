@@ -240,6 +240,7 @@ public class RocketController : BaseSpawnable
             FollowTrackSpline();
         }
         else if (state == RocketState.LOCK) {
+            searchTimer += Time.fixedDeltaTime;
             if (target == null && searchTimer >= retargetTime) {
                 SearchForTarget();
             }
@@ -398,11 +399,11 @@ public class RocketController : BaseSpawnable
         // Clamped to zero or more; a zero minExplodeTime would make this infinite.
         lockedOnSpeed = Mathf.Max(lockDist / minExplodeTime, 0.0f);
         
-        // The lock warning is shown for the local player and hidden otherwise on this client.
+        // The lock warning is shown for the local player, else hidden once no rocket aims at it.
         if (newTarget.IsMe) {
             missilesOnPlayer++;
             UIController.Instance.targetLockController.ShowTargetLock();
-        } else {
+        } else if (missilesOnPlayer <= 0) {
             UIController.Instance.targetLockController.HideTargetLock();
         }
 

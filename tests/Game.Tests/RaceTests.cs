@@ -401,6 +401,9 @@ public class RaceTests : IDisposable
     public void OnlyForwardCrossingsOfTheLineCountLaps()
     {
         TestTrack.Managers();
+        Load(GameType.TIME_TRIAL);
+        // The race is loaded again; the lap display unloaded with the first is no longer written.
+        var gone = Object.FindObjectOfType<LapDisplayController>().lapCount;
         var lap = Load(GameType.TIME_TRIAL);
         lap.GetComponent<KartPhysicsController>().enabled = false;
         RaceController.Instance.SkipIntro();
@@ -420,5 +423,6 @@ public class RaceTests : IDisposable
         Assert.Equal(0, lap.GetCompletedLaps());
         drive(1.03f, 2.03f);
         Assert.Equal(1, lap.GetCompletedLaps());
+        Assert.Equal("1/2", gone.text);
     }
 }

@@ -252,6 +252,21 @@ public class WeaponTests : IDisposable
     }
 
     [Fact]
+    public void RocketsLockedOnAKartThatLeavesLookForAnother()
+    {
+        var me = Drive(GameType.SINGLE_PLAYER);
+        var rockets = new[] { Use(me, "ROCKET"), Use(me, "BIG_ROCKET") };
+        Assert.True(StandIn.RunUntil(() => rockets.All(r => r.UpdateLocally()), 2f));
+        // Kart 3, locked by both, goes with its player: both turn to kart 2 (the big one's blast reaching me, kart 2
+        // still in its hit cooldown).
+        var gone = Kart(3);
+        GameHelper.Instance.GetRoom().ParseClientLeft(new JObject { ["ClientLeft"] = 3 });
+        UnityEngine.Object.Destroy(gone);
+        Assert.True(StandIn.RunUntil(() => rockets.All(r => r == null), 3f));
+        Assert.Equal(new[] { "ROCKET>2", "BIG_ROCKET>1" }, hits);
+    }
+
+    [Fact]
     public void AreaAndSelfWeaponsActOnTheirKartsAndOverchargeShields()
     {
         var me = Load();
@@ -329,6 +344,17 @@ public class WeaponTests : IDisposable
         Assert.InRange(times[2] - times[1], explodeTime - 1f, explodeTime);
         Assert.Equal(new[] { "TNT>3" }, hits);
         Assert.Equal(new[] { "EXP_BOOST0", "EXP_BOOST1", "TNT0", "TNT1", "HORN0" }, used);
+    }
+
+    // Two unit spheres swept along x: a contact counts only within the move (0..1).
+    [Fact]
+    public void ASphereSweepMeetsOnlyWithinTheMove()
+    {
+        float u0 = 0f, u1 = 0f;
+        Assert.False(MathHelper.SphereSphereSweep(1f, Vector3.zero, Vector3.left, 1f, Vector3.right * 3f, Vector3.right * 4f, ref u0, ref u1));
+        Assert.False(MathHelper.SphereSphereSweep(1f, Vector3.zero, Vector3.right, 1f, Vector3.right * 5f, Vector3.right * 5f, ref u0, ref u1));
+        Assert.True(MathHelper.SphereSphereSweep(1f, Vector3.zero, Vector3.right * 4f, 1f, Vector3.right * 5f, Vector3.right * 5f, ref u0, ref u1));
+        Assert.Equal(0.75f, u0, 3);
     }
 
     [Fact]
