@@ -10,7 +10,7 @@ using UnityEngine.UI;
 using Xunit;
 using static LeaderboardTests;
 
-// J21-J24: career cups, the level map, career race starts and goals, from a started game in its menu scene.
+// Career cups, the level map, career race starts and goals, from a started game in its menu scene.
 public class CareerTests : IDisposable
 {
     readonly BackendServer server = new BackendServer();

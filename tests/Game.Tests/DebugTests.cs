@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// J39-J40: the stats overlay, the debug options and performance toggles, and the log console.
+// The stats overlay, the debug options and performance toggles, and the log console.
 public class DebugTests : IDisposable
 {
     public DebugTests()

@@ -8,7 +8,7 @@ using UnityEngine;
 using Xunit;
 using static SurfaceDef.SurfaceID;
 
-// J25-J27, J30: karts on a track built from a few triangles, run by MultiplayerCar's per-kart loop,
+// Karts on a track built from a few triangles, run by MultiplayerCar's per-kart loop,
 // steered with keys set on the stand-in Input.
 public class DrivingTests
 {

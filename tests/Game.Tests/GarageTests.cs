@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// J14, J16, J17: the garage's kart and skin select, the shop popups and the main quest.
+// The garage's kart and skin select, the shop popups and the main quest.
 public class GarageTests : IDisposable
 {
     BackendServer server;

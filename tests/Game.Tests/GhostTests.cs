@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// J36-J38 on TestTrack (RaceTests.cs) after the start's login: a time trial's ghost posted (or cached while the
+// Ghosts on TestTrack (RaceTests.cs) after the start's login: a time trial's ghost posted (or cached while the
 // backend is down), a leaderboard ghost watched and raced, the career pace ghost and a recorded career ghost.
 public class GhostTests : IDisposable
 {

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// J18, J19: leaderboards, leagues and profiles, in the menu scene of a started game, against the stand-in backend.
+// Leaderboards, leagues and profiles, in the menu scene of a started game, against the stand-in backend.
 // The start and UI helpers here serve CareerTests too.
 public class LeaderboardTests : IDisposable
 {

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// J11-J13: the menus, the popups and the loading screen, from the start scene after login.
+// The menus, the popups and the loading screen, from the start scene after login.
 public class MenuTests : IDisposable
 {
     readonly BackendServer server = new BackendServer();

@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// J4-J10 on loopback. The engine holds one GameHelper (a MonoSingleton): the other client is a plain NetClient.
+// Multiplayer on loopback. The engine holds one GameHelper (a MonoSingleton): the other client is a plain NetClient.
 public class NetworkTests : IDisposable
 {
     readonly BackendServer backend = new BackendServer();
@@ -235,7 +235,7 @@ public class NetworkTests : IDisposable
         Assert.True(items[0] != null);
     }
 
-    // J7 in a race on TestTrack (RaceTests.cs): the rival's kart pose, its rocket's spawn and the rocket's lock on me.
+    // In a race on TestTrack (RaceTests.cs): the rival's kart pose, its rocket's spawn and the rocket's lock on me.
     [Fact]
     public void TheRivalsKartPoseAndRocketLockReachTheRace()
     {

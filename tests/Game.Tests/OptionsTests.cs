@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// J15: the options screen from its start: rows per category, settings applied, saved on close, loaded at the next start.
+// The options screen from its start: rows per category, settings applied, saved on close, loaded at the next start.
 public class OptionsTests : IDisposable
 {
     readonly BackendServer server = new BackendServer();

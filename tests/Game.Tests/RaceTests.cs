@@ -139,7 +139,7 @@ public static class TestTrack
     }
 }
 
-// J28, J29, J31 (and J25's saved upgrades): races on the test track, loaded as the menu loads it.
+// Races on the test track (and the saved kart upgrades), loaded as the menu loads it.
 public class RaceTests : IDisposable
 {
     static readonly Dictionary<string, GameObject> items = new Dictionary<string, GameObject>();
@@ -309,7 +309,7 @@ public class RaceTests : IDisposable
         Assert.All(path.points, p => Assert.InRange((path.GetAdjustedTarget(sampler.Evaluate(p.t), 1f, 0f) - p.position).magnitude, 0f, 0.1f));
     }
 
-    // J25: the kart's max speed is that of the speed upgrade saved with it.
+    // The kart's max speed is that of the speed upgrade saved with it.
     [Fact]
     public void TheSavedKartsSpeedUpgradeRaisesItsMaxSpeed()
     {

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// J1-J3: the start, the backend requests and the sign-in button, against the stand-in backend.
+// The start, the backend requests and the sign-in button, against the stand-in backend.
 public class StartTests : IDisposable
 {
     readonly BackendServer server = new BackendServer();

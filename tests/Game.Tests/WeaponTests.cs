@@ -8,7 +8,7 @@ using Servers;
 using UnityEngine;
 using Xunit;
 
-// J32-J35 on TestTrack (RaceTests.cs) with two bots; online, the other client is a plain NetClient (as in
+// Weapons and items on TestTrack (RaceTests.cs) with two bots; online, the other client is a plain NetClient (as in
 // NetworkTests). Damage taken is logged as "WEAPON>kart id".
 public class WeaponTests : IDisposable
 {

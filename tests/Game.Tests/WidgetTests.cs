@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// J20: the UI widgets, each from its own start on the stand-in engine.
+// The UI widgets, each from its own start on the stand-in engine.
 public class WidgetTests
 {
     public WidgetTests()
