@@ -84,10 +84,10 @@ public class AIPathDef : MonoBehaviour
     /// </summary>
     public Vector3 GetAdjustedTarget(MySplineResult result, float difficulty, float offset)
     {
-        var po = GetOffset(result.GetPercent());
+        var pathOffset = GetOffset(result.GetPercent());
 
         float tx = -1f + 2f * difficulty + offset; // -1 left  1 right
-        return result.GetPosition() + po * tx;
+        return result.GetPosition() + pathOffset * tx;
     }
 
     private Vector3 GetPointFromPath(float t)
@@ -99,7 +99,7 @@ public class AIPathDef : MonoBehaviour
 
         var result = splineSampler.Evaluate(t);
 
-        t = Mathf.Clamp01((float)result.GetPercent());
+        t = Mathf.Clamp01(result.GetPercent());
 
         // The index lookup assumes points are ordered and evenly spread in t. The upper index
         // wraps to 0 past the end, and the lower one wraps to the last point.
