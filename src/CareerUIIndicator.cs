@@ -33,9 +33,9 @@ public class CareerUIIndicator : MonoBehaviour
 
 		int trophies = (int?)User.Me.UserData.SelectToken("PlayerStats.HighestTrophies") ?? User.Me.SkillRating;
 
-		int placeholder = 0;
+		int totalMedals = 0;
 		for (int i = 0; i < MonoSingleton<LevelManager>.Instance.CareerCups.Count; i++) {
-			if (MonoSingleton<LevelManager>.Instance.CareerCups [i].requiredTrophies <= trophies && MonoSingleton<RaceGoalManager>.Instance.GetCupCollectedMedals(i, out placeholder) < 1) {
+			if (MonoSingleton<LevelManager>.Instance.CareerCups [i].requiredTrophies <= trophies && MonoSingleton<RaceGoalManager>.Instance.GetCupCollectedMedals(i, out totalMedals) < 1) {
 				completableCups++;
 			}
 		}
