@@ -48,22 +48,22 @@ public class ConsoleViewController : MonoBehaviour
         rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 720f);
         rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
         item.AddComponent<Image>();
-        var text = new GameObject();
-        var rect2 = text.AddComponent<RectTransform>();
-        rect2.pivot = new Vector2(0f, 1f);
-        rect2.anchorMin = new Vector2(0f, 1f);
-        rect2.anchorMax = new Vector2(0f, 1f);
+        var textObject = new GameObject();
+        var textRect = textObject.AddComponent<RectTransform>();
+        textRect.pivot = new Vector2(0f, 1f);
+        textRect.anchorMin = new Vector2(0f, 1f);
+        textRect.anchorMax = new Vector2(0f, 1f);
         // The text is narrowed by the padding and shifted right by the same amount, keeping its
         // right edge at 720.
-        rect2.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 720f-padding);
-        rect2.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
-        rect2.anchoredPosition = new Vector2(padding, 0f);
-        Text itemText = text.AddComponent<Text>();
+        textRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 720f-padding);
+        textRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
+        textRect.anchoredPosition = new Vector2(padding, 0f);
+        Text itemText = textObject.AddComponent<Text>();
         itemText.fontSize = fontSize;
         itemText.font = logFont;
         itemText.color = Color.black;
         itemText.alignment = TextAnchor.MiddleLeft;
-        text.transform.SetParent(item.transform, false);
+        textObject.transform.SetParent(item.transform, false);
 
         return item;
     }
