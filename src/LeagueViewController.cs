@@ -23,8 +23,8 @@ public class LeagueViewController : MonoBehaviour
 
         for (int i = 0; i < leagues.Count; i++)
         {
-            GameObject obj = Instantiate(this.arenaContentPrefab, this.leagueRoot);
-            obj.GetComponent<LeagueItemHelper>().Set(leagues[i].leagueIcon, leagues[i].startRank, leagues[i].friendlyName);
+            GameObject leagueItem = Instantiate(this.arenaContentPrefab, this.leagueRoot);
+            leagueItem.GetComponent<LeagueItemHelper>().Set(leagues[i].leagueIcon, leagues[i].startRank, leagues[i].friendlyName);
         }
 
         this.leagueIcon.sprite = MonoSingleton<LeagueManager>.Instance.GetLeagueIcon(User.Me.SkillRating);
