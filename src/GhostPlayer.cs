@@ -128,7 +128,7 @@ public class GhostPlayer : MonoBehaviour
             }
             else
             {
-                KartAIController aI = GetComponentInChildren<KartAIController>();
+                KartAIController aiController = GetComponentInChildren<KartAIController>();
 
                 GetComponent<KartPhysicsController>().enabled = true;
                 GetComponent<KartInputController>().enabled = true;
@@ -137,7 +137,7 @@ public class GhostPlayer : MonoBehaviour
 
                 GetComponent<KartPhysicsHelper>().ignoreCollision = false;
                 GetComponent<MultiplayerCar>().Player.IsBot = true;
-                aI.ActivateAI(true);
+                aiController.ActivateAI(true);
             }
 
             return;
@@ -224,8 +224,8 @@ public class GhostPlayer : MonoBehaviour
         {
             // Opacity is 2% of the distance, kept between 0.15 and the color's alpha; at 20 units
             // it is 0.4.
-            float distance = Mathf.Clamp(Vector3.Distance(playerKart.position, transform.position) * 0.02f, 0.15f, alpha);
-            ghostColor.a = distance;
+            float opacity = Mathf.Clamp(Vector3.Distance(playerKart.position, transform.position) * 0.02f, 0.15f, alpha);
+            ghostColor.a = opacity;
             for (int i = 0; i < materials.Count; i++)
             {
                 materials[i].SetColor("_Color", ghostColor);
