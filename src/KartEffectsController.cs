@@ -78,9 +78,9 @@ public class KartEffectsController : MonoBehaviour
 		// plus random extra steps.
 		this.frameCount++;
 		Vector3 velocity = this.kartPhysics.GetVelocity();
-		bool flag = this.driftController.IsDrifting();
+		bool isDrifting = this.driftController.IsDrifting();
 		// Activation is checked first so SetActive is called only when the state actually changes.
-		if (flag)
+		if (isDrifting)
 		{
 			if (!this.driftParticlesLeft.gameObject.activeSelf)
 			{
@@ -104,7 +104,7 @@ public class KartEffectsController : MonoBehaviour
 		}
 		// Smoke is emitted on even steps, and on odd steps when the roll of 0..9 is 6 or more,
 		// about 70% of steps in all.
-		if (flag && (this.frameCount % 2 == 0 || UnityEngine.Random.Range(0, 10) > 5))
+		if (isDrifting && (this.frameCount % 2 == 0 || UnityEngine.Random.Range(0, 10) > 5))
 		{
 			if (this.rearLeft.wheel.IsGrounded)
 			{
@@ -169,8 +169,8 @@ public class KartEffectsController : MonoBehaviour
 		// wheel per step.
 		if (this.rearRight.wheel.IsGrounded)
 		{
-			SurfaceDef surfaceDef = this.rearRight.wheel.wheelData.GetSurfaceDef();
-			if (surfaceDef.surfaceID == SurfaceDef.SurfaceID.GRASS)
+			SurfaceDef rightSurface = this.rearRight.wheel.wheelData.GetSurfaceDef();
+			if (rightSurface.surfaceID == SurfaceDef.SurfaceID.GRASS)
 			{
 				this.particleParams.position = this.rearRight.GetTirePositionLocal(new Vector3(0f, -this.rearRight.tireRadius * 0.4f, 0f));
 				// Adds a small upward kick: at a 0.02 s physics step this is 0.1 units/s upward on
@@ -184,7 +184,7 @@ public class KartEffectsController : MonoBehaviour
 				this.particleParams.startColor = Color.white;
 				ParticleManager.ptr.grassParticles.Emit(this.particleParams, 1);
 			}
-			else if (surfaceDef.surfaceID == SurfaceDef.SurfaceID.SAND)
+			else if (rightSurface.surfaceID == SurfaceDef.SurfaceID.SAND)
 			{
 				this.particleParams.position = this.rearRight.GetTirePositionLocal(new Vector3(0f, -this.rearRight.tireRadius * 0.4f, 0f));
 				this.particleParams.velocity = velocity * 0.8f + Vector3.up * Time.fixedDeltaTime * 5f;
@@ -199,8 +199,8 @@ public class KartEffectsController : MonoBehaviour
 		}
 		if (this.rearLeft.wheel.IsGrounded)
 		{
-			SurfaceDef surfaceDef2 = this.rearLeft.wheel.wheelData.GetSurfaceDef();
-			if (surfaceDef2.surfaceID == SurfaceDef.SurfaceID.GRASS)
+			SurfaceDef leftSurface = this.rearLeft.wheel.wheelData.GetSurfaceDef();
+			if (leftSurface.surfaceID == SurfaceDef.SurfaceID.GRASS)
 			{
 				this.particleParams.position = this.rearLeft.GetTirePositionLocal(new Vector3(0f, -this.rearRight.tireRadius * 0.4f, 0f));
 				this.particleParams.velocity = velocity * 0.8f + Vector3.up * Time.fixedDeltaTime * 5f;
@@ -215,7 +215,7 @@ public class KartEffectsController : MonoBehaviour
 				// on grass.
 				return;
 			}
-			if (surfaceDef2.surfaceID == SurfaceDef.SurfaceID.SAND)
+			if (leftSurface.surfaceID == SurfaceDef.SurfaceID.SAND)
 			{
 				this.particleParams.position = this.rearLeft.GetTirePositionLocal(new Vector3(0f, -this.rearRight.tireRadius * 0.4f, 0f));
 				this.particleParams.velocity = velocity * 0.8f + Vector3.up * Time.fixedDeltaTime * 5f;
@@ -242,9 +242,9 @@ public class KartEffectsController : MonoBehaviour
 		}
 		if (this.driftController.IsDrifting())
 		{
-			float d = 0.25f;
-			this.driftParticlesLeft.transform.position = this.rearLeft.GetTirePositionLocal(new Vector3(-d, -this.rearLeft.tireRadius * 0.92f, 0f));
-			this.driftParticlesRight.transform.position = this.rearRight.GetTirePositionLocal(new Vector3(d, -this.rearLeft.tireRadius * 0.92f, 0f));
+			float sideOffset = 0.25f;
+			this.driftParticlesLeft.transform.position = this.rearLeft.GetTirePositionLocal(new Vector3(-sideOffset, -this.rearLeft.tireRadius * 0.92f, 0f));
+			this.driftParticlesRight.transform.position = this.rearRight.GetTirePositionLocal(new Vector3(sideOffset, -this.rearLeft.tireRadius * 0.92f, 0f));
 		}
 	}
 
