@@ -20,12 +20,12 @@ public class MathHelper : MonoBehaviour
     public static bool QuadraticFormula(float a, float b, float c, ref float r1, ref float r2)
     {
         // Discriminant. a must not be zero, because d becomes infinite. For example, a = 1, b =
-        // -3, c = 2 gives q = 1 and roots 2 and 1.
-        float q = b * b - 4 * a * c;
+        // -3, c = 2 gives discriminant = 1 and roots 2 and 1.
+        float discriminant = b * b - 4 * a * c;
 
-        if (q >= 0)
+        if (discriminant >= 0)
         {
-            float sqrt = Mathf.Sqrt(q);
+            float sqrt = Mathf.Sqrt(discriminant);
             float d = 1 / (2 * a);
             r1 = (-b + sqrt) * d;
             // With a > 0, r1 ≥ r2, which is why the caller reorders them. On false, r1 and r2 are
