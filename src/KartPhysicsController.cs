@@ -106,7 +106,7 @@ public class KartPhysicsController : MonoBehaviour
 
 	private Vector3 forward;
 
-	private Vector3 aRight;
+	private Vector3 groundRight;
 
 	private float length;
 
@@ -240,13 +240,13 @@ public class KartPhysicsController : MonoBehaviour
 
 	public void InitInterpolation()
 	{
-		InterpolateData component = base.GetComponent<InterpolateData>();
-		if (component != null)
+		InterpolateData interpolateData = base.GetComponent<InterpolateData>();
+		if (interpolateData != null)
 		{
-			component.interpolateRotationFrom = this.kartTransform.rotation;
-			component.interpolateRotationTo = this.kartTransform.rotation;
-			component.interpolatePositionFrom = this.kartTransform.position;
-			component.interpolatePositionTo = this.kartTransform.position;
+			interpolateData.interpolateRotationFrom = this.kartTransform.rotation;
+			interpolateData.interpolateRotationTo = this.kartTransform.rotation;
+			interpolateData.interpolatePositionFrom = this.kartTransform.position;
+			interpolateData.interpolatePositionTo = this.kartTransform.position;
 		}
 		this.oldPosition = this.kartTransform.position;
 		this.oldRotation = this.kartTransform.rotation;
@@ -275,11 +275,11 @@ public class KartPhysicsController : MonoBehaviour
 	/// </summary>
 	public void UpdateMultipliers(float fixedDeltaTime)
 	{
-		float num = 0f;
-		float num2 = 0f;
-		float num3 = 0f;
-		float num4 = 0f;
-		bool flag = false;
+		float speedMultiplierSum = 0f;
+		float frictionMultiplier = 0f;
+		float overrideFriction = 0f;
+		float accelerationMultiplierSum = 0f;
+		bool onDynamicSurface = false;
 		for (int i = 0; i < this.wheels.Count; i++)
 		{
 			WheelController wheelController = this.wheels[i];
@@ -288,10 +288,10 @@ public class KartPhysicsController : MonoBehaviour
 				if (wheelController.wheelData.isDynamic)
 				{
 					this.dynamicRoot = wheelController.wheelData.dynamicRoot;
-					flag = true;
+					onDynamicSurface = true;
 				}
 				SurfaceDef surfaceDef = wheelController.wheelData.GetSurfaceDef();
-				num += surfaceDef.speedMultiplier;
+				speedMultiplierSum += surfaceDef.speedMultiplier;
 				if (this.isLocal && surfaceDef.surfaceID == SurfaceDef.SurfaceID.RESET)
 				{
 					// Only the local kart triggers a reset; remote karts are placed by the
@@ -303,25 +303,25 @@ public class KartPhysicsController : MonoBehaviour
 					this.overrideSurface = true;
 					this.overrideSurfaceTimer = surfaceDef.overrideSurfaceLength;
 					this.currentOverrideSurface = surfaceDef;
-					num3 = surfaceDef.frictionMultiplier;
+					overrideFriction = surfaceDef.frictionMultiplier;
 				}
-				num2 += surfaceDef.frictionMultiplier;
-				num4 += surfaceDef.accelerationMultiplier;
+				frictionMultiplier += surfaceDef.frictionMultiplier;
+				accelerationMultiplierSum += surfaceDef.accelerationMultiplier;
 			}
 			else
 			{
-				num += 1f;
-				num4 += 1f;
+				speedMultiplierSum += 1f;
+				accelerationMultiplierSum += 1f;
 			}
 		}
 		// Parents the kart to a moving platform while any wheel touches one, and unparents it when
 		// none do. SetParent keeps the world pose, so there is no jump.
-		if (flag && !this.hasDynamicRoot)
+		if (onDynamicSurface && !this.hasDynamicRoot)
 		{
 			this.kartTransform.SetParent(this.dynamicRoot, true);
 			this.hasDynamicRoot = true;
 		}
-		if (!flag && this.hasDynamicRoot)
+		if (!onDynamicSurface && this.hasDynamicRoot)
 		{
 			this.dynamicRoot = null;
 			this.kartTransform.SetParent(null, true);
@@ -329,7 +329,7 @@ public class KartPhysicsController : MonoBehaviour
 		}
 		// Dividing by four assumes exactly four wheels. For example, multipliers of 1, 1, 0.5 and
 		// 0.5 give 0.75.
-		this.groundSpeedMultiplierTo = num * 0.25f;
+		this.groundSpeedMultiplierTo = speedMultiplierSum * 0.25f;
 		// Eases toward the new speed factor at about twice per second, so a surface change never
 		// clips speed in a single step.
 		this.groundSpeedMultiplier = Mathf.Lerp(this.groundSpeedMultiplier, this.groundSpeedMultiplierTo, fixedDeltaTime * 2f);
@@ -337,16 +337,16 @@ public class KartPhysicsController : MonoBehaviour
 		{
 			// Blends from the override friction toward the normal average as the timer runs out.
 			// With half the time left, it sits halfway between the two.
-			num2 = Mathf.Lerp(num3, num2 * 0.25f, 1f - this.overrideSurfaceTimer / this.currentOverrideSurface.overrideSurfaceLength);
+			frictionMultiplier = Mathf.Lerp(overrideFriction, frictionMultiplier * 0.25f, 1f - this.overrideSurfaceTimer / this.currentOverrideSurface.overrideSurfaceLength);
 		}
 		else
 		{
 			// An offroad boost of 1 forces friction to 1 whatever the surface; 0 leaves the
 			// surface average unchanged.
-			num2 = Mathf.Lerp(num2 * 0.25f, 1f, this.physicsSettings.offroadBoostMultiplier);
+			frictionMultiplier = Mathf.Lerp(frictionMultiplier * 0.25f, 1f, this.physicsSettings.offroadBoostMultiplier);
 		}
-		this.roadFrictionMultiplier = num2;
-		this.roadAccelerationMultiplier = Mathf.Lerp(num4 * 0.25f, 1f, this.physicsSettings.offroadBoostMultiplier);
+		this.roadFrictionMultiplier = frictionMultiplier;
+		this.roadAccelerationMultiplier = Mathf.Lerp(accelerationMultiplierSum * 0.25f, 1f, this.physicsSettings.offroadBoostMultiplier);
 	}
 
 	public bool IsColliding()
@@ -390,8 +390,8 @@ public class KartPhysicsController : MonoBehaviour
 		{
 			// With the engine off, only the kart's vertical-axis velocity is kept, so gravity
 			// still acts but the kart cannot roll.
-			Vector3 a = Vector3.Project(this.velocity, this.transformRight) + Vector3.Project(this.velocity, this.transformForward);
-			this.velocity -= a;
+			Vector3 planarVelocity = Vector3.Project(this.velocity, this.transformRight) + Vector3.Project(this.velocity, this.transformForward);
+			this.velocity -= planarVelocity;
 		}
 	}
 
@@ -405,8 +405,8 @@ public class KartPhysicsController : MonoBehaviour
 		bool isGrounded = this.IsGrounded;
 		if (Mathf.Abs(this.physicsSettings.accelerationInput) > float.Epsilon)
 		{
-			float d = fixedDeltaTime * this.physicsSettings.GetAcceleration(isGrounded) * this.GetRoadAccelerationMultiplier();
-			this.velocity += this.transformForward * d;
+			float accelerationStep = fixedDeltaTime * this.physicsSettings.GetAcceleration(isGrounded) * this.GetRoadAccelerationMultiplier();
+			this.velocity += this.transformForward * accelerationStep;
 		}
 		if (Mathf.Abs(this.physicsSettings.sidestepInput) > float.Epsilon)
 		{
@@ -423,32 +423,32 @@ public class KartPhysicsController : MonoBehaviour
 	/// </summary>
 	private void LimitSpeed(float fixedDeltaTime)
 	{
-		float num = this.velocity.x * this.groundNormal.x + this.velocity.y * this.groundNormal.y + this.velocity.z * this.groundNormal.z;
-		float num2 = this.groundNormal.x * this.groundNormal.x + this.groundNormal.y * this.groundNormal.y + this.groundNormal.z * this.groundNormal.z;
+		float velocityAlongNormal = this.velocity.x * this.groundNormal.x + this.velocity.y * this.groundNormal.y + this.velocity.z * this.groundNormal.z;
+		float normalSqrLength = this.groundNormal.x * this.groundNormal.x + this.groundNormal.y * this.groundNormal.y + this.groundNormal.z * this.groundNormal.z;
 		// Dividing by the squared length keeps the projection right even if groundNormal is not
 		// unit length; a zero normal would give NaN.
-		Vector3 vector = num / num2 * this.groundNormal;
-		Vector3 vector2 = this.velocity - vector;
+		Vector3 normalVelocity = velocityAlongNormal / normalSqrLength * this.groundNormal;
+		Vector3 planarVelocity = this.velocity - normalVelocity;
 		float maxSpeed = this.GetMaxSpeed();
-		float magnitude = vector2.magnitude;
+		float magnitude = planarVelocity.magnitude;
 		if (magnitude > maxSpeed)
 		{
-			vector2 = vector2 / magnitude * maxSpeed;
-			this.velocity = Vector3.Lerp(this.velocity, vector2 + vector, fixedDeltaTime * 18f);
+			planarVelocity = planarVelocity / magnitude * maxSpeed;
+			this.velocity = Vector3.Lerp(this.velocity, planarVelocity + normalVelocity, fixedDeltaTime * 18f);
 		}
 	}
 
 	private void AddDriftChallengeTime()
 	{
-		int num = 0;
+		int driftChallengeWheels = 0;
 		for (int i = 0; i < this.wheels.Count; i++)
 		{
 			if (this.wheels[i].wheelData.isDriftChallenge)
 			{
-				num++;
+				driftChallengeWheels++;
 			}
 		}
-		MonoSingleton<RaceController>.Instance.AddChallengeTime(num, GameType.DRIFT_CHALLENGE);
+		MonoSingleton<RaceController>.Instance.AddChallengeTime(driftChallengeWheels, GameType.DRIFT_CHALLENGE);
 	}
 
 	private void AddSimpleDrivenDistance()
@@ -499,23 +499,23 @@ public class KartPhysicsController : MonoBehaviour
 	/// </summary>
 	public void ApplyFriction(float fixedDeltaTime)
 	{
-		Vector3 vector = this.transformRight;
-		float num = Vector3.Dot(this.velocity, vector);
-		float num2 = this.physicsSettings.GetMaxSpeed() * this.physicsSettings.frictionLimit;
-		float num3 = 0f;
+		Vector3 sideDirection = this.transformRight;
+		float sidewaysSpeed = Vector3.Dot(this.velocity, sideDirection);
+		float frictionLimitSpeed = this.physicsSettings.GetMaxSpeed() * this.physicsSettings.frictionLimit;
+		float sidewaysCorrection = 0f;
 		if (this.IsGrounded)
 		{
-			if (Mathf.Abs(num) < num2)
+			if (Mathf.Abs(sidewaysSpeed) < frictionLimitSpeed)
 			{
-				num3 = num;
+				sidewaysCorrection = sidewaysSpeed;
 			}
 			else
 			{
-				num3 = num * this.physicsSettings.GetFriction(true);
+				sidewaysCorrection = sidewaysSpeed * this.physicsSettings.GetFriction(true);
 			}
 			if (this.overrideSurface && this.currentOverrideSurface != null)
 			{
-				num3 *= this.GetRoadFrictionMultiplier();
+				sidewaysCorrection *= this.GetRoadFrictionMultiplier();
 				this.overrideSurfaceTimer -= fixedDeltaTime;
 				if (this.overrideSurfaceTimer <= 0f)
 				{
@@ -524,15 +524,15 @@ public class KartPhysicsController : MonoBehaviour
 			}
 			else
 			{
-				num3 *= this.GetRoadFrictionMultiplier();
+				sidewaysCorrection *= this.GetRoadFrictionMultiplier();
 			}
 		}
 		else
 		{
-			num3 = num * this.physicsSettings.GetFriction(false);
+			sidewaysCorrection = sidewaysSpeed * this.physicsSettings.GetFriction(false);
 		}
 		// The factor 50 scales per-step friction to a 50 Hz step.
-		this.velocity -= vector * (num3 * fixedDeltaTime * 50f);
+		this.velocity -= sideDirection * (sidewaysCorrection * fixedDeltaTime * 50f);
 	}
 
 	/// <summary>
@@ -567,15 +567,15 @@ public class KartPhysicsController : MonoBehaviour
 
 	public void ApplyGravity(float fixedDeltaTime)
 	{
-		float num = this.physicsSettings.gravity * this.physicsSettings.gravityMultiplier;
+		float gravity = this.physicsSettings.gravity * this.physicsSettings.gravityMultiplier;
 		if (this.IsGrounded)
 		{
 			// On the ground, gravity acts along the bisector of world up and ground normal. A
 			// negative gravity setting pulls the kart into the slope.
-			this.velocity += (Vector3.up + this.groundNormal).normalized * (num * fixedDeltaTime);
+			this.velocity += (Vector3.up + this.groundNormal).normalized * (gravity * fixedDeltaTime);
 			return;
 		}
-		this.velocity.y = this.velocity.y + num * fixedDeltaTime;
+		this.velocity.y = this.velocity.y + gravity * fixedDeltaTime;
 	}
 
 	public Vector3 GetPositionTo()
@@ -598,10 +598,10 @@ public class KartPhysicsController : MonoBehaviour
 		this.ApplyGravity(fixedDeltaTime);
 		this.finalRotation = this.kartTransform.rotation;
 		this.positionTo = this.kartTransform.position + this.velocity * fixedDeltaTime + this.collisionVelocity * fixedDeltaTime;
-		float num = this.physicsSettings.GetSteering(this.IsGrounded) * fixedDeltaTime;
+		float steerAngle = this.physicsSettings.GetSteering(this.IsGrounded) * fixedDeltaTime;
 		if (!this.engineRunning)
 		{
-			num = 0f;
+			steerAngle = 0f;
 		}
 		Quaternion rotation = this.kartTransform.rotation;
 		if (this.IsGrounded)
@@ -617,50 +617,50 @@ public class KartPhysicsController : MonoBehaviour
 				this.groundNormal = Vector3.Lerp(this.avgGroundNormal, this.tireNormal, 0.5f).normalized;
 			}
 			// The alignment rate rises with contact, from 0.4375 with one wheel to 1 with four.
-			float num2 = 0.25f + (float)groundedTireCount / 4f * 0.75f;
-			Quaternion a = Quaternion.LookRotation(Vector3.Cross(this.transformRight, this.groundNormal), this.groundNormal);
+			float alignRate = 0.25f + (float)groundedTireCount / 4f * 0.75f;
+			Quaternion groundAlignedRotation = Quaternion.LookRotation(Vector3.Cross(this.transformRight, this.groundNormal), this.groundNormal);
 			// Larger tilts align faster, reaching full rate at 50 degrees of difference.
-			float t = Mathf.Clamp(Quaternion.Angle(rotation, a) / 50f, 0f, 1f);
-			this.finalRotation = (Quaternion.Slerp(rotation, a, 0.5f * num2 * t) * Quaternion.Euler(new Vector3(0f, num, 0f)));
+			float t = Mathf.Clamp(Quaternion.Angle(rotation, groundAlignedRotation) / 50f, 0f, 1f);
+			this.finalRotation = (Quaternion.Slerp(rotation, groundAlignedRotation, 0.5f * alignRate * t) * Quaternion.Euler(new Vector3(0f, steerAngle, 0f)));
 			Plane plane = new Plane(this.groundNormal, this.avgPosition);
 			float distanceToPoint = plane.GetDistanceToPoint(this.positionTo);
-			float num3 = 2f * this.physicsSettings.acceleration;
+			float springStrength = 2f * this.physicsSettings.acceleration;
 			// Too close to the ground: remove the speed going into the ground and push out by a
 			// distance capped per step by gravity.
 			if (distanceToPoint < this.physicsSettings.hardHitDistance)
 			{
-				float num4 = Vector3.Dot(this.velocity, this.groundNormal);
-				if (num4 < 0f)
+				float normalSpeed = Vector3.Dot(this.velocity, this.groundNormal);
+				if (normalSpeed < 0f)
 				{
-					this.velocity -= this.groundNormal * num4;
+					this.velocity -= this.groundNormal * normalSpeed;
 				}
-				Vector3 a2 = (this.physicsSettings.hardHitDistance - distanceToPoint) * this.groundNormal * 1f;
-				Vector3 b = this.positionTo + a2;
-				this.positionTo = Vector3.MoveTowards(this.positionTo, b, Mathf.Abs(this.physicsSettings.gravity * this.physicsSettings.gravityMultiplier * fixedDeltaTime * 0.08f));
+				Vector3 pushOut = (this.physicsSettings.hardHitDistance - distanceToPoint) * this.groundNormal * 1f;
+				Vector3 pushedPosition = this.positionTo + pushOut;
+				this.positionTo = Vector3.MoveTowards(this.positionTo, pushedPosition, Mathf.Abs(this.physicsSettings.gravity * this.physicsSettings.gravityMultiplier * fixedDeltaTime * 0.08f));
 			}
 			else if (distanceToPoint < this.physicsSettings.smoothHitDistance)
 			{
 				this.positionTo = this.rb.position + this.velocity * fixedDeltaTime + this.collisionVelocity * fixedDeltaTime;
-				float num5 = this.physicsSettings.smoothHitDistance * 1f;
+				float smoothDistance = this.physicsSettings.smoothHitDistance * 1f;
 				// The spring force grows with the square of penetration into the smooth band,
 				// reaching 1 at the hard-hit distance.
-				float num6 = Mathf.Pow((num5 - distanceToPoint) / num5, 2f);
-				float num7 = Vector3.Dot(this.velocity, this.groundNormal) * 0.4f;
-				float num8 = num6 * fixedDeltaTime * num3;
-				float num9 = fixedDeltaTime * num3 * 0.35f;
+				float springFactor = Mathf.Pow((smoothDistance - distanceToPoint) / smoothDistance, 2f);
+				float normalDamping = Vector3.Dot(this.velocity, this.groundNormal) * 0.4f;
+				float springPush = springFactor * fixedDeltaTime * springStrength;
+				float pushFloor = fixedDeltaTime * springStrength * 0.35f;
 				// A damped spring along the normal, applied only while the net push stays above a
 				// small negative floor.
-				if (num8 - num7 > -num9)
+				if (springPush - normalDamping > -pushFloor)
 				{
-					this.velocity += this.groundNormal * (num8 - num7);
+					this.velocity += this.groundNormal * (springPush - normalDamping);
 				}
 			}
 		}
 		else
 		{
-			Vector3 vector = this.transformForward;
-			vector.y = 0f;
-			this.finalRotation = (Quaternion.Slerp(rotation, Quaternion.LookRotation(vector.normalized, Vector3.up), fixedDeltaTime * 0.8f) * Quaternion.Euler(new Vector3(0f, num, 0f)));
+			Vector3 flatForward = this.transformForward;
+			flatForward.y = 0f;
+			this.finalRotation = (Quaternion.Slerp(rotation, Quaternion.LookRotation(flatForward.normalized, Vector3.up), fixedDeltaTime * 0.8f) * Quaternion.Euler(new Vector3(0f, steerAngle, 0f)));
 		}
 		this.rb.velocity = Vector3.zero;
 		this.rb.angularVelocity = Vector3.zero;
@@ -680,9 +680,9 @@ public class KartPhysicsController : MonoBehaviour
 		// strength.
 		if (Vector3.Dot(velocityImpact, this.kartTransform.forward) < 0f)
 		{
-			float num = Mathf.Sign(Vector3.Dot(velocityImpact, this.kartTransform.right));
+			float sideSign = Mathf.Sign(Vector3.Dot(velocityImpact, this.kartTransform.right));
 			this.velocity *= 0.9f;
-			this.collisionVelocity = this.kartTransform.right * num * velocityImpact.magnitude;
+			this.collisionVelocity = this.kartTransform.right * sideSign * velocityImpact.magnitude;
 			return;
 		}
 		this.velocity *= 0.9f;
@@ -708,12 +708,12 @@ public class KartPhysicsController : MonoBehaviour
 		if (this.velocityMagnitude > 60f)
 		{
 			Vector3 position = this.physicsSettings.hitCollider.transform.position;
-			Vector3 a = posTo - base.transform.position;
-			Vector3 b = position + a;
+			Vector3 moveDelta = posTo - base.transform.position;
+			Vector3 castEnd = position + moveDelta;
 			RaycastHit raycastHit;
-			if (Physics.Linecast(position, b, out raycastHit, (int)this.enviroRaycastLayers, QueryTriggerInteraction.Ignore))
+			if (Physics.Linecast(position, castEnd, out raycastHit, (int)this.enviroRaycastLayers, QueryTriggerInteraction.Ignore))
 			{
-				posTo = raycastHit.point - a.normalized * 2.3f;
+				posTo = raycastHit.point - moveDelta.normalized * 2.3f;
 				this.velocity *= 0.5f;
 				return posTo;
 			}
@@ -755,11 +755,11 @@ public class KartPhysicsController : MonoBehaviour
 			// the surface is removed.
 			if (!(contactPoint.otherCollider.gameObject.layer == LayerMask.NameToLayer("player")) && Vector3.Dot(this.velocity, contactPoint.normal) <= 0f)
 			{
-				Vector3 b = Vector3.Project(this.velocity, contactPoint.normal);
-				this.velocity -= b;
+				Vector3 normalVelocity = Vector3.Project(this.velocity, contactPoint.normal);
+				this.velocity -= normalVelocity;
 				if (this.velocity.magnitude > this.GetMaxSpeed() * this.physicsSettings.collisionPenaltyThreshold)
 				{
-					float magnitude = b.magnitude;
+					float magnitude = normalVelocity.magnitude;
 					float pushingMax = 0.99f;
 					float minPenalty = 0.5f;
 					float t = magnitude / this.GetMaxSpeed();
@@ -782,11 +782,11 @@ public class KartPhysicsController : MonoBehaviour
 		{
 			if (!(contactPoint.otherCollider.gameObject.layer == LayerMask.NameToLayer("player")) && Vector3.Dot(this.velocity, contactPoint.normal) <= 0f)
 			{
-				Vector3 b = Vector3.Project(this.velocity, contactPoint.normal);
-				this.velocity -= b;
+				Vector3 normalVelocity = Vector3.Project(this.velocity, contactPoint.normal);
+				this.velocity -= normalVelocity;
 				if (this.velocity.magnitude > this.GetMaxSpeed() * this.physicsSettings.collisionPenaltyThreshold)
 				{
-					float magnitude = b.magnitude;
+					float magnitude = normalVelocity.magnitude;
 					float pushingMax = 0.99f;
 					float minPenalty = 0.5f;
 					float t = magnitude / this.GetMaxSpeed();
@@ -836,33 +836,33 @@ public class KartPhysicsController : MonoBehaviour
 		{
 			this.forward = Vector3.zero;
 		}
-		this.aRight = this.front + this.back;
-		this.length = this.aRight.x * this.aRight.x + this.aRight.y * this.aRight.y + this.aRight.z * this.aRight.z;
+		this.groundRight = this.front + this.back;
+		this.length = this.groundRight.x * this.groundRight.x + this.groundRight.y * this.groundRight.y + this.groundRight.z * this.groundRight.z;
 		if (this.length > float.Epsilon)
 		{
 			this.length = Mathf.Sqrt(this.length);
-			this.aRight.x = this.aRight.x / this.length;
-			this.aRight.y = this.aRight.y / this.length;
-			this.aRight.z = this.aRight.z / this.length;
+			this.groundRight.x = this.groundRight.x / this.length;
+			this.groundRight.y = this.groundRight.y / this.length;
+			this.groundRight.z = this.groundRight.z / this.length;
 		}
 		else
 		{
-			this.aRight = Vector3.zero;
+			this.groundRight = Vector3.zero;
 		}
 		// The cross product of non-parallel unit vectors need not be unit length; callers
 		// normalize after blending.
-		return Vector3.Cross(-this.aRight, this.forward);
+		return Vector3.Cross(-this.groundRight, this.forward);
 	}
 
 	public Vector3 GetGroundForward()
 	{
-		WheelController wheelController = this.wheels[0];
-		WheelController wheelController2 = this.wheels[1];
-		WheelController wheelController3 = this.wheels[2];
-		WheelController wheelController4 = this.wheels[3];
-		Vector3 vector = wheelController2.wheelData.hitInfo.point - wheelController4.wheelData.hitInfo.point;
-		Vector3 vector2 = wheelController.wheelData.hitInfo.point - wheelController3.wheelData.hitInfo.point;
-		return (vector + vector2).normalized;
+		WheelController frontRightWheel = this.wheels[0];
+		WheelController frontLeftWheel = this.wheels[1];
+		WheelController backRightWheel = this.wheels[2];
+		WheelController backLeftWheel = this.wheels[3];
+		Vector3 leftEdge = frontLeftWheel.wheelData.hitInfo.point - backLeftWheel.wheelData.hitInfo.point;
+		Vector3 rightEdge = frontRightWheel.wheelData.hitInfo.point - backRightWheel.wheelData.hitInfo.point;
+		return (leftEdge + rightEdge).normalized;
 	}
 
 	public Vector3 GetVelocity()
