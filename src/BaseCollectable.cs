@@ -41,9 +41,9 @@ public class BaseCollectable : MonoBehaviour
         InvokeHelper.Invoke(Respawn, 3f);
     }
 
-    public void SetActionHandler(VallaNex.ActionHandler ah)
+    public void SetActionHandler(VallaNex.ActionHandler handler)
     {
-        actionHandler = ah;
+        actionHandler = handler;
     }
 
     public void Respawn()
