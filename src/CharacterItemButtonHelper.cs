@@ -8,10 +8,10 @@ public class CharacterItemButtonHelper : MonoBehaviour
 
 	public GameObject lockObject;
 
-	public void SetSprite(Sprite s, Color c)
+	public void SetSprite(Sprite sprite, Color color)
 	{
-		this.icon.sprite = s;
-		this.icon.color = c;
+		this.icon.sprite = sprite;
+		this.icon.color = color;
 	}
 
 	/// <summary>
