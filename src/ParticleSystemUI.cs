@@ -73,16 +73,16 @@ public class ParticleSystemUI : MonoBehaviour
 
         // Template object: it is cloned maxParticleCount times and itself stays inactive under
         // this transform, so it is never launched.
-        GameObject hook = new GameObject();
-        hook.transform.SetParent(transform, false);
-		hook.AddComponent<Image>().material = particleMaterial;
-		hook.GetComponent<Image>().raycastTarget = false;
-        hook.AddComponent<UIParticle>();
-        hook.SetActive(false);
+        GameObject template = new GameObject();
+        template.transform.SetParent(transform, false);
+		template.AddComponent<Image>().material = particleMaterial;
+		template.GetComponent<Image>().raycastTarget = false;
+        template.AddComponent<UIParticle>();
+        template.SetActive(false);
 
         for (int i = 0; i < maxParticleCount; i++)
         {
-            GameObject particle = Instantiate(hook);
+            GameObject particle = Instantiate(template);
             particle.GetComponent<RectTransform>().SetParent(transform, false);
             pooledParticles.Add(particle.GetComponent<UIParticle>());
         }
@@ -218,15 +218,15 @@ public class ParticleSystemUI : MonoBehaviour
 		Vector3 pos2 = transform.position;
 		transform.GetComponent<RectTransform>().anchoredPosition -= Vector2.up;
 
-		float distance = Vector2.Distance(pos1, pos2);
-		float radius = distance * emitRadiusCircle;
+		float uiToWorldScale = Vector2.Distance(pos1, pos2);
+		float radius = uiToWorldScale * emitRadiusCircle;
 
 		if(emitShape == EmitShape.CIRCLE)
 			Gizmos.DrawWireSphere(transform.position, radius);
 		else
         {
 			Gizmos.matrix = Matrix4x4.TRS(transform.position, Quaternion.Euler(transform.rotation.eulerAngles.x, transform.rotation.eulerAngles.y, transform.rotation.eulerAngles.z), Vector3.one);
-			Gizmos.DrawWireCube(Vector3.zero, boxHalfExtents * distance * 2);
+			Gizmos.DrawWireCube(Vector3.zero, boxHalfExtents * uiToWorldScale * 2);
 		}
 
 	}
