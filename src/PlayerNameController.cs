@@ -51,7 +51,7 @@ public class PlayerNameController : MonoBehaviour
     /// layer only retags the normal variant's objects. The background width is sized from the text
     /// so the plate fits the name, plus padding in sprite-width units.
     /// </summary>
-    public void Set(Transform newTarget, string name, bool isBoss = false, string layer = null, Camera cam = null)
+    public void Set(Transform newTarget, string playerName, bool isBoss = false, string layer = null, Camera cam = null)
     {
         if (layer != null)
         {
@@ -71,7 +71,7 @@ public class PlayerNameController : MonoBehaviour
             NetUtils.SetActiveFast(normalRoot, true);
             NetUtils.SetActiveFast(bossRoot, false);
 
-            playerNameTextNormal.text = name;
+            playerNameTextNormal.text = playerName;
             Vector2 preferredSize = playerNameTextNormal.GetPreferredValues();
 
             Vector3 scale = backgroundRendererNormal.transform.localScale;
@@ -87,7 +87,7 @@ public class PlayerNameController : MonoBehaviour
             NetUtils.SetActiveFast(normalRoot, false);
             NetUtils.SetActiveFast(bossRoot, true);
 
-            playerNameTextBoss.text = name;
+            playerNameTextBoss.text = playerName;
             Vector2 preferredSize = playerNameTextBoss.GetPreferredValues();
 
             Vector3 scale = backgroundRendererBoss.transform.localScale;
