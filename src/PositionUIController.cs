@@ -43,17 +43,17 @@ public class PositionUIController : MonoBehaviour
         if (positionSuffix != null)
         {
             // Places 1 to 3 get their own suffix. Every later place shares suffixSprites[3].
-            var item = 0;
+            var suffixIndex = 0;
             if (pos <= 3)
             {
-                item = pos - 1;
+                suffixIndex = pos - 1;
 
             } else
             {
-                item = 3;
+                suffixIndex = 3;
             }
 
-            positionSuffix.sprite = suffixSprites[Mathf.Clamp(item, 0, suffixSprites.Count - 1)];
+            positionSuffix.sprite = suffixSprites[Mathf.Clamp(suffixIndex, 0, suffixSprites.Count - 1)];
             // The suffix is always native-sized, whatever setNativeSize is.
             positionSuffix.SetNativeSize();
         }
