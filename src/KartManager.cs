@@ -14,14 +14,14 @@ public class KartManager : MonoSingleton<KartManager>
 	public GameObject GetKartInstance(string kartID)
 	{
 		this.selectedKart = this.GetKart(kartID);
-		GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.sharedKart);
-		GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(this.karts[this.selectedKart].gameObject);
-		gameObject2.transform.SetParent(gameObject.transform, false);
-		gameObject2.transform.localPosition = Vector3.zero;
-		gameObject2.transform.localRotation = Quaternion.identity;
-		gameObject2.transform.localScale = Vector3.one;
-		gameObject2.GetComponent<KartDef>().AttachToParent();
-		return gameObject;
+		GameObject kartRoot = UnityEngine.Object.Instantiate<GameObject>(this.sharedKart);
+		GameObject kartModel = UnityEngine.Object.Instantiate<GameObject>(this.karts[this.selectedKart].gameObject);
+		kartModel.transform.SetParent(kartRoot.transform, false);
+		kartModel.transform.localPosition = Vector3.zero;
+		kartModel.transform.localRotation = Quaternion.identity;
+		kartModel.transform.localScale = Vector3.one;
+		kartModel.GetComponent<KartDef>().AttachToParent();
+		return kartRoot;
 	}
 
 	public int GetKart(string kartID)
@@ -71,19 +71,18 @@ public class KartManager : MonoSingleton<KartManager>
 	{
 		this.selectedKart = index;
 		KartDef kart = this.GetKart(this.selectedKart);
-		int num = 0;
-		string text = this.GetKart(this.selectedKart).kartID;
+		int totalUpgradeLevel = 0;
+		string kartID = this.GetKart(this.selectedKart).kartID;
 		int currentSkin = MonoSingleton<GarageController>.Instance.kartSelector.GetCurrentSkin();
 		string skinID = kart.kartSkins[currentSkin].skinID;
-		int[] array = new int[4];
+		int[] upgradeLevels = new int[4];
 		for (int i = 0; i < 4; i++)
 		{
-			int num2 = i;
-			int upgradeLevel = User.Me.GetUpgradeLevel(text, num2);
-			array[i] = upgradeLevel;
-			num += upgradeLevel;
+			int upgradeLevel = User.Me.GetUpgradeLevel(kartID, i);
+			upgradeLevels[i] = upgradeLevel;
+			totalUpgradeLevel += upgradeLevel;
 		}
-		User.Me.ChangeUserData("KART", PlayerDataHelper.GetKartJson(text, skinID, array));
+		User.Me.ChangeUserData("KART", PlayerDataHelper.GetKartJson(kartID, skinID, upgradeLevels));
 	}
 
 	public int GetSelectedKartID()
@@ -109,11 +108,11 @@ public class KartManager : MonoSingleton<KartManager>
 	public GameObject GetVisualKartInstance(int kartIndex)
 	{
 		kartIndex = Mathf.Clamp(kartIndex, 0, this.karts.Count - 1);
-		GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.garageKarts[kartIndex]);
-		gameObject.transform.localPosition = Vector3.zero;
-		gameObject.transform.localRotation = Quaternion.identity;
-		gameObject.transform.localScale = Vector3.one;
-		return gameObject;
+		GameObject visualKart = UnityEngine.Object.Instantiate<GameObject>(this.garageKarts[kartIndex]);
+		visualKart.transform.localPosition = Vector3.zero;
+		visualKart.transform.localRotation = Quaternion.identity;
+		visualKart.transform.localScale = Vector3.one;
+		return visualKart;
 	}
 
 	public GameObject sharedKart;
