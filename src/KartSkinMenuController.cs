@@ -67,12 +67,12 @@ public class KartSkinMenuController : MonoBehaviour
 
         for (int i = 0; i < kart.kartSkins.Count; i++)
         {
-            GameObject obj = Instantiate(this.skinButtonPrefab, buttonRoot);
+            GameObject skinButton = Instantiate(this.skinButtonPrefab, buttonRoot);
 
-            obj.GetComponent<SkinButtonHelper>().Set(kart.kartSkins[i].color, i);
+            skinButton.GetComponent<SkinButtonHelper>().Set(kart.kartSkins[i].color, i);
 
             // Each button also refreshes the names after its own click handling.
-            obj.GetComponent<AnimatedButton>().onClick.AddListener(delegate { UpdateNames(); });
+            skinButton.GetComponent<AnimatedButton>().onClick.AddListener(delegate { UpdateNames(); });
         }
     }
 
@@ -94,9 +94,7 @@ public class KartSkinMenuController : MonoBehaviour
 
             for (int j = 0; j < 4; j++)
             {
-                int part = j;
-
-                int level = User.Me.GetUpgradeLevel(kart.kartID, part);
+                int level = User.Me.GetUpgradeLevel(kart.kartID, j);
 
                 upgradeLevels[j] = level;
             }
