@@ -42,8 +42,8 @@ public class LogReceiverCore : MonoBehaviour
             {
                 for (int i = 0; i < threadedLogs.Count; i++)
                 {
-                    LogItem t = threadedLogs[i];
-                    LogItem log = new LogItem(t.message, t.stacktrace, t.type);
+                    LogItem threadedLog = threadedLogs[i];
+                    LogItem log = new LogItem(threadedLog.message, threadedLog.stacktrace, threadedLog.type);
                     logs.Add(log);
                 }
                 threadedLogs.Clear();

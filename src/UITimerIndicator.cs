@@ -22,9 +22,9 @@ public class UITimerIndicator : MonoBehaviour
         timer += Time.deltaTime;
         float percent = timer / targetTime;
         // Cubing eases the fill in: at half time the fill is only 0.125.
-        float val = Mathf.Pow(percent,3);
+        float fill = Mathf.Pow(percent,3);
 
-        GetComponent<Image>().fillAmount = val;
+        GetComponent<Image>().fillAmount = fill;
         // Restarts the timer when it reaches the target, so the fill loops instead of stopping
         // full.
         if (percent >= 1)
