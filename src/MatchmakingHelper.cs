@@ -43,7 +43,7 @@ public class MatchmakingHelper : NetHelper<MatchmakingHelper>
         MatchmakingDisplayController.OnCancelMatchmaking -= Disconnect;
     }
 
-    void OnBackButton(string obj)
+    void OnBackButton(string menuState)
     {
         latestResult = null;
     }
