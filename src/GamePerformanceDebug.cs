@@ -38,8 +38,8 @@ public class GamePerformanceDebug : MonoBehaviour
 
     public void ToggleRaycast()
     {
-        WheelController[] wc = FindObjectsOfType<WheelController>();
-        foreach (var w in wc)
+        WheelController[] wheelControllers = FindObjectsOfType<WheelController>();
+        foreach (var w in wheelControllers)
         {
             w.ToggleRaycast();
         }
@@ -136,11 +136,11 @@ public class GamePerformanceDebug : MonoBehaviour
     public void ToggleCharacters()
     {
         var characters = FindObjectsOfType<KartCharacterController>();
-        foreach (var go in characters)
+        foreach (var character in characters)
         {
             // Hides the character model and also stops its controller.
-            go.characterRoot.gameObject.SetActive(false);
-            go.enabled = false;
+            character.characterRoot.gameObject.SetActive(false);
+            character.enabled = false;
         }
 
         Debug.Log("disabled characters");
