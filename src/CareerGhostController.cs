@@ -148,18 +148,18 @@ public class CareerGhostController : MonoBehaviour
             ghostFadeInTimer += Time.deltaTime;
             // Progress runs from 0 to 1 over ghostFadeInTime; with 1 second, half a second gives
             // alpha at 0.5 of its target.
-            float fadeTime = Mathf.Clamp01(ghostFadeInTimer / ghostFadeInTime);
+            float fadeProgress = Mathf.Clamp01(ghostFadeInTimer / ghostFadeInTime);
             // Reads the colour from the first material only and writes it to all of them, so every
             // material shares that colour.
             Color col = materials[0].GetColor("_Color");
-            col.a = Mathf.Lerp(0, alpha, fadeTime);
+            col.a = Mathf.Lerp(0, alpha, fadeProgress);
             for (int i = 0; i < materials.Count; i++)
             {
                 materials[i].SetColor("_Color", col);
             }
             // Once fully faded in, the fade hands over to GhostPlayer and the ghost appears on the
             // minimap.
-            if (fadeTime >= 1f)
+            if (fadeProgress >= 1f)
             {
                 ghostFadeIn = false;
                 ghostPlayer.enableFade(true);

@@ -31,9 +31,9 @@ public class DropController : BaseSpawnable
             if (Physics.Raycast(new Ray(transform.position, -transform.up), out hitInfo, 50f, layerMask))
             {
                 transform.position = hitInfo.point;
-                Vector3 newRight = Vector3.Cross(transform.right, hitInfo.normal);
+                Vector3 newForward = Vector3.Cross(transform.right, hitInfo.normal);
 
-                transform.rotation = Quaternion.LookRotation(newRight, hitInfo.normal);
+                transform.rotation = Quaternion.LookRotation(newForward, hitInfo.normal);
             }
             init = true;
         }
