@@ -66,7 +66,7 @@ public class GhostRecorder : MonoBehaviour
 		// The frame starts at -1, so the first recorded step lands on 0 and is sampled. After
 		// that, one step in every three is kept (frameInterval).
 		frame++;
-		if (frame >= 3)
+		if (frame >= frameInterval)
 		{
 			frame = 0;
 		}
@@ -124,14 +124,14 @@ public class GhostRecorder : MonoBehaviour
 	{
 		LapCheck.PlayerResult playerResult = GetComponent<LapCheck>().GetPlayerResult();
 		PlayerDataHelper.GetCharacterJson(characterDef);
-		// frameInterval must match the 3 used in FixedUpdate, or playback timing is wrong.
+		// frameInterval must match the step used in FixedUpdate, or playback timing is wrong.
 		GhostData ghostData = new GhostData
 		{
 			trackName = LevelManager.Instance.GetCurrentLevel().trackID,
 			totalTime = playerResult.totalTime,
 			lapTimes = new float[playerResult.completedLaps.Count],
 			timestep = Time.fixedDeltaTime,
-			frameInterval = 3,
+			frameInterval = GhostRecorder.frameInterval,
 			kartJson = JsonExtensions.GetValue<JObject>(User.Me.UserData, "KART", null),
 			characterJson = JsonExtensions.GetValue<JObject>(User.Me.UserData, "CHARACTER", null),
 			drivezonePos = SceneReferences.Instance.driveZone.position,
