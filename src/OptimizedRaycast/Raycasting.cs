@@ -290,34 +290,34 @@ namespace OptimizedRaycast
 
                 Vector3[] verts = colliderList[i].collisionMesh.vertices;
                 int[] tris = colliderList[i].collisionMesh.triangles;
-                var m = colliderList[i].GetComponent<MeshCollider>();
+                var meshCollider = colliderList[i].GetComponent<MeshCollider>();
 
                 for (int j = 0; j < tris.Length; j += 3)
                 {
                     var a = colliderList[i].transform.TransformPoint(verts[tris[j]]);
                     var b = colliderList[i].transform.TransformPoint(verts[tris[j + 1]]);
                     var c = colliderList[i].transform.TransformPoint(verts[tris[j + 2]]);
-                    var t = new Triangle(a, b, c);
+                    var triangle = new Triangle(a, b, c);
                     
                     var surfaceData = colliderList[i].GetComponent<SurfaceData>();
                     
                     bool isRoad = surfaceData != null ? surfaceData.isRoad : false;
-                    t.highPriority = isRoad;
+                    triangle.highPriority = isRoad;
                     // Triangles whose normal is nearly horizontal or faces down are dropped unless
                     // they are roads; the build step must apply the same rule or the counts stop
                     // matching.
-                    if (Vector3.Dot(Vector3.up, t.p.n) < 0.01f && !isRoad)
+                    if (Vector3.Dot(Vector3.up, triangle.p.n) < 0.01f && !isRoad)
                     {
                         //No need to add horizontal (too steep) triangles in the array
                         continue;
                     }
 
-                    t.surfaceData = surfaceData;
+                    triangle.surfaceData = surfaceData;
                     // Reads the flag by the index this triangle will take in the list; triangles
                     // beyond the stored data are left to the count check below.
-                    t.hasTrianglesOnTop = triList.Count < triangleContainer.hasTrianglesOnTop.Length && triangleContainer.hasTrianglesOnTop[triList.Count];
+                    triangle.hasTrianglesOnTop = triList.Count < triangleContainer.hasTrianglesOnTop.Length && triangleContainer.hasTrianglesOnTop[triList.Count];
 
-                    triList.Add(t);
+                    triList.Add(triangle);
                 }
             }
 
@@ -539,7 +539,7 @@ namespace OptimizedRaycast
         public void CalculateRaycastNodes()
         {
             //NODE GENERATION 
-            int x = (int)Mathf.Pow(2, depth - 1);
+            int cellsPerSide = (int)Mathf.Pow(2, depth - 1);
 
             //size of the node is always twice as much as the smallest quadtree node
             float xSize = smallestBounds.halfWidth;
@@ -550,20 +550,20 @@ namespace OptimizedRaycast
 
             // A full grid of 2^(depth-1) cells per side, the number of leaves at the deepest
             // level.
-            raycastNodes = new int[x * x];
+            raycastNodes = new int[cellsPerSide * cellsPerSide];
 
             Debug.Log("Raycast node count: " + raycastNodes.Length);
 
             this.rNodeStart = rNodeStart;
-            rNodeCount = x;
+            rNodeCount = cellsPerSide;
 
             //save to array for static sizes (COPY FROM THIS ARRAY LATER)
             this.xSize = xSize * 2;
             this.ySize = ySize * 2;
 
-            for (int y = 0; y < x; y++)
+            for (int y = 0; y < cellsPerSide; y++)
             {
-                for (int j = 0; j < x; j++)
+                for (int j = 0; j < cellsPerSide; j++)
                 {
                     RaycastNode node = new RaycastNode(new QuadtreeBoundingBox(rNodeStart.x + xSize + j * 2 * xSize,
                         rNodeStart.y + ySize + y * 2 * ySize, 
@@ -573,7 +573,7 @@ namespace OptimizedRaycast
                     // which becomes 65535 when narrowed to ushort.
                     nodes[0].OverlapsNode(node, this);
 
-                    raycastNodes[y * x + j] = node.overlappingNode;
+                    raycastNodes[y * cellsPerSide + j] = node.overlappingNode;
                 }
             }
         }
