@@ -93,9 +93,9 @@ public class SROptions
     [System.ComponentModel.Category( "Performance Test" )]
     public void ToggleNametags()
     {
-        // The cache is refreshed when it is empty or its first entry has been destroyed; the cast
-        // makes the check use Unity's destroyed-object equality.
-        if (names == null || names.Length == 0 || (UnityEngine.Object)names[0] == null)
+        // The cache is refreshed when it is empty or its first entry has been destroyed; the check
+        // uses Unity's destroyed-object equality.
+        if (names == null || names.Length == 0 || names[0] == null)
             names = UnityEngine.Object.FindObjectsOfType<PlayerNameController>();
         foreach (PlayerNameController p in names)
         {
@@ -182,7 +182,7 @@ public class SROptions
     [System.ComponentModel.Category( "Performance Test" )]
     public void ToggleShadows()
     {
-        if (shadows == null || shadows.Length == 0 || (UnityEngine.Object)shadows[0] == null)
+        if (shadows == null || shadows.Length == 0 || shadows[0] == null)
             shadows = UnityEngine.Object.FindObjectsOfType<SimpleKartShadowController>();
         foreach (SimpleKartShadowController scm in shadows)
         {
@@ -190,7 +190,7 @@ public class SROptions
             scm.enabled = !scm.enabled;
         }
         // Uses the same cache refresh rule as the first shadow list.
-        if (shadows2 == null || shadows2.Length == 0 || (UnityEngine.Object)shadows2[0] == null)
+        if (shadows2 == null || shadows2.Length == 0 || shadows2[0] == null)
             shadows2 = UnityEngine.Object.FindObjectsOfType<CarShadowController>();
         foreach (CarShadowController scm in shadows2)
         {
@@ -205,7 +205,7 @@ public class SROptions
     [System.ComponentModel.Category( "Performance Test" )]
     public void ToggleCharacters()
     {
-        if (characters == null || characters.Length == 0 || (UnityEngine.Object)characters[0] == null)
+        if (characters == null || characters.Length == 0 || characters[0] == null)
             characters = UnityEngine.Object.FindObjectsOfType<KartCharacterController>();
         foreach (KartCharacterController kcc in characters)
         {
@@ -218,7 +218,7 @@ public class SROptions
     [System.ComponentModel.Category( "Performance Test" )]
     public void ToggleKartSounds()
     {
-        if (sounds == null || sounds.Length == 0 || (UnityEngine.Object)sounds[0] == null)
+        if (sounds == null || sounds.Length == 0 || sounds[0] == null)
             sounds = UnityEngine.Object.FindObjectsOfType<KartSoundController>();
         foreach (KartSoundController ksc in sounds)
         {
@@ -242,7 +242,7 @@ public class SROptions
     [System.ComponentModel.Category( "Performance Test" )]
     public void ToggleWheelEffects()
     {
-        if (wheelEffects == null || wheelEffects.Length == 0 || (UnityEngine.Object)wheelEffects[0] == null)
+        if (wheelEffects == null || wheelEffects.Length == 0 || wheelEffects[0] == null)
             wheelEffects = UnityEngine.Object.FindObjectsOfType<WheelEffects2>();
         foreach (WheelEffects2 we in wheelEffects)
         {
