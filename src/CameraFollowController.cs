@@ -94,16 +94,16 @@ public class CameraFollowController : MonoBehaviour {
 		currentMode = CameraMode.FOLLOW;
 		spectating = false;
 		if (setPosition) {
-			Vector3 ogPos = target.position + new Vector3(0, targetOffset.y, 0);
+			Vector3 focusPosition = target.position + new Vector3(0, targetOffset.y, 0);
 			// Repeating the placement lets transform.forward, used for the next offset, settle
 			// toward the direction that looks at the kart.
 			for (int i = 0; i < 20; i++) {
-				Vector3 followPosition = ogPos + transform.forward * offset.z + new Vector3(0, offset.y, 0);
+				Vector3 followPosition = focusPosition + transform.forward * offset.z + new Vector3(0, offset.y, 0);
 				transform.position = followPosition;
 				Quaternion followRotation =
 					Quaternion.LookRotation(
 						Vector3.Lerp(target.forward,
-							(ogPos - transform.position).normalized
+							(focusPosition - transform.position).normalized
 						, forwardLookLerp), Vector3.up);
 				transform.rotation = followRotation;
 			}
@@ -115,7 +115,7 @@ public class CameraFollowController : MonoBehaviour {
 
 	public void SetSpectate() {
 		spectating = true;
-		GetRandomSpectateMode();
+		PickRandomSpectateMode();
 	}
 
 	public enum CameraMode {
@@ -127,7 +127,7 @@ public class CameraFollowController : MonoBehaviour {
 		LOOK_AT_PLAYER
 	}
 
-	private void GetRandomSpectateMode() {
+	private void PickRandomSpectateMode() {
 		int index = Random.Range(0, spectatorCameraModes.Count);
 		if (currentMode != spectatorCameraModes[index] || spectatorCameraModes.Count == 1) {
 			currentMode = spectatorCameraModes[index];
@@ -143,7 +143,7 @@ public class CameraFollowController : MonoBehaviour {
 		} else {
 			// A repeat pick of the current mode rolls again; a single entry restarts its mode
 			// instead, and an empty list throws on the index.
-			GetRandomSpectateMode();
+			PickRandomSpectateMode();
 		}
 	}
 
@@ -166,20 +166,19 @@ public class CameraFollowController : MonoBehaviour {
 			if (physicsController == null) {
 				physicsController = target.GetComponent<KartPhysicsController>();
 			}
-			Vector3 vel = targetInterpolateController.GetPosition();
-			spectateTarget = vel;
+			spectateTarget = targetInterpolateController.GetPosition();
 			// The kart's percent only seeds a projection window of plus or minus 5 units of spline
 			// length; the result is the spline point nearest the kart itself.
-			float desiredListenertPoint = GetSpectateTargetPercent(lapCheck.GetSplineData().GetPercent());
+			float camPercent = GetSpectateTargetPercent(lapCheck.GetSplineData().GetPercent());
 			// lookAtPlayerOffset is in world units, converted to a fraction of the lap, e.g. 16
 			// units on an 800 unit spline adds 0.02.
-			desiredListenertPoint += lookAtPlayerOffset / lapCheck.splineLength;
+			camPercent += lookAtPlayerOffset / lapCheck.splineLength;
 			// Wraps across the start line so the value stays within 0 to 1 for one overflow either
 			// way.
-			if (desiredListenertPoint > 1) desiredListenertPoint -= 1;
-			else if (desiredListenertPoint < 0) desiredListenertPoint += 1;
-			prevCamPercent = desiredListenertPoint;
-			Vector3 look = (splineSampler.Evaluate(desiredListenertPoint).GetPosition() - spectateTarget).normalized * lookAtPlayerDistance;
+			if (camPercent > 1) camPercent -= 1;
+			else if (camPercent < 0) camPercent += 1;
+			prevCamPercent = camPercent;
+			Vector3 look = (splineSampler.Evaluate(camPercent).GetPosition() - spectateTarget).normalized * lookAtPlayerDistance;
 			transform.position = spectateTarget + look + lookAtPlayerYOffset * Vector3.up;
 			transform.LookAt(spectateTarget);
 		}
@@ -238,12 +237,12 @@ public class CameraFollowController : MonoBehaviour {
 		kartResetPosition = resetToPos;
 		kartResetRotation = resetToRot;
 		resetFromPosition = transform.position;
-		Vector3 ogPos = kartResetPosition + new Vector3(0, targetOffset.y, 0);
+		Vector3 focusPosition = kartResetPosition + new Vector3(0, targetOffset.y, 0);
 		// The reset pose is built from the kart's heading dir with the height offset removed
 		// before normalizing, so offset.z sets the distance behind the kart.
-		resetToPosition = ogPos + (dir + new Vector3(0, offset.y * -1, 0)).normalized * offset.z + new Vector3(0, targetOffset.y + offset.y, 0);
+		resetToPosition = focusPosition + (dir + new Vector3(0, offset.y * -1, 0)).normalized * offset.z + new Vector3(0, targetOffset.y + offset.y, 0);
 		resetFromRotation = transform.rotation;
-		resetToRotation = Quaternion.LookRotation((ogPos - resetToPosition).normalized, Vector3.up);
+		resetToRotation = Quaternion.LookRotation((focusPosition - resetToPosition).normalized, Vector3.up);
 
 		// Both interpolators are turned off during the blend so they do not overwrite the directly
 		// driven poses; InterpolateCameraToReset turns them back on.
@@ -266,7 +265,7 @@ public class CameraFollowController : MonoBehaviour {
 			// camera move and interpolation update.
 			if (spectateTimer >= 8) {
 				spectateTimer = 0;
-				GetRandomSpectateMode();
+				PickRandomSpectateMode();
 				return;
 			}
 		}
@@ -275,12 +274,12 @@ public class CameraFollowController : MonoBehaviour {
 			if (target != null) {
 				Vector3 orbPosition = target.position + target.TransformDirection(new Vector3(4, 2, 1));
 				Quaternion orbRotation = Quaternion.LookRotation((target.position - orbPosition).normalized, Vector3.up);
-				Vector3 ogPos = target.position + new Vector3(0, targetOffset.y, 0);
-				Vector3 followPosition = ogPos + transform.forward * offset.z + new Vector3(0, offset.y, 0);
+				Vector3 focusPosition = target.position + new Vector3(0, targetOffset.y, 0);
+				Vector3 followPosition = focusPosition + transform.forward * offset.z + new Vector3(0, offset.y, 0);
 				Quaternion followRotation =
 					Quaternion.LookRotation(
 						Vector3.Lerp(target.forward,
-							(ogPos - transform.position).normalized
+							(focusPosition - transform.position).normalized
 						, forwardLookLerp), Vector3.up);
 				orbTimer += Time.fixedDeltaTime;
 				// The orbit blends from a side view into the follow pose over 1.5 seconds from
@@ -294,15 +293,15 @@ public class CameraFollowController : MonoBehaviour {
 			if (target != null) {
 				// Follows the kart's interpolation target rather than its transform so the camera
 				// aims at the position the render interpolation is heading to.
-				Vector3 ogPos = target.GetComponent<InterpolateData>().interpolatePositionTo + new Vector3(0, targetOffset.y, 0);
-				Vector3 followPosition = ogPos + transform.forward * offset.z + new Vector3(0, offset.y, 0);
+				Vector3 focusPosition = target.GetComponent<InterpolateData>().interpolatePositionTo + new Vector3(0, targetOffset.y, 0);
+				Vector3 followPosition = focusPosition + transform.forward * offset.z + new Vector3(0, offset.y, 0);
 				transform.position = Vector3.Lerp(transform.position,
 					followPosition,
 					stickiness * Time.fixedDeltaTime);
 				Quaternion followRotation =
 					Quaternion.LookRotation(
 						Vector3.Lerp(target.forward,
-							(ogPos - transform.position).normalized
+							(focusPosition - transform.position).normalized
 						, forwardLookLerp), Vector3.up);
 				float sideways;
 				// Drift roll is only applied above 10 units per second (squared speed 100), so
@@ -323,20 +322,20 @@ public class CameraFollowController : MonoBehaviour {
 			}
 		} else if (currentMode == CameraMode.SPECTATE_FOLLOW) {  //spectator follow cam
 			if (target != null) {
-				Vector3 ogPos = target.GetComponent<InterpolateData>().interpolatePositionTo + new Vector3(0, targetOffset.y, 0);
+				Vector3 focusPosition = target.GetComponent<InterpolateData>().interpolatePositionTo + new Vector3(0, targetOffset.y, 0);
 				float angle = Vector3.Angle(spectateAxis, spectateAxisTo) * Mathf.Deg2Rad;
 				// The swing from spectateAxis to spectateAxisTo finishes after about 8.3 seconds
 				// (0.12 per second), which is roughly the 8 second mode switch interval.
-				float atTarget = Mathf.Clamp01(spectateTimer * 0.12f) * angle;
-				Vector3 slerp = Vector3.RotateTowards(spectateAxis, spectateAxisTo, atTarget, 0f);
-				Vector3 fromTo = target.TransformDirection(slerp);
+				float swingAngle = Mathf.Clamp01(spectateTimer * 0.12f) * angle;
+				Vector3 swungAxis = Vector3.RotateTowards(spectateAxis, spectateAxisTo, swingAngle, 0f);
+				Vector3 worldAxis = target.TransformDirection(swungAxis);
 				// offset.z is negative by default, so the camera sits opposite the rotated axis at
 				// 1.5 times the follow distance, e.g. 7.5 units for the default -5.
-				Vector3 followPosition = ogPos + fromTo * offset.z * 1.5f + new Vector3(0, offset.y, 0);
+				Vector3 followPosition = focusPosition + worldAxis * offset.z * 1.5f + new Vector3(0, offset.y, 0);
 				transform.position = Vector3.Lerp(transform.position,
 					followPosition,
 					stickiness * Time.fixedDeltaTime);
-				Quaternion followRotation = Quaternion.LookRotation((ogPos - transform.position).normalized, Vector3.up);
+				Quaternion followRotation = Quaternion.LookRotation((focusPosition - transform.position).normalized, Vector3.up);
 
 				transform.rotation = followRotation;
 			}
@@ -354,8 +353,7 @@ public class CameraFollowController : MonoBehaviour {
 				if (targetInterpolateController == null) {
 					targetInterpolateController = target.GetComponentInChildren<MyInterpolateController>();
 				}
-				Vector3 vel = targetInterpolateController.GetPosition();
-				spectateTarget = vel;
+				spectateTarget = targetInterpolateController.GetPosition();
 				// Every 2 seconds the camera may cut to the fixed track point nearest the kart's
 				// spline position; in between it only turns to keep the kart in view.
 				if (spectateTrackTimer > 2) {
@@ -396,20 +394,19 @@ public class CameraFollowController : MonoBehaviour {
 			if (target != null && SceneReferences.Instance.defaultSplineSampler != null) {
 				// This mode relies on targetInterpolateController and lapCheck having been cached
 				// by SetLookAtPlayer when the mode was chosen.
-				Vector3 vel = targetInterpolateController.GetPosition();
-				spectateTarget = vel;
-				float desiredListenertPoint = GetSpectateTargetPercent(lapCheck.GetSplineData().GetPercent());
-				desiredListenertPoint += lookAtPlayerOffset / lapCheck.splineLength;
-				if (desiredListenertPoint > 1) desiredListenertPoint -= 1;
-				else if (desiredListenertPoint < 0) desiredListenertPoint += 1;
+				spectateTarget = targetInterpolateController.GetPosition();
+				float camPercent = GetSpectateTargetPercent(lapCheck.GetSplineData().GetPercent());
+				camPercent += lookAtPlayerOffset / lapCheck.splineLength;
+				if (camPercent > 1) camPercent -= 1;
+				else if (camPercent < 0) camPercent += 1;
 				// Smoothing is skipped when the new point is more than 0.2 behind the previous
 				// one, which lets the camera jump after the percent wraps from near 1 back to near
 				// 0 instead of sweeping backwards around the lap.
-				if (desiredListenertPoint + 0.2F > prevCamPercent) {
-					desiredListenertPoint = Mathf.Lerp(prevCamPercent, desiredListenertPoint, 5 * Time.fixedDeltaTime);
+				if (camPercent + 0.2F > prevCamPercent) {
+					camPercent = Mathf.Lerp(prevCamPercent, camPercent, 5 * Time.fixedDeltaTime);
 				}
-				prevCamPercent = desiredListenertPoint;
-				Vector3 look = (splineSampler.Evaluate(desiredListenertPoint).GetPosition() - spectateTarget).normalized * lookAtPlayerDistance;
+				prevCamPercent = camPercent;
+				Vector3 look = (splineSampler.Evaluate(camPercent).GetPosition() - spectateTarget).normalized * lookAtPlayerDistance;
 				transform.position = spectateTarget + look + lookAtPlayerYOffset * Vector3.up;
 				transform.LookAt(spectateTarget);
 			}
@@ -423,12 +420,12 @@ public class CameraFollowController : MonoBehaviour {
 				if (target != null) {
 					Vector3 orbPosition = target.position + target.TransformDirection(new Vector3(4, 2, 1));
 					Quaternion orbRotation = Quaternion.LookRotation((target.position - orbPosition).normalized, Vector3.up);
-					Vector3 ogPos = target.position + new Vector3(0, targetOffset.y, 0);
-					Vector3 followPosition = ogPos + transform.forward * offset.z + new Vector3(0, offset.y, 0);
+					Vector3 focusPosition = target.position + new Vector3(0, targetOffset.y, 0);
+					Vector3 followPosition = focusPosition + transform.forward * offset.z + new Vector3(0, offset.y, 0);
 					Quaternion followRotation =
 						Quaternion.LookRotation(
 							Vector3.Lerp(target.forward,
-								(ogPos - transform.position).normalized
+								(focusPosition - transform.position).normalized
 							, forwardLookLerp), Vector3.up);
 					orbTimer += Time.deltaTime;
 					float t = Mathf.Clamp01(orbTimer / (1.5F));
@@ -437,15 +434,15 @@ public class CameraFollowController : MonoBehaviour {
 				}
 			} else if (currentMode == CameraMode.FOLLOW) {  //regular camera mode
 				if (target != null) {
-					Vector3 ogPos = target.position + new Vector3(0, targetOffset.y, 0);
-					Vector3 followPosition = ogPos + transform.forward * offset.z + new Vector3(0, offset.y, 0);
+					Vector3 focusPosition = target.position + new Vector3(0, targetOffset.y, 0);
+					Vector3 followPosition = focusPosition + transform.forward * offset.z + new Vector3(0, offset.y, 0);
 					transform.position = Vector3.Lerp(transform.position,
 						followPosition,
 						stickiness * Time.deltaTime);
 					Quaternion followRotation =
 						Quaternion.LookRotation(
 							Vector3.Lerp(target.forward,
-								(ogPos - transform.position).normalized
+								(focusPosition - transform.position).normalized
 							, forwardLookLerp), Vector3.up);
 					float sideways = target.GetComponent<KartPhysicsController>().GetSidewaysSpeed();
 					sidewaysLerp = Mathf.Lerp(sidewaysLerp, sideways, Time.deltaTime * 8);
@@ -464,16 +461,16 @@ public class CameraFollowController : MonoBehaviour {
 					if (spectateTimer >= 8) {
 						SetSpectate();
 					}
-					Vector3 ogPos = target.GetComponent<InterpolateData>().interpolatePositionTo + new Vector3(0, targetOffset.y, 0);
+					Vector3 focusPosition = target.GetComponent<InterpolateData>().interpolatePositionTo + new Vector3(0, targetOffset.y, 0);
 					float angle = Vector3.Angle(spectateAxis, spectateAxisTo) * Mathf.Deg2Rad;
-					float atTarget = Mathf.Clamp01(spectateTimer * 0.12f) * angle;
-					Vector3 slerp = Vector3.RotateTowards(spectateAxis, spectateAxisTo, atTarget, 0f);
-					Vector3 fromTo = target.TransformDirection(slerp);
-					Vector3 followPosition = ogPos + fromTo * offset.z * 1.5f + new Vector3(0, offset.y, 0);
+					float swingAngle = Mathf.Clamp01(spectateTimer * 0.12f) * angle;
+					Vector3 swungAxis = Vector3.RotateTowards(spectateAxis, spectateAxisTo, swingAngle, 0f);
+					Vector3 worldAxis = target.TransformDirection(swungAxis);
+					Vector3 followPosition = focusPosition + worldAxis * offset.z * 1.5f + new Vector3(0, offset.y, 0);
 					transform.position = Vector3.Lerp(transform.position,
 						followPosition,
 						stickiness * Time.deltaTime);
-					Quaternion followRotation = Quaternion.LookRotation((ogPos - transform.position).normalized, Vector3.up);
+					Quaternion followRotation = Quaternion.LookRotation((focusPosition - transform.position).normalized, Vector3.up);
 
 					transform.rotation = followRotation;
 				}
@@ -491,8 +488,7 @@ public class CameraFollowController : MonoBehaviour {
 					if (targetInterpolateController == null) {
 						targetInterpolateController = target.GetComponentInChildren<MyInterpolateController>();
 					}
-					Vector3 vel = targetInterpolateController.GetPosition();
-					spectateTarget = vel;
+					spectateTarget = targetInterpolateController.GetPosition();
 					if (spectateTrackTimer > 2) {
 						//find the nearest track point and set the position;
 						float closestDist = float.MaxValue;
@@ -534,17 +530,16 @@ public class CameraFollowController : MonoBehaviour {
 					if (physicsController == null) {
 						physicsController = target.GetComponent<KartPhysicsController>();
 					}
-					Vector3 vel = targetInterpolateController.GetPosition();
-					spectateTarget = vel;
-					float desiredListenertPoint = GetSpectateTargetPercent(lapCheck.GetSplineData().GetPercent());
-					desiredListenertPoint += lookAtPlayerOffset / lapCheck.splineLength;
-					if (desiredListenertPoint > 1) desiredListenertPoint -= 1;
-					else if (desiredListenertPoint < 0) desiredListenertPoint += 1;
-					if (desiredListenertPoint + 0.2F > prevCamPercent) {
-						desiredListenertPoint = Mathf.Lerp(prevCamPercent, desiredListenertPoint, 5 * Time.fixedDeltaTime);
+					spectateTarget = targetInterpolateController.GetPosition();
+					float camPercent = GetSpectateTargetPercent(lapCheck.GetSplineData().GetPercent());
+					camPercent += lookAtPlayerOffset / lapCheck.splineLength;
+					if (camPercent > 1) camPercent -= 1;
+					else if (camPercent < 0) camPercent += 1;
+					if (camPercent + 0.2F > prevCamPercent) {
+						camPercent = Mathf.Lerp(prevCamPercent, camPercent, 5 * Time.fixedDeltaTime);
 					}
-					prevCamPercent = desiredListenertPoint;
-					Vector3 look = (splineSampler.Evaluate(desiredListenertPoint).GetPosition() - spectateTarget).normalized * lookAtPlayerDistance;
+					prevCamPercent = camPercent;
+					Vector3 look = (splineSampler.Evaluate(camPercent).GetPosition() - spectateTarget).normalized * lookAtPlayerDistance;
 					transform.position = spectateTarget + look + lookAtPlayerYOffset * Vector3.up;
 					transform.LookAt(spectateTarget);
 				}
