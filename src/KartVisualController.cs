@@ -126,12 +126,12 @@ public class KartVisualController : MonoBehaviour
             rotationFrom = rotation;
 
             // A factor of 35 per second reaches 1 at about a 35 Hz physics rate, so at common step
-            // rates rot2 snaps almost fully to the body rotation every step.
-            rot2 = Quaternion.Slerp(rot2, transform.rotation, fixedDeltaTime * 35f);
+            // rates smoothedBodyRotation snaps almost fully to the body rotation every step.
+            smoothedBodyRotation = Quaternion.Slerp(smoothedBodyRotation, transform.rotation, fixedDeltaTime * 35f);
 
-            rot = rot2;
+            bodyRotation = smoothedBodyRotation;
 
-            Quaternion worldVisualSpace = Quaternion.Inverse(visualRoot.parent.rotation) * rot;
+            Quaternion worldVisualSpace = Quaternion.Inverse(visualRoot.parent.rotation) * bodyRotation;
             Vector3 euler = worldVisualSpace.eulerAngles;
 
             // This uses Time.deltaTime, not the fixed step, so the decay of the drift-start boost
@@ -139,11 +139,11 @@ public class KartVisualController : MonoBehaviour
             minDriftAngle = Mathf.Lerp(minDriftAngle, 0, Time.deltaTime * 1.0f);
             if (driftController.IsDrifting())
             {
-                float angleTo = -Mathf.Sign(kartPhysics.GetSidewaysSpeed());
+                float leanSign = -Mathf.Sign(kartPhysics.GetSidewaysSpeed());
                 // The lean is 30 degrees per unit of sideways speed plus the decaying start boost,
                 // capped at 30. Example: sideways speed 0.5 with a boost of 7 gives min(22, 30),
                 // so 22 degrees, opposite in sign to the sideways speed.
-                yRot = Mathf.Lerp(yRot, angleTo * Mathf.Clamp(Mathf.Abs(kartPhysics.GetSidewaysSpeed()) * 30f + minDriftAngle, 0, 30), fixedDeltaTime * 5.0f);
+                yRot = Mathf.Lerp(yRot, leanSign * Mathf.Clamp(Mathf.Abs(kartPhysics.GetSidewaysSpeed()) * 30f + minDriftAngle, 0, 30), fixedDeltaTime * 5.0f);
             }
             else if (kartPhysics.IsGrounded)
             {
@@ -176,11 +176,11 @@ public class KartVisualController : MonoBehaviour
         else
         {
             rotationFrom = rotationTo;
-            rot2 = Quaternion.Slerp(rot2, transform.rotation, fixedDeltaTime * 35f);
+            smoothedBodyRotation = Quaternion.Slerp(smoothedBodyRotation, transform.rotation, fixedDeltaTime * 35f);
 
-            rot = rot2;
+            bodyRotation = smoothedBodyRotation;
 
-            Quaternion worldVisualSpace = Quaternion.Inverse(visualRoot.parent.rotation) * rot;
+            Quaternion worldVisualSpace = Quaternion.Inverse(visualRoot.parent.rotation) * bodyRotation;
             Vector3 euler = worldVisualSpace.eulerAngles;
 
             rotationTo = Quaternion.Euler(euler) * animateRotation;
@@ -191,8 +191,8 @@ public class KartVisualController : MonoBehaviour
         UpdateAnimation();
     }
 
-    Quaternion rot = Quaternion.identity;
-    Quaternion rot2 = Quaternion.identity;
+    Quaternion bodyRotation = Quaternion.identity;
+    Quaternion smoothedBodyRotation = Quaternion.identity;
 
     float animationLength = 0.6f;
     Quaternion animateRotation = Quaternion.identity;
@@ -243,12 +243,12 @@ public class KartVisualController : MonoBehaviour
             }
             else if (animationType == AnimationType.FLIP)
             {
-                float rotT = Mathf.Sin(t * Mathf.PI);
-                float rotT2 = (t + Mathf.Sin(t * Mathf.PI * 0.5f)) / 2;
+                float yawT = Mathf.Sin(t * Mathf.PI);
+                float rollT = (t + Mathf.Sin(t * Mathf.PI * 0.5f)) / 2;
 
                 // The forward roll reaches -360 degrees at t = 1. The 40-degree yaw and the
                 // 2.7-unit hop peak at mid-animation and return to 0.
-                animateRotation = Quaternion.AngleAxis(rotT * 40f, Vector3.up) * Quaternion.AngleAxis(-rotT2 * 360f, Vector3.right);
+                animateRotation = Quaternion.AngleAxis(yawT * 40f, Vector3.up) * Quaternion.AngleAxis(-rollT * 360f, Vector3.right);
 
                 float offsetT = Mathf.Sin(t * Mathf.PI);
                 animateOffset = new Vector3(0, offsetT * 2.7f, 0);
@@ -285,10 +285,10 @@ public class KartVisualController : MonoBehaviour
 
     private void UpdateTires()
     {
-        float dirChange = kartPhysics.transformRight.x * kartPhysics.velocityNormalized.x + kartPhysics.transformRight.z * kartPhysics.velocityNormalized.z;
+        float sidewaysDot = kartPhysics.transformRight.x * kartPhysics.velocityNormalized.x + kartPhysics.transformRight.z * kartPhysics.velocityNormalized.z;
         // While drifting, the front wheels counter-steer by the angle between the visual heading
         // and the velocity. The sign comes from which side of the kart the velocity points to.
-        float addedAngle = driftController.IsDrifting() ? (Vector3.Angle(visualRoot.forward, kartPhysics.velocityNormalized) * (dirChange > 0 ? -1 : 1)) : 0.0f;
+        float addedAngle = driftController.IsDrifting() ? (Vector3.Angle(visualRoot.forward, kartPhysics.velocityNormalized) * (sidewaysDot > 0 ? -1 : 1)) : 0.0f;
         // Clamped to 1.5 times maxSteeringAngle (±67.5 degrees at the default of 45) so
         // counter-steer can exceed normal lock. AI karts use their fake steering value instead of
         // player input.
@@ -299,10 +299,10 @@ public class KartVisualController : MonoBehaviour
 
         // Spin is forward speed times 120 degrees per unit per second. Example: 10 units/s at a
         // 0.02 s step gives 24 degrees per step.
-        float rotation = Vector3.Dot(kartPhysics.GetVelocity(), kartPhysics.transformForward) * Time.fixedDeltaTime * 120;
+        float spinAngle = Vector3.Dot(kartPhysics.GetVelocity(), kartPhysics.transformForward) * Time.fixedDeltaTime * 120;
         for (int i = 0; i < tireVisuals.Count; i++)
         {
-            tireVisuals[i].UpdateRotation(rotation);
+            tireVisuals[i].UpdateRotation(spinAngle);
         }
     }
 
@@ -350,10 +350,10 @@ public class KartVisualController : MonoBehaviour
                 float lerpT = landingCurve.Evaluate(timeT);
                 float sin = Mathf.Sin(lerpT * Mathf.PI * 2);
 
-                Vector3 vec = new Vector3(0.13f, 0.03f, 1.0f);
+                Vector3 squashAmount = new Vector3(0.13f, 0.03f, 1.0f);
                 // Squash stretches X by up to 13% and compresses Y by 3% along one sine cycle
                 // shaped by landingCurve. Scale is reset to one at the end.
-                visualRoot.localScale = new Vector3(1 + vec.x * sin, 1 - vec.y * sin, 1);
+                visualRoot.localScale = new Vector3(1 + squashAmount.x * sin, 1 - squashAmount.y * sin, 1);
 
                 if (landingTimer >= landingTime)
                 {
@@ -411,14 +411,14 @@ public class KartVisualController : MonoBehaviour
         FakeSuspensionController bl = fakeSuspensionControllers[2];
         FakeSuspensionController br = fakeSuspensionControllers[3];
 
-        Vector3 right = fr.GetPosition() - br.GetPosition();
-        Vector3 backward = fl.GetPosition() - bl.GetPosition();
+        Vector3 rightEdge = fr.GetPosition() - br.GetPosition();
+        Vector3 leftEdge = fl.GetPosition() - bl.GetPosition();
 
-        Vector3 left = fl.GetPosition() - fr.GetPosition();
-        Vector3 forward = bl.GetPosition() - br.GetPosition();
+        Vector3 frontEdge = fl.GetPosition() - fr.GetPosition();
+        Vector3 backEdge = bl.GetPosition() - br.GetPosition();
 
-        Vector3 meanForward = (right + backward).normalized;
-        Vector3 meanRight = (left + forward).normalized * -1;
+        Vector3 meanForward = (rightEdge + leftEdge).normalized;
+        Vector3 meanRight = (frontEdge + backEdge).normalized * -1;
 
         return Vector3.Cross(meanForward, meanRight);
     }
@@ -430,13 +430,13 @@ public class KartVisualController : MonoBehaviour
         FakeSuspensionController bl = fakeSuspensionControllers[2];
         FakeSuspensionController br = fakeSuspensionControllers[3];
 
-        Vector3 right = fr.GetPosition() - br.GetPosition();
-        Vector3 backward = fl.GetPosition() - bl.GetPosition();
-        Vector3 left = fl.GetPosition() - fr.GetPosition();
-        Vector3 forward = bl.GetPosition() - br.GetPosition();
+        Vector3 rightEdge = fr.GetPosition() - br.GetPosition();
+        Vector3 leftEdge = fl.GetPosition() - bl.GetPosition();
+        Vector3 frontEdge = fl.GetPosition() - fr.GetPosition();
+        Vector3 backEdge = bl.GetPosition() - br.GetPosition();
 
-        Vector3 meanForward = (right + backward).normalized;
-        Vector3 meanRight = (left + forward).normalized * -1;
+        Vector3 meanForward = (rightEdge + leftEdge).normalized;
+        Vector3 meanRight = (frontEdge + backEdge).normalized * -1;
 
         Vector3 up = Vector3.Cross(meanRight, meanForward);
 
