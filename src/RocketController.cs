@@ -51,7 +51,7 @@ public class RocketController : BaseSpawnable
     
     // Search
     private Vector3 lockOffset = Vector3.zero;
-    private float previousValue = 0.0f;
+    private float trackPercent = 0.0f;
     private float maxPercent;
     private float splineTimer = 0.0f;
 
@@ -151,40 +151,40 @@ public class RocketController : BaseSpawnable
     }
 
     private void FollowTrackSpline() {
-        float nextValue;
+        float windowEndPercent;
         
         
         MySplineResult lockPoint;
         if (onShortcut) {
             // Advances a window of maxDistance units along the shortcut; past its end the rocket
             // rejoins the main spline at the shortcut's endPercent.
-            nextValue = previousValue + maxDistance / shortcut.sampler.SplineLength;
-            if (nextValue > 1.0f) {
+            windowEndPercent = trackPercent + maxDistance / shortcut.sampler.SplineLength;
+            if (windowEndPercent > 1.0f) {
                 onShortcut = false;
-                previousValue = shortcut.endPercent;
+                trackPercent = shortcut.endPercent;
                 lockPoint = splineSampler.Project(transform.position + transform.forward * 15.0f, 0.0f, 1.0f
                     , true);
             }
             else {
-                lockPoint = shortcut.sampler.Project(transform.position + transform.forward * 15.0f, previousValue,
-                    Mathf.Clamp01(nextValue), true);
+                lockPoint = shortcut.sampler.Project(transform.position + transform.forward * 15.0f, trackPercent,
+                    Mathf.Clamp01(windowEndPercent), true);
             }
         }
         else {
-            nextValue = previousValue + maxDistance / splineLength;
+            windowEndPercent = trackPercent + maxDistance / splineLength;
             // Past the lap end the window restarts at 0, so the rocket wraps onto the next lap.
-            if (nextValue > 1.0f) {
+            if (windowEndPercent > 1.0f) {
 
-                previousValue = 0.0f;
-                nextValue = previousValue + maxDistance / splineLength;
+                trackPercent = 0.0f;
+                windowEndPercent = trackPercent + maxDistance / splineLength;
             }
-            lockPoint = splineSampler.Project(transform.position + transform.forward * 15.0f, previousValue,
-                Mathf.Clamp01(nextValue), true);
+            lockPoint = splineSampler.Project(transform.position + transform.forward * 15.0f, trackPercent,
+                Mathf.Clamp01(windowEndPercent), true);
         }
 
-        // previousValue only moves forward, so the rocket never aims back down the track.
-        if (lockPoint.GetPercent() > previousValue) {
-            previousValue = (float)lockPoint.GetPercent();
+        // trackPercent only moves forward, so the rocket never aims back down the track.
+        if (lockPoint.GetPercent() > trackPercent) {
+            trackPercent = lockPoint.GetPercent();
             
             aimPositionSpline = lockPoint.GetPosition() + lockPoint.GetDirection() * 15.0f + Vector3.up * yOffset;
         }
@@ -197,16 +197,16 @@ public class RocketController : BaseSpawnable
         Vector3 toTarget = (aimPositionSpline - transform.position);
         // Sideways pull is proportional to lateral offset; vertical pull is stronger upward (10 +
         // 4 = 14 per unit) than downward (10 - 4 = 6).
-        float localForwardVel = Vector3.Dot(transform.right, toTarget) * 30.0f;
-        float forwardVel = Mathf.Abs(toTarget.y) * (10 + Mathf.Sign(toTarget.y) * 4);
+        float sidewaysPull = Vector3.Dot(transform.right, toTarget) * 30.0f;
+        float verticalPull = Mathf.Abs(toTarget.y) * (10 + Mathf.Sign(toTarget.y) * 4);
         toTarget.Normalize();
 
         accelerationTimer += Time.fixedDeltaTime;
         // Thrust ramps from 25% to full over about 1.9 s (0.25 + t / 2.5 reaches 1 at t = 1.875).
         float accelerationScaling = Mathf.Clamp01(0.25f + accelerationTimer / 2.5f);
         velocity += toTarget * acceleration * accelerationScaling * Time.fixedDeltaTime 
-                    + Vector3.up * forwardVel  * Time.fixedDeltaTime
-                    + transform.right * localForwardVel * accelerationScaling * Time.fixedDeltaTime;
+                    + Vector3.up * verticalPull  * Time.fixedDeltaTime
+                    + transform.right * sidewaysPull * accelerationScaling * Time.fixedDeltaTime;
         searchTimer += Time.fixedDeltaTime;
         minLockOnTimer += Time.fixedDeltaTime;
         transform.position += velocity*Time.fixedDeltaTime;
@@ -272,24 +272,22 @@ public class RocketController : BaseSpawnable
                     // Speed is chosen to cover the remaining distance by minExplodeTime plus the
                     // target's speed; the 0.1 floor keeps the divisor positive. Example: 10 units
                     // with 0.4 s left and target at 20 gives 10 / 0.5 + 20 = 40.
-                    float currentSpeed = Mathf.Max(0.1f, minExplodeTime - explodeTimer + 0.1f);
-                    float speed = (distance / currentSpeed) + targetSpeed;
+                    float timeLeft = Mathf.Max(0.1f, minExplodeTime - explodeTimer + 0.1f);
+                    float chaseSpeed = (distance / timeLeft) + targetSpeed;
 
-                    Vector3 lockedPos = targetPosition;
-
-                    Vector3 toLockedPos = (lockedPos - transform.position).normalized * speed;
+                    Vector3 toLockedPos = (targetPosition - transform.position).normalized * chaseSpeed;
 
                     // Turn rate grows with distance relative to lockDist and ramps in over the
                     // first 0.5 s of lock.
                     float turnSpeed = (distance / lockDist * 20 + 7) * Mathf.Clamp01(explodeTimer / 0.5f);
                     Vector3 lockedDir = lerpFinished ? toLockedPos.normalized : Vector3.Slerp(velocity, toLockedPos, Time.fixedDeltaTime * turnSpeed).normalized;
 
-                    float vel = Mathf.Lerp(velocity.magnitude, speed, Time.fixedDeltaTime * 10 * Mathf.Clamp01(explodeTimer/ 0.5f));
+                    float smoothedSpeed = Mathf.Lerp(velocity.magnitude, chaseSpeed, Time.fixedDeltaTime * 10 * Mathf.Clamp01(explodeTimer/ 0.5f));
                     if (waiting) {
                         velocity = toLockedPos;
                     }
                     else {
-                        velocity = lockedDir * vel;
+                        velocity = lockedDir * smoothedSpeed;
                     }
 
                     // Within 10 degrees of the target direction, turning stops and the rocket
@@ -301,7 +299,7 @@ public class RocketController : BaseSpawnable
                     transform.position += velocity * Time.fixedDeltaTime;
                     transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(velocity), Time.fixedDeltaTime * 5);
 
-                    Debug.DrawLine(transform.position, lockedPos, Color.cyan);
+                    Debug.DrawLine(transform.position, targetPosition, Color.cyan);
                 }
                 
                 Debug.DrawLine(transform.position, targetPosition, Color.red);
@@ -347,24 +345,24 @@ public class RocketController : BaseSpawnable
                 continue;
             
             // Check player spline
-            float clientValue = kart.GetComponent<LapCheck>().GetSplineData().GetPercent();
+            float clientPercent = kart.GetComponent<LapCheck>().GetSplineData().GetPercent();
             // Rival accepted only if the rocket's track percent is within maxPercent (50 units) of
             // the rival's, with the window wrapped across the lap start.
-            float clientMaxVal = clientValue + maxPercent;
+            float clientMaxVal = clientPercent + maxPercent;
             if (clientMaxVal > 1.0f)
                 clientMaxVal--;
-            float clientMinVal = clientValue - maxPercent;
+            float clientMinVal = clientPercent - maxPercent;
             if (clientMinVal < 0)
                 clientMinVal++;
             
             if (!(clientMaxVal > clientMinVal)) {
                 // range wraps around the lap start
-                if (previousValue > clientMaxVal && previousValue < clientMinVal) {
+                if (trackPercent > clientMaxVal && trackPercent < clientMinVal) {
                     continue;
                 }
             }
             else {
-                if (previousValue > clientMaxVal || previousValue < clientMinVal) {
+                if (trackPercent > clientMaxVal || trackPercent < clientMinVal) {
                     continue;
                 }
             }
@@ -407,9 +405,9 @@ public class RocketController : BaseSpawnable
             UIController.Instance.targetLockController.HideTargetLock();
         }
 
-        Vector3 proj = Vector3.Project(velocity, transform.forward);
+        Vector3 forwardVelocity = Vector3.Project(velocity, transform.forward);
         spline = new QuadraticSpline(transform.position,
-           transform.position + proj, 
+           transform.position + forwardVelocity, 
             target.position);
         // hitTime is in server time, so all clients derive the same remaining time, clamped to
         // 0..lockTime.
@@ -481,7 +479,7 @@ public class RocketController : BaseSpawnable
             lockPoint = splineSampler.Project(transform.position + transform.forward * 20.0f, 0,
                 1.0f, true);
         }
-        previousValue = (float)lockPoint.GetPercent();
+        trackPercent = lockPoint.GetPercent();
         aimPositionSpline = lockPoint.GetPosition() + lockPoint.GetDirection() * 20.0f + Vector3.up * yOffset;
         velocity = transform.forward * speed * 0.8f;
     }
