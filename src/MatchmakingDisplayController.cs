@@ -123,7 +123,7 @@ public class MatchmakingDisplayController : MonoSingleton<MatchmakingDisplayCont
 
     public void SpawnCharacter(Player player)
     {
-        Vector3 squaching = new Vector3(1.5f, 0.7f, 1.5f);
+        Vector3 squashScale = new Vector3(1.5f, 0.7f, 1.5f);
 
         // The player takes the first free slot. If every slot is taken, the player is not shown.
         for (int i = 0; i < spawnPoints.Count; i++)
@@ -156,8 +156,8 @@ public class MatchmakingDisplayController : MonoSingleton<MatchmakingDisplayCont
                 tempCharacter.transform.localPosition += new Vector3(0.0f, 30.0f, 0.0f);
                 tempCharacter.transform.localScale = new Vector3(0.7f, 1.5f, 0.7f);
                 pointHandler.MoveTo(tempCharacter, Vector3.up, 0.2f, EasingType.LINEAR)
-                            .ScaleTo(tempCharacter, squaching, 0.1f, EasingType.SINE_OUT)
-                            .ScaleTo(tempCharacter, squaching, Vector3.one, 0.2f, EasingType.SINE_IN);
+                            .ScaleTo(tempCharacter, squashScale, 0.1f, EasingType.SINE_OUT)
+                            .ScaleTo(tempCharacter, squashScale, Vector3.one, 0.2f, EasingType.SINE_IN);
                 // Waits 0.2s, the length of the fall, then bounces from up to down in 0.1s and
                 // settles at zero in 0.2s.
                 pointHandler.Delay(0.2f)
@@ -185,7 +185,7 @@ public class MatchmakingDisplayController : MonoSingleton<MatchmakingDisplayCont
 
     public void RemoveCharacter(Player player)
     {
-        Vector3 squaching = new Vector3(2.0f, 0.5f, 2.0f);
+        Vector3 squashScale = new Vector3(2.0f, 0.5f, 2.0f);
         // There is no break, so a player held in several slots is cleared from all of them.
         for (int i = 0; i < players.Count; i++)
         {
@@ -206,8 +206,8 @@ public class MatchmakingDisplayController : MonoSingleton<MatchmakingDisplayCont
                 // Squashes flat in 0.15s and then stretches thin in 0.2s. At the same time it dips
                 // 1.5 down, rises to 6 and then to 50, and the object is destroyed after about
                 // 0.65s.
-                pointHandler.ScaleTo(tempCharacter, squaching, 0.15f, EasingType.SINE_OUT)
-                            .ScaleTo(tempCharacter, squaching, new Vector3(0.3f, 3.0f, 0.3f), 0.2f, EasingType.SINE_IN);
+                pointHandler.ScaleTo(tempCharacter, squashScale, 0.15f, EasingType.SINE_OUT)
+                            .ScaleTo(tempCharacter, squashScale, new Vector3(0.3f, 3.0f, 0.3f), 0.2f, EasingType.SINE_IN);
                 pointHandler.MoveTo(tempCharacter, new Vector3(0, -1.5f ,0), 0.15f, EasingType.SINE_OUT)
                             .MoveTo(tempCharacter, new Vector3(0, -1.5f ,0), new Vector3(0, 6.0f ,0), 0.2f, EasingType.SINE_IN)
                             .MoveTo(tempCharacter, new Vector3(0, 6.0f ,0), new Vector3(0, 50.0f ,0), 0.3f, EasingType.LINEAR)

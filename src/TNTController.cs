@@ -70,10 +70,10 @@ public class TNTController : BaseSpawnable
             transform.position = hit.point;
             
             // Orient to floor normal vector
-            Vector3 right = Vector3.Cross(transform.right, hit.normal);
+            Vector3 groundForward = Vector3.Cross(transform.right, hit.normal);
             // Yaw is the kart's heading plus 160 to 200 degrees, facing the bomb roughly
             // backwards.
-            transform.rotation = Quaternion.LookRotation(right, hit.normal)
+            transform.rotation = Quaternion.LookRotation(groundForward, hit.normal)
                                  * Quaternion.Euler(new Vector3(0, player.Kart.transform.eulerAngles.y + UnityEngine.Random.Range(160, 200), 0));
         }
 
