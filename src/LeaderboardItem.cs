@@ -23,7 +23,7 @@ public class LeaderboardItem : MonoBehaviour
         // Lap times are read from Metadata.LapTimes in the metadata JSON and joined with commas.
         this.laps.text = string.IsNullOrEmpty(data.Metadata)
             ? ""
-            : string.Join(", ", data.MetadataJson.GetValue<Newtonsoft.Json.Linq.JObject>("Metadata").GetValue<Newtonsoft.Json.Linq.JArray>("LapTimes").Select(time => time.ToString()).ToArray());
+            : string.Join(", ", data.MetadataJson.GetValue<Newtonsoft.Json.Linq.JObject>("Metadata").GetValue<Newtonsoft.Json.Linq.JArray>("LapTimes").Select(lapTime => lapTime.ToString()).ToArray());
     }
 
     public void SetInfo(User user, int position)

@@ -19,20 +19,20 @@ public class UnityThreadDispatcher : MonoSingleton<UnityThreadDispatcher>
         }
     }
 
-    public void AddAction( Action a )
+    public void AddAction( Action action )
     {
         lock (this.actions)
         {
-            this.actions.Enqueue(a);
+            this.actions.Enqueue(action);
         }
     }
 
     /// <summary>
     /// Safe to call from any thread, because AddAction takes the same lock that Update uses.
     /// </summary>
-    public static void RunOnMainThread( Action a )
+    public static void RunOnMainThread( Action action )
     {
-        UnityThreadDispatcher.Instance.AddAction(a);
+        UnityThreadDispatcher.Instance.AddAction(action);
     }
 
     public static void Log( string msg )

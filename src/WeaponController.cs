@@ -44,14 +44,14 @@ public class WeaponController : MonoBehaviour
 		WeaponManager.OnWeaponResponse -= OnWeaponResponse;
 	}
 
-	void OnWeaponResponse(string weapon, uint client)
+	void OnWeaponResponse(string weaponID, uint clientID)
 	{
 		// The broadcast reaches every car; only the local car whose player ID matches the granted
 		// client takes the item.
-		if (client == multiplayerCar.Player.ID && multiplayerCar.Player.IsLocal)
+		if (clientID == multiplayerCar.Player.ID && multiplayerCar.Player.IsLocal)
 		{
-			Debug.Log("receive item from server: " + client + ":" + multiplayerCar.Player.ID + " is local:" + multiplayerCar.Player.IsLocal);
-			ReceiveItem(weapon);
+			Debug.Log("receive item from server: " + clientID + ":" + multiplayerCar.Player.ID + " is local:" + multiplayerCar.Player.IsLocal);
+			ReceiveItem(weaponID);
 		}
 	}
 
@@ -64,8 +64,8 @@ public class WeaponController : MonoBehaviour
 	{
 		foreach (PlayerItem playerItem in multiplayerCar.Player.PlayerItems.Values)
 		{
-			var obj = playerItem.GameObject;
-			if (obj != null && obj.GetComponent<OverchargeController>() != null)
+			var itemObject = playerItem.GameObject;
+			if (itemObject != null && itemObject.GetComponent<OverchargeController>() != null)
 			{
 				return true;
 			}
