@@ -15,7 +15,7 @@ public class GravityTrigger : MonoBehaviour
 
         if (settings != null)
         {
-            LerpToMultiplier();
+            ApplyMultiplier();
         }
     }
 
@@ -25,17 +25,17 @@ public class GravityTrigger : MonoBehaviour
 
         if (settings != null)
         {
-            LerpToDefault();
+            ApplyDefault();
         }
     }
 
-    void LerpToMultiplier()
+    void ApplyMultiplier()
     {
         settings.gravityMultiplier = gravityMultiplier;
     }
 
 
-    void LerpToDefault()
+    void ApplyDefault()
     {
         settings.gravityMultiplier = 1;
     }
