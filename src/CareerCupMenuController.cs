@@ -116,13 +116,13 @@ public class CareerCupMenuController : MonoBehaviour
             CareerCupDef currentCup = cups[i];
             
             // Indexes the list directly, not currentCup; same cup since i is shared.
-            int attemptsneeded = LevelManager.Instance.CareerCups[i].careerLevelDefs.Count;
+            int raceCount = LevelManager.Instance.CareerCups[i].careerLevelDefs.Count;
             int cupMedalCount;
 
-            // attemptsRemaining is the cup's total medal count that the call outputs minus the
+            // medalsRemaining is the cup's total medal count that the call outputs minus the
             // collected medals it returns, e.g. 9 in total and 4 collected gives 5.
             int currentMedalCount = RaceGoalManager.Instance.GetCupCollectedMedals(i, out cupMedalCount);
-            int attemptsRemaining = cupMedalCount - currentMedalCount;
+            int medalsRemaining = cupMedalCount - currentMedalCount;
             Sprite levelImage  = null;
             for (int j = 0; j < levels.Count; j++)
             {
@@ -134,7 +134,7 @@ public class CareerCupMenuController : MonoBehaviour
                 }
             }
 
-            newObject.GetComponent<CupButtonController>().Set(currentCup.cupName, currentCup.cupHeader, currentMedalCount, attemptsRemaining, attemptsneeded, levelImage, currentCup.trophySprite);
+            newObject.GetComponent<CupButtonController>().Set(currentCup.cupName, currentCup.cupHeader, currentMedalCount, medalsRemaining, raceCount, levelImage, currentCup.trophySprite);
 
             if (trophies >= currentCup.requiredTrophies)
             {
@@ -165,10 +165,10 @@ public class CareerCupMenuController : MonoBehaviour
             if (i == 0)
             {
                 //get the color from normal state
-                AnimatedButton butt = newObject.GetComponent<AnimatedButton>();
+                AnimatedButton firstButton = newObject.GetComponent<AnimatedButton>();
                 // The first button's normal color, as set in its prefab, becomes the highlight
                 // color for the selected cup.
-                selectedButtonColor = butt.normalState.color;
+                selectedButtonColor = firstButton.normalState.color;
             }
         }
 
