@@ -78,26 +78,26 @@ public class CareerLevelsMenuController : MonoBehaviour
 	/// </summary>
 	private void ClearContents()
 	{
-		List<GameObject> a = new List<GameObject>();
+		List<GameObject> oldChildren = new List<GameObject>();
 
 		for (int i = 0; i < buttonRoot.childCount; i++)
 		{
-			a.Add(buttonRoot.GetChild(i).gameObject);
+			oldChildren.Add(buttonRoot.GetChild(i).gameObject);
 		}
 
 		for (int i = 0; i < linesRoot.childCount; i++)
 		{
-			a.Add(linesRoot.GetChild(i).gameObject);
+			oldChildren.Add(linesRoot.GetChild(i).gameObject);
 		}
 
 		for (int i = 0; i < cornerNodesRoot.childCount; i++)
 		{
-			a.Add(cornerNodesRoot.GetChild(i).gameObject);
+			oldChildren.Add(cornerNodesRoot.GetChild(i).gameObject);
 		}
 
-		for (int i = 0; i < a.Count; i++)
+		for (int i = 0; i < oldChildren.Count; i++)
 		{
-			Destroy(a[i]);
+			Destroy(oldChildren[i]);
 		}
 	}
 
@@ -154,15 +154,15 @@ public class CareerLevelsMenuController : MonoBehaviour
 			// someone's child, nothing is drawn.
 			if(!foundroot)
 			{
-				bool parent = true;
+				bool isRoot = true;
 				for (int j = 0; j < careerCup.nodeDatas.Count; j++) 
 				{
 					if (careerCup.nodeDatas[j].childNodeIndices.Contains(i)) {
-						parent = false;
+						isRoot = false;
 						break;
 					}
 				}
-				if (parent) {
+				if (isRoot) {
 					rootNode = careerCup.nodeDatas[i];
 					foundroot = true;
 				}
@@ -198,8 +198,8 @@ public class CareerLevelsMenuController : MonoBehaviour
 			btn.GetComponent<RectTransform> ().anchoredPosition = node.position;
 			btn.GetComponent<RectTransform> ().localScale = Vector3.one;
 
-			CareerButtonHelper btnh = btn.GetComponent<CareerButtonHelper> ();
-			btnh.levelIndexInCup = node.levelNodeIndex;
+			CareerButtonHelper buttonHelper = btn.GetComponent<CareerButtonHelper> ();
+			buttonHelper.levelIndexInCup = node.levelNodeIndex;
 
 			CareerLevelDef level = careerCup.careerLevelDefs [node.levelNodeIndex];
 			TrackDef track = MonoSingleton<LevelManager>.Instance.GetLevel (level.trackID);
@@ -209,16 +209,16 @@ public class CareerLevelsMenuController : MonoBehaviour
 
 			var goalStates = MonoSingleton<RaceGoalManager>.Instance.GetGoalStates(cupIndex, indexInCup);
 
-			string num;
+			string raceNumber;
 			// Pads to two digits: overall index 0 shows "01", index 8 shows "09", index 9 shows
 			// "10".
 			if (levelNumberOverall < 9) {
-				num = "0"+(levelNumberOverall + 1).ToString ();
+				raceNumber = "0"+(levelNumberOverall + 1).ToString ();
 			}
 			else {
-				num = (levelNumberOverall + 1).ToString ();
+				raceNumber = (levelNumberOverall + 1).ToString ();
 			}
-			btnh.SetData(num, -1, level.medalRequirement, locked, goalStates);
+			buttonHelper.SetData(raceNumber, -1, level.medalRequirement, locked, goalStates);
 
 			if (!locked) 
 			{
@@ -245,22 +245,22 @@ public class CareerLevelsMenuController : MonoBehaviour
 			btn.GetComponent<RectTransform> ().anchoredPosition = node.position;
 			btn.GetComponent<RectTransform> ().localScale = Vector3.one;
 
-			CareerLockHelper btnh = btn.GetComponent<CareerLockHelper>();
+			CareerLockHelper lockHelper = btn.GetComponent<CareerLockHelper>();
 
 			// Under an already locked path the lock shows no medal count; only the first unmet
 			// lock on an open path shows "collected / required".
 			if (locked) 
 			{
-				btnh.Lock (false, 0, 0);
+				lockHelper.Lock (false, 0, 0);
 			} 
 			else if (collectedCupMedals < node.lockRequiredMedals) 
 			{
-				btnh.Lock (true, collectedCupMedals, node.lockRequiredMedals);
+				lockHelper.Lock (true, collectedCupMedals, node.lockRequiredMedals);
 				locked = true;
 			} 
 			else 
 			{
-				btnh.Unlock ();
+				lockHelper.Unlock ();
 			}
 		} else if (node.type == NodeType.REWARD) 
 		{
@@ -269,19 +269,19 @@ public class CareerLevelsMenuController : MonoBehaviour
 			btn.GetComponent<RectTransform> ().anchoredPosition = node.position;
 			btn.GetComponent<RectTransform> ().localScale = Vector3.one;
 
-			CareerRewardButtonHelper btnh = btn.GetComponent<CareerRewardButtonHelper>();
+			CareerRewardButtonHelper rewardHelper = btn.GetComponent<CareerRewardButtonHelper>();
 
 			if (locked) 
 			{
-				btnh.SetState (CareerChestVisualState.LOCKED, node.rewardID);
+				rewardHelper.SetState (CareerChestVisualState.LOCKED, node.rewardID);
 			} 
 			else if (User.Me.ClaimedChests != null && User.Me.ClaimedChests.Contains(node.rewardID)) 
 			{
-				btnh.SetState (CareerChestVisualState.CLAIMED, node.rewardID);
+				rewardHelper.SetState (CareerChestVisualState.CLAIMED, node.rewardID);
 			} 
 			else 
 			{
-				btnh.SetState (CareerChestVisualState.CLAIMABLE, node.rewardID);
+				rewardHelper.SetState (CareerChestVisualState.CLAIMABLE, node.rewardID);
 			}
 		} 
 		else 
@@ -307,21 +307,21 @@ public class CareerLevelsMenuController : MonoBehaviour
 	/// </summary>
 	void SetNodeLine(NodeData a, NodeData b, bool locked) 
 	{
-		GameObject recttran = new GameObject ("imageRect", typeof(RectTransform));
-		recttran.transform.SetParent (linesRoot, false);
-		Vector3 a1 = a.position;
-		Vector3 b1 = b.position;
-		Vector3 a2 = linesRoot.TransformPoint (a1);
-		Vector3 b2 = linesRoot.TransformPoint (b1);
+		GameObject lineObject = new GameObject ("imageRect", typeof(RectTransform));
+		lineObject.transform.SetParent (linesRoot, false);
+		Vector3 localA = a.position;
+		Vector3 localB = b.position;
+		Vector3 worldA = linesRoot.TransformPoint (localA);
+		Vector3 worldB = linesRoot.TransformPoint (localB);
 
-		Color c = locked ? Color.gray : Color.white;
+		Color lineColor = locked ? Color.gray : Color.white;
 
-		recttran.GetComponent<RectTransform> ().sizeDelta = new Vector2 (Mathf.Abs (a1.x - b1.x) + 50f, Mathf.Abs (a1.y - b1.y) + 50f);
-		recttran.GetComponent<RectTransform> ().position = a2 + (0.5f * (b2 - a2));
+		lineObject.GetComponent<RectTransform> ().sizeDelta = new Vector2 (Mathf.Abs (localA.x - localB.x) + 50f, Mathf.Abs (localA.y - localB.y) + 50f);
+		lineObject.GetComponent<RectTransform> ().position = worldA + (0.5f * (worldB - worldA));
 
-		CareerCupLineImage image = recttran.AddComponent<CareerCupLineImage> ();
+		CareerCupLineImage image = lineObject.AddComponent<CareerCupLineImage> ();
 
-		image.SetPoints (a2, b2, lineSprite, c);
+		image.SetPoints (worldA, worldB, lineSprite, lineColor);
 	}
 
 	private void SelectButton(int buttonIndex)
