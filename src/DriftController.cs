@@ -90,23 +90,23 @@ public class DriftController : MonoBehaviour
     /// on a falling edge. These events are invoked without a null check, so a listener must be
     /// attached.
     /// </summary>
-    public void HandleGhostDrift(bool drifting)
+    public void HandleGhostDrift(bool ghostDrifting)
     {
-        if(!oldGhostDrifting && drifting)
+        if(!oldGhostDrifting && ghostDrifting)
         {
             OnDriftStart();
         }
-        else if(drifting)
+        else if(ghostDrifting)
         {
             float driftSpeed = Mathf.Abs(GetComponent<KartPhysicsController>().GetSidewaysSpeed());
             OnDriftStay(driftSpeed);
         }
-        else if(oldGhostDrifting && !drifting)
+        else if(oldGhostDrifting && !ghostDrifting)
         {
             OnDriftEnd(true);
         }
 
-        oldGhostDrifting = drifting;
+        oldGhostDrifting = ghostDrifting;
     }
 
     /// <summary>
