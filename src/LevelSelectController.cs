@@ -28,10 +28,10 @@ public class LevelSelectController : MonoBehaviour
 
         foreach (TrackDef level in MonoSingleton<LevelManager>.Instance.Levels)
         {
-            GameObject tmp = Instantiate(this.levelButtonPrefab);
-            tmp.transform.SetParent(this.buttonRoot, false);
+            GameObject buttonObject = Instantiate(this.levelButtonPrefab);
+            buttonObject.transform.SetParent(this.buttonRoot, false);
 
-            LevelButton button = tmp.GetComponent<LevelButton>();
+            LevelButton button = buttonObject.GetComponent<LevelButton>();
 
             button.trackName.text = level.friendlyName.ToUpper();
             button.trackImage.sprite = level.trackImage;

@@ -32,34 +32,34 @@ public class OptionsMenuController : MonoBehaviour
 	private void CreateSettingCategory(string category)
 	{
 		List<Setting> settingsOfCategory = MonoSingleton<SettingsManager>.Instance.GetSettingsOfCategory(category);
-		List<GameObject> list = new List<GameObject>();
+		List<GameObject> categoryItems = new List<GameObject>();
 		for (int i = 0; i < settingsOfCategory.Count; i++)
 		{
-			GameObject gameObject = null;
+			GameObject settingItem = null;
 			if (settingsOfCategory[i].Type == Setting.SettingType.TOGGLE)
 			{
-				gameObject = UnityEngine.Object.Instantiate<GameObject>(this.togglePrefab);
+				settingItem = UnityEngine.Object.Instantiate<GameObject>(this.togglePrefab);
 			}
 			if (settingsOfCategory[i].Type == Setting.SettingType.SLIDER)
 			{
-				gameObject = UnityEngine.Object.Instantiate<GameObject>(this.sliderPrefab);
+				settingItem = UnityEngine.Object.Instantiate<GameObject>(this.sliderPrefab);
 			}
 			if (settingsOfCategory[i].Type == Setting.SettingType.SELECTION)
 			{
-				gameObject = UnityEngine.Object.Instantiate<GameObject>(this.selectionPrefab);
+				settingItem = UnityEngine.Object.Instantiate<GameObject>(this.selectionPrefab);
 			}
 			// False keeps the prefab's local layout rather than its world position under the new
 			// parent.
-			gameObject.transform.SetParent(this.contentRoot, false);
-			gameObject.GetComponent<SettingsItemController>().InitItem(settingsOfCategory[i]);
-			list.Add(gameObject);
+			settingItem.transform.SetParent(this.contentRoot, false);
+			settingItem.GetComponent<SettingsItemController>().InitItem(settingsOfCategory[i]);
+			categoryItems.Add(settingItem);
 			// Rows and containers are both tracked so the next enable removes them.
-			this.clearItems.Add(gameObject);
+			this.clearItems.Add(settingItem);
 		}
-		GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(this.categoryContainerPrefab);
-		gameObject2.transform.SetParent(this.contentRoot, false);
-		gameObject2.GetComponent<SlotContainer>().SetContent(category, list);
-		this.clearItems.Add(gameObject2);
+		GameObject categoryContainer = UnityEngine.Object.Instantiate<GameObject>(this.categoryContainerPrefab);
+		categoryContainer.transform.SetParent(this.contentRoot, false);
+		categoryContainer.GetComponent<SlotContainer>().SetContent(category, categoryItems);
+		this.clearItems.Add(categoryContainer);
 	}
 
 	public GameObject categoryContainerPrefab;
