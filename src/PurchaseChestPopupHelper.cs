@@ -28,13 +28,13 @@ public class PurchaseChestPopupHelper : MonoBehaviour
 
         // Only the first reward's typeInfo picks the chest, so the item must reference a single
         // chest type.
-        var json = visuals.rewards[0].typeInfo; //**** this get checktype from editorObject. IF not multiple types or bundles in same box, this will work/
+        var chestTypeName = visuals.rewards[0].typeInfo; //**** this get checktype from editorObject. IF not multiple types or bundles in same box, this will work/
         var chestTypesArray = MonoSingleton<Shared>.Instance.Data.GetValue<JArray>("ChestTypes");
 
         JObject chestSpecs = null;
         foreach (JObject chestType in chestTypesArray)
         {
-            if (chestType.GetValue<string>("Name") == json)
+            if (chestType.GetValue<string>("Name") == chestTypeName)
             {
                 chestSpecs = chestType;
                 break;
@@ -43,7 +43,7 @@ public class PurchaseChestPopupHelper : MonoBehaviour
 
         if (chestSpecs == null)
         {
-            Debug.LogError("chest specs not found" + json + "itemID: " + visuals.itemID);
+            Debug.LogError("chest specs not found" + chestTypeName + "itemID: " + visuals.itemID);
             return;
         }
         // Rebuilt on every SetData so repeated opens do not accumulate totals.
