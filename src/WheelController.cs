@@ -53,7 +53,7 @@ public class WheelController : MonoBehaviour
 
     KartPhysicsController kartPhysics;
 
-    private RaycastHit uHit;
+    private RaycastHit unityHit;
     private Collider cachedCollider;
     private SurfaceData cachedSurfaceData;
 
@@ -104,11 +104,11 @@ public class WheelController : MonoBehaviour
             // intersects the plane of its last hit, and an airborne one reports no hit.
             if ((Time.frameCount + raycastDistribution) % raycastInterval == 0)
             {
-                hit = Physics.Raycast(new Ray(start, dir), out uHit, length + radius, layerMask);
+                hit = Physics.Raycast(new Ray(start, dir), out unityHit, length + radius, layerMask);
 
-                wheelData.hitInfo.point = uHit.point;
-                wheelData.hitInfo.distance = uHit.distance;
-                wheelData.hitInfo.normal = uHit.normal;
+                wheelData.hitInfo.point = unityHit.point;
+                wheelData.hitInfo.distance = unityHit.distance;
+                wheelData.hitInfo.normal = unityHit.normal;
                 wheelData.hitInfo.triangle = null;
             }
             else if(wheelData.grounded)
@@ -130,12 +130,12 @@ public class WheelController : MonoBehaviour
         {
             // Dynamic surfaces are checked with Unity physics first, and only where the collision
             // tree marks the node as having them. The static tree is used otherwise.
-            if(OptimizedRaycast.Raycast.triangleContainer.NodeHasDynamicSurfaces(start) && Physics.Raycast(start, dir, out uHit, length + radius, dynamicMask))
+            if(OptimizedRaycast.Raycast.triangleContainer.NodeHasDynamicSurfaces(start) && Physics.Raycast(start, dir, out unityHit, length + radius, dynamicMask))
             {
                 hit = true;
-                wheelData.hitInfo.point = uHit.point;
-                wheelData.hitInfo.distance = uHit.distance;
-                wheelData.hitInfo.normal = uHit.normal;
+                wheelData.hitInfo.point = unityHit.point;
+                wheelData.hitInfo.distance = unityHit.distance;
+                wheelData.hitInfo.normal = unityHit.normal;
                 wheelData.hitInfo.triangle = null;
 
                 isDynamicSurface = true;
@@ -177,14 +177,14 @@ public class WheelController : MonoBehaviour
             {
                 // The SurfaceData lookup is cached per collider so GetComponent runs only when the
                 // hit collider changes.
-                if(cachedCollider == uHit.collider)
+                if(cachedCollider == unityHit.collider)
                 {
                     surfData = cachedSurfaceData;
                 }
                 else
                 {
-                    cachedCollider = uHit.collider;
-                    cachedSurfaceData = surfData = uHit.collider.GetComponent<SurfaceData>();
+                    cachedCollider = unityHit.collider;
+                    cachedSurfaceData = surfData = unityHit.collider.GetComponent<SurfaceData>();
                 }
             }
             else
