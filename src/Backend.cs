@@ -177,14 +177,14 @@ public class Backend : MonoSingleton<Backend>
   {
     body = body ?? "";
     var timestamp = NetUtils.TimestampSeconds();
-    var o = new JObject();
-    o["DeviceId"] = DeviceId;
-    o["GoogleId"] = GoogleId;
-    o["Token"] = User.Token;
-    o["Timestamp"] = timestamp;
+    var header = new JObject();
+    header["DeviceId"] = DeviceId;
+    header["GoogleId"] = GoogleId;
+    header["Token"] = User.Token;
+    header["Timestamp"] = timestamp;
     var hash = NetUtils.Hash(Salt + DeviceId + GoogleId + User.Token + timestamp + url + body);
-    o["Hash"] = hash;
-    return o;
+    header["Hash"] = hash;
+    return header;
   }
 
 
@@ -632,9 +632,9 @@ public class Backend : MonoSingleton<Backend>
 
   public void CheatingDetected(string reason, Action<HttpRequest> callback = null)
   {
-    var o = new JObject();
-    o["reason"] = reason;
-    Request("/user/cheat", callback, o);
+    var body = new JObject();
+    body["reason"] = reason;
+    Request("/user/cheat", callback, body);
   }
 
   public void SaveLocalUser()
