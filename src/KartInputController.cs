@@ -56,7 +56,7 @@ public class KartInputController : MonoBehaviour
         else
         {
             this.steerInputTo = 0f;
-            bool flag = false;
+            bool hasSteerInput = false;
             this.physicsSettings.accelerationInput = 1f;
             this.steerIgnoreTimer += Time.deltaTime;
             // Steering is ignored for the first 0.5 s; the kart still gets full throttle, but
@@ -67,7 +67,7 @@ public class KartInputController : MonoBehaviour
             }
             // Fades steering in over the next half second: 0.25 s after the delay this factor is
             // 0.5.
-            float num = Mathf.Clamp01((this.steerIgnoreTimer - this.steerIgnoreTime) * 2f);
+            float steerFadeIn = Mathf.Clamp01((this.steerIgnoreTimer - this.steerIgnoreTime) * 2f);
             for (int i = 0; i < Input.touchCount; i++)
             {
                 if (!EventSystem.current.IsPointerOverGameObject(Input.touches[i].fingerId))
@@ -83,12 +83,12 @@ public class KartInputController : MonoBehaviour
                             {
                                 this.sameInputTimer = 0f;
                             }
-                            flag = true;
+                            hasSteerInput = true;
                             this.steerInputTo = -1f * (float)this.mirrored;
                             // Steering strength starts at inputStartIntensity and reaches full
                             // after inputDelay of holding one direction; sameInputTimer is reset
                             // on a direction change to restart this ramp.
-                            this.physicsSettings.steeringMultiplier = Mathf.Lerp(this.inputStartIntensity, 1f, this.sameInputTimer / this.inputDelay) * num;
+                            this.physicsSettings.steeringMultiplier = Mathf.Lerp(this.inputStartIntensity, 1f, this.sameInputTimer / this.inputDelay) * steerFadeIn;
                         }
                         else
                         {
@@ -96,9 +96,9 @@ public class KartInputController : MonoBehaviour
                             {
                                 this.sameInputTimer = 0f;
                             }
-                            flag = true;
+                            hasSteerInput = true;
                             this.steerInputTo = 1f * (float)this.mirrored;
-                            this.physicsSettings.steeringMultiplier = Mathf.Lerp(this.inputStartIntensity, 1f, this.sameInputTimer / this.inputDelay) * num;
+                            this.physicsSettings.steeringMultiplier = Mathf.Lerp(this.inputStartIntensity, 1f, this.sameInputTimer / this.inputDelay) * steerFadeIn;
                         }
                     }
                 }
@@ -118,9 +118,9 @@ public class KartInputController : MonoBehaviour
                 {
                     this.sameInputTimer = 0f;
                 }
-                flag = true;
+                hasSteerInput = true;
                 this.steerInputTo = -1f * (float)this.mirrored;
-                this.physicsSettings.steeringMultiplier = Mathf.Lerp(this.inputStartIntensity, 1f, this.sameInputTimer / this.inputDelay) * num;
+                this.physicsSettings.steeringMultiplier = Mathf.Lerp(this.inputStartIntensity, 1f, this.sameInputTimer / this.inputDelay) * steerFadeIn;
             }
             if (Input.GetKey(KeyCode.RightArrow))
             {
@@ -135,11 +135,11 @@ public class KartInputController : MonoBehaviour
                 {
                     this.sameInputTimer = 0f;
                 }
-                flag = true;
+                hasSteerInput = true;
                 this.steerInputTo = 1f * (float)this.mirrored;
-                this.physicsSettings.steeringMultiplier = Mathf.Lerp(this.inputStartIntensity, 1f, this.sameInputTimer / this.inputDelay) * num;
+                this.physicsSettings.steeringMultiplier = Mathf.Lerp(this.inputStartIntensity, 1f, this.sameInputTimer / this.inputDelay) * steerFadeIn;
             }
-            if (flag)
+            if (hasSteerInput)
             {
                 // Eases towards the target: with input at rate 15 per second, without input at 30
                 // per second, so release recentres faster.
@@ -149,7 +149,7 @@ public class KartInputController : MonoBehaviour
             {
                 this.physicsSettings.steerInput = Mathf.Lerp(this.physicsSettings.steerInput, this.steerInputTo, Time.deltaTime * 30f);
             }
-            if (flag)
+            if (hasSteerInput)
             {
                 this.noInputTimer = 0f;
                 this.inputTimer += Time.deltaTime;
