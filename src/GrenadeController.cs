@@ -48,12 +48,12 @@ public class GrenadeController : BaseSpawnable
             Debug.Log("init grenade weapon");
 
             GameObject initKart = player.Kart;
-            Vector3 velocity = initKart.GetComponent<KartPhysicsController>().GetVelocity() +
+            Vector3 launchDirection = initKart.GetComponent<KartPhysicsController>().GetVelocity() +
                 initKart.transform.forward * 55f;
-            velocity = velocity.normalized;
+            launchDirection = launchDirection.normalized;
 
             transform.position = initKart.transform.position + initKart.transform.up * 0.5f;
-            transform.rotation = Quaternion.LookRotation(velocity, initKart.transform.up);
+            transform.rotation = Quaternion.LookRotation(launchDirection, initKart.transform.up);
         }
 
         if (player.IsMe)
@@ -101,7 +101,7 @@ public class GrenadeController : BaseSpawnable
         }
         hasHit = true;
         Vector3 source = transform.position;
-        float radius = 7f;
+        float explosionRadius = 7f;
         var clients = GameHelper.Instance.GetRoom().Clients;
         var sendDamagePlayerIds = new System.Collections.Generic.List<uint>();
         for (int i = 0; i < clients.Count; i++)
@@ -111,7 +111,7 @@ public class GrenadeController : BaseSpawnable
                 GameObject kart = clients[i].Kart;
                 if (kart != null)
                 {
-                    if (Vector3.Distance(source, kart.transform.position) < radius)
+                    if (Vector3.Distance(source, kart.transform.position) < explosionRadius)
                     {
                         // The thrower is spared during the first ignoreCollisionTime seconds so
                         // the grenade cannot hit its own kart at release.
@@ -128,7 +128,7 @@ public class GrenadeController : BaseSpawnable
             transform.position, false, true);
 
         player.Kart.GetComponent<WeaponController>().ClearItem(); //exploding by itself, set clear item
-        WeaponManager.Instance.ClearItems(gameObject, transform.position, radius * 1.5f);
+        WeaponManager.Instance.ClearItems(gameObject, transform.position, explosionRadius * 1.5f);
     }
 
     public override void UpdateFixedLogic()
@@ -139,13 +139,13 @@ public class GrenadeController : BaseSpawnable
         velocity += transform.forward * acceleration * Time.fixedDeltaTime;
 
         // Only horizontal speed is capped at speed; gravity builds up on y on its own.
-        float prev = velocity.y;
+        float verticalSpeed = velocity.y;
         velocity.y = 0f;
         if (velocity.magnitude > speed)
         {
             velocity = velocity.normalized * speed;
         }
-        velocity.y = prev + gravity * Time.fixedDeltaTime;
+        velocity.y = verticalSpeed + gravity * Time.fixedDeltaTime;
 
         Vector3 position = transform.position;
         Vector3 newPos = position + velocity * Time.fixedDeltaTime;
@@ -177,8 +177,8 @@ public class GrenadeController : BaseSpawnable
                 oldNormal = hitInfo.normal;
             }
 
-            Plane p = new Plane(hitInfo.normal, hitInfo.point);
-            float distance = p.GetDistanceToPoint(newPos);
+            Plane groundPlane = new Plane(hitInfo.normal, hitInfo.point);
+            float distance = groundPlane.GetDistanceToPoint(newPos);
             float radiusDist = radius + 0.1f;
 
             Quaternion upQuat = Quaternion.LookRotation(
