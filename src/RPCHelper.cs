@@ -51,30 +51,30 @@ public class RPCHelper
     {
         if (message.Data.StartsWith(HEADER))
         {
-            var obj = Parse(message.Data);
+            var rpc = Parse(message.Data);
 
             var scene = SceneManager.GetActiveScene().name;
             // The call is refused when the scene differs, and the packet still counts as not
             // handled.
-            if (obj.scene != scene)
+            if (rpc.scene != scene)
             {
-                Debug.LogError("RPC current level is " + scene + ", should be " + obj.scene);
+                Debug.LogError("RPC current level is " + scene + ", should be " + rpc.scene);
                 return false;
             }
-            Debug.Log("rpc: " + obj.func);
-            if (Hooks.ContainsKey(obj.func))
+            Debug.Log("rpc: " + rpc.func);
+            if (Hooks.ContainsKey(rpc.func))
             {
-                foreach (var hook in Hooks[obj.func])
+                foreach (var hook in Hooks[rpc.func])
                 {
                     // An exception in one hook is logged with the call as JSON, so the remaining
                     // hooks still run.
                     try
                     {
-                        hook(obj.parameters);
+                        hook(rpc.parameters);
                     } catch (Exception e)
                     {
                         Debug.LogException(e);
-                        Debug.LogError(JsonExtensions.GetJsonString(obj));
+                        Debug.LogError(JsonExtensions.GetJsonString(rpc));
                     }
                 }
             }
@@ -99,13 +99,13 @@ public class RPCHelper
 
     public static Message CreateRPC(string funcName, params object[] input)
     {
-        var obj = new RPC_Object()
+        var rpc = new RPC_Object()
         {
             func = funcName,
             scene = SceneManager.GetActiveScene().name,
             parameters = input
         };
-        byte[] data = MessagePackSerializer.Serialize(obj);
+        byte[] data = MessagePackSerializer.Serialize(rpc);
         return new Message(NetUtils.Concat(new byte[][] { HEADER, data }), Message.Type.RelayPacket);
     }
 

@@ -6,7 +6,7 @@ public class ReporterGUI : MonoBehaviour
 	
 	void Awake ()
 	{
-		reporter = gameObject.GetComponent<Reporter>() as Reporter;
+		reporter = gameObject.GetComponent<Reporter>();
 	}
 	
 	void OnGUI ()
