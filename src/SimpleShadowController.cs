@@ -26,14 +26,14 @@ public class SimpleShadowController : MonoBehaviour
 
     void RaycastShadowPosition()
     {
-        Ray r = new Ray();
-        r.origin = transform.position;
-        r.direction = -targetTransform.up;
+        Ray ray = new Ray();
+        ray.origin = transform.position;
+        ray.direction = -targetTransform.up;
         int layerMask = LayerMask.GetMask("ground");
         RaycastHit hit;
         // Looks down the target's down axis up to 15 units on the ground layer; on a miss the
         // shadow is never placed.
-        if (Physics.Raycast(r, out hit, 15f, layerMask))
+        if (Physics.Raycast(ray, out hit, 15f, layerMask))
         {
             InitShadow(hit.point, hit.normal);
         }

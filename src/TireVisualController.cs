@@ -67,15 +67,15 @@ public class TireVisualController : MonoBehaviour
         {
             float distance = 0;
 
-            temp = kartPhysics.transformUp;
+            kartUp = kartPhysics.transformUp;
             tirePosition = tireTransform.position;
-            tirePosition.x += temp.x;
-            tirePosition.y += temp.y;
-            tirePosition.z += temp.z;
+            tirePosition.x += kartUp.x;
+            tirePosition.y += kartUp.y;
+            tirePosition.z += kartUp.z;
 
-            tireDirection.x = -temp.x;
-            tireDirection.y = -temp.y;
-            tireDirection.z = -temp.z;
+            tireDirection.x = -kartUp.x;
+            tireDirection.y = -kartUp.y;
+            tireDirection.z = -kartUp.z;
             // Casts from one unit above the tire, down the kart's up axis, against the contact
             // plane. A distance of 1 means the tire sits exactly on the plane, giving a yPos of 0.
             OptimizedRaycast.Raycast.RaycastPlane(tirePosition, tireDirection, wheelData.hitInfo.point, wheelData.hitInfo.normal, out distance);
@@ -97,7 +97,7 @@ public class TireVisualController : MonoBehaviour
 
     Vector3 tirePosition = Vector3.zero;
     Vector3 tireDirection = Vector3.zero;
-    Vector3 temp = Vector3.zero;
+    Vector3 kartUp = Vector3.zero;
 
     float t;
 
