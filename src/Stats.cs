@@ -19,7 +19,7 @@ public class Stats : MonoSingleton<Stats>
     StatCounter netIn = new StatCounter(3);
     StatCounter netOut = new StatCounter(3);
     StatCounter fps = new StatCounter(3);
-    float miniTimer;
+    float infoRefreshTimer;
 
     private List<string> rows = new List<string>();
 
@@ -152,12 +152,12 @@ public class Stats : MonoSingleton<Stats>
                 bool master = GameHelper.Instance.netClient.Me.IsMaster;
                 // Refreshes the text about every 0.1 seconds, since the timer restarts at -0.1 and
                 // the text is written again once it reaches 0.
-                if (miniTimer >= 0f)
+                if (infoRefreshTimer >= 0f)
                 {
                     info.text = $"FPS: {fps.Average():0}\tPing: {GameHelper.Instance.netClient.Tcp.Ping.RealLatency * 1000:0}\tMaster: {master}\tTime: {GameHelper.Instance.ServerTimeTcpFixedTime:0.00}\tData in: {netIn.SumPerSecond() / 1024:0.0}kB/s ({netIn.CountPerSecond():0.0} pak/s)\tData out: {netOut.SumPerSecond() / 1024:0.0}kB/s ({netOut.CountPerSecond():0.0} pak/s)";
-                    miniTimer = -0.1f;
+                    infoRefreshTimer = -0.1f;
                 }
-                miniTimer += Time.deltaTime;
+                infoRefreshTimer += Time.deltaTime;
             }
         }
     }
