@@ -82,10 +82,9 @@ public class WheelEffects2 : MonoBehaviour
 				// exactly at it.
 				Vector3 normalBottom = tireVisualController.GetTirePositionLocal(new Vector3(0, -tireVisualController.tireRadius * 0.9f, 0));
 
-				Vector3 p = normalBottom;
-				Vector3 p2 = new Vector3(p.x, p.y, p.z);
+				Vector3 bottomCopy = new Vector3(normalBottom.x, normalBottom.y, normalBottom.z);
                 
-                m_SkidTrail.position = Vector3.Lerp(p, p2, r);// position needs updating for skid effects, but needs none for particle skids because they are local space
+                m_SkidTrail.position = Vector3.Lerp(normalBottom, bottomCopy, r);// position needs updating for skid effects, but needs none for particle skids because they are local space
                 ///Start Override//
                 SurfaceDef surf = tireVisualController.wheel.wheelData.GetSurfaceDef();
                 if(surf != null)
