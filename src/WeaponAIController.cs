@@ -192,8 +192,8 @@ public class WeaponAIController : MonoBehaviour
         {
             // Placement waits for a road angle above this threshold. It is 0 at difficulty 0, so
             // any positive angle counts, and 20 at difficulty 1.
-            float diffExpand = Mathf.Lerp(0, 20, aiController.GetItemDifficulty());
-            if (aiController.RoadAngle > diffExpand)
+            float minRoadAngle = Mathf.Lerp(0, 20, aiController.GetItemDifficulty());
+            if (aiController.RoadAngle > minRoadAngle)
             {
                 weaponController.TryUseWeapon();
                 return;
