@@ -71,7 +71,7 @@ public class LapCheck : MonoBehaviour
         shortcuts = SceneReferences.Instance.shortcuts ?? new List<ShortcutDef>();
         splineLength = sampler.SplineLength;
         splineData = sampler.Project(transform.position, 0f, 1f);
-        percent = (float)splineData.GetPercent();
+        percent = splineData.GetPercent();
         lapIndex = percent > 0.5f ? -1 : 0;
     }
 
@@ -90,7 +90,7 @@ public class LapCheck : MonoBehaviour
         float last = percent;
         Vector3 pos = transform.position;
         splineData = ProjectNear(pos);
-        percent = (float)splineData.GetPercent();
+        percent = splineData.GetPercent();
         UpdateShortcut(pos);
 
         if (last > 0.75f && percent < 0.25f)
@@ -110,16 +110,16 @@ public class LapCheck : MonoBehaviour
 
     MySplineResult ProjectNear(Vector3 pos)
     {
-        float w = searchDistance / splineLength;
-        MySplineResult best = sampler.Project(pos, Mathf.Clamp01(percent - w), Mathf.Clamp01(percent + w), true);
+        float searchPercent = searchDistance / splineLength;
+        MySplineResult best = sampler.Project(pos, Mathf.Clamp01(percent - searchPercent), Mathf.Clamp01(percent + searchPercent), true);
         // Near the line the search also covers the other end of the spline.
-        if (percent + w > 1f)
+        if (percent + searchPercent > 1f)
         {
-            best = Closer(pos, best, sampler.Project(pos, 0f, percent + w - 1f, true));
+            best = Closer(pos, best, sampler.Project(pos, 0f, percent + searchPercent - 1f, true));
         }
-        if (percent - w < 0f)
+        if (percent - searchPercent < 0f)
         {
-            best = Closer(pos, best, sampler.Project(pos, percent - w + 1f, 1f, true));
+            best = Closer(pos, best, sampler.Project(pos, percent - searchPercent + 1f, 1f, true));
         }
         return best;
     }
@@ -143,12 +143,12 @@ public class LapCheck : MonoBehaviour
             {
                 continue;
             }
-            MySplineResult r = s.sampler.Project(pos, 0f, 1f);
-            if ((r.GetPosition() - pos).sqrMagnitude < (splineData.GetPosition() - pos).sqrMagnitude)
+            MySplineResult shortcutPoint = s.sampler.Project(pos, 0f, 1f);
+            if ((shortcutPoint.GetPosition() - pos).sqrMagnitude < (splineData.GetPosition() - pos).sqrMagnitude)
             {
                 CurrentShortcut = s;
                 float end = s.endPercent < s.startPercent ? s.endPercent + 1f : s.endPercent;
-                percent = Mathf.Repeat(Mathf.Lerp(s.startPercent, end, (float)r.GetPercent()), 1f);
+                percent = Mathf.Repeat(Mathf.Lerp(s.startPercent, end, shortcutPoint.GetPercent()), 1f);
                 splineData = sampler.Evaluate(percent);
                 break;
             }
