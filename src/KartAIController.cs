@@ -91,16 +91,16 @@ public class KartAIController : MonoBehaviour
     void Drive()
     {
         float length = sampler.SplineLength;
-        float percent = (float)lapCheck.GetSplineData().GetPercent();
+        float percent = lapCheck.GetSplineData().GetPercent();
         UpdateShortcuts(percent);
 
         Vector3 target;
         if (takenShortcut != null)
         {
-            SplineSampler s = takenShortcut.sampler;
-            float p = (float)s.Project(kart.position, 0f, 1f).GetPercent();
-            target = s.Evaluate(Mathf.Min(1f, p + lookAhead / s.SplineLength)).GetPosition();
-            if (p > 0.98f)
+            SplineSampler shortcutSampler = takenShortcut.sampler;
+            float shortcutPercent = shortcutSampler.Project(kart.position, 0f, 1f).GetPercent();
+            target = shortcutSampler.Evaluate(Mathf.Min(1f, shortcutPercent + lookAhead / shortcutSampler.SplineLength)).GetPosition();
+            if (shortcutPercent > 0.98f)
             {
                 takenShortcut = null;
             }
