@@ -155,7 +155,7 @@ public class RaceController : MonoSingleton<RaceController>
         player.Kart = kart;
         var item = new PlayerItem
         {
-            ItemId = (long)ItemIDs.Player,
+            ItemId = ItemIDs.Player,
             Owner = player,
             GameObject = kart,
             ControlledByOwner = true,
@@ -239,13 +239,13 @@ public class RaceController : MonoSingleton<RaceController>
 
     static void SetPose(GameObject kart, byte[] data, int offset)
     {
-        var f = new float[7];
-        Buffer.BlockCopy(data, offset, f, 0, 28);
+        var values = new float[7];
+        Buffer.BlockCopy(data, offset, values, 0, 28);
         InterpolateData interpolate = kart.GetComponent<InterpolateData>();
         interpolate.interpolatePositionFrom = kart.transform.position;
         interpolate.interpolateRotationFrom = kart.transform.rotation;
-        interpolate.interpolatePositionTo = kart.transform.position = new Vector3(f[0], f[1], f[2]);
-        interpolate.interpolateRotationTo = kart.transform.rotation = new Quaternion(f[3], f[4], f[5], f[6]);
+        interpolate.interpolatePositionTo = kart.transform.position = new Vector3(values[0], values[1], values[2]);
+        interpolate.interpolateRotationTo = kart.transform.rotation = new Quaternion(values[3], values[4], values[5], values[6]);
     }
 
     void Update()
