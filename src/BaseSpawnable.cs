@@ -172,10 +172,10 @@ public class BaseSpawnable : MonoBehaviour
         {
             return;
         }
-        float[] v = new float[7];
-        Buffer.BlockCopy(data, offset, v, 0, 28);
-        Vector3 position = new Vector3(v[0], v[1], v[2]);
-        Quaternion rotation = new Quaternion(v[3], v[4], v[5], v[6]);
+        float[] values = new float[7];
+        Buffer.BlockCopy(data, offset, values, 0, 28);
+        Vector3 position = new Vector3(values[0], values[1], values[2]);
+        Quaternion rotation = new Quaternion(values[3], values[4], values[5], values[6]);
         InterpolateData interpolate = GetComponent<InterpolateData>();
         if (interpolate != null)
         {
