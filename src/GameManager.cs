@@ -21,7 +21,7 @@ public class GameManager : MonoSingleton<GameManager>
     /// </summary>
     public float GetDistanceBetweenFirstAndSecond()
     {
-        var laps = GameHelper.Instance.Karts.Where(k => !k.multiplayerCar.Player.IsGhost).OrderByDescending(k => k.GetProgress()).ToList();
-        return laps.Count < 2 ? 0f : (laps[0].GetProgress() - laps[1].GetProgress()) * laps[0].splineLength;
+        var racers = GameHelper.Instance.Karts.Where(k => !k.multiplayerCar.Player.IsGhost).OrderByDescending(k => k.GetProgress()).ToList();
+        return racers.Count < 2 ? 0f : (racers[0].GetProgress() - racers[1].GetProgress()) * racers[0].splineLength;
     }
 }
