@@ -256,7 +256,7 @@ public class DriftController : MonoBehaviour
                     EndDrift();
                 }
             }
-            if(kartInput.GetInputTime() > 0.2f && kartInput.InpuHasChanged())
+            if(kartInput.GetInputTime() > 0.2f && kartInput.InputHasChanged())
             {
                 if (direction != driftDirection && absSpeed < 0.3f)
                 {

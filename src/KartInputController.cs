@@ -173,7 +173,7 @@ public class KartInputController : MonoBehaviour
     /// <summary>
     /// True only when the target steer is non-zero and its sign differs from the previous frame's.
     /// </summary>
-    public bool InpuHasChanged()
+    public bool InputHasChanged()
     {
         return Math.Sign(this.oldSteerInputTo) != Math.Sign(this.steerInputTo) && Mathf.Abs(this.steerInputTo) > 0f;
     }
