@@ -455,7 +455,7 @@ public class Backend : MonoSingleton<Backend>
     Request("/user/save", callback, userData);
   }
 
-  public void UdateUsername(string newUsername, Action<HttpRequest> callback)
+  public void UpdateUsername(string newUsername, Action<HttpRequest> callback)
   {
     var body = new JObject();
     body["Username"] = newUsername;
