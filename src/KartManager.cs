@@ -13,7 +13,7 @@ public class KartManager : MonoSingleton<KartManager>
 	/// </summary>
 	public GameObject GetKartInstance(string kartID)
 	{
-		this.selectedKart = this.GetKart(kartID);
+		this.selectedKart = this.GetKartIndex(kartID);
 		GameObject kartRoot = UnityEngine.Object.Instantiate<GameObject>(this.sharedKart);
 		GameObject kartModel = UnityEngine.Object.Instantiate<GameObject>(this.karts[this.selectedKart].gameObject);
 		kartModel.transform.SetParent(kartRoot.transform, false);
@@ -24,7 +24,7 @@ public class KartManager : MonoSingleton<KartManager>
 		return kartRoot;
 	}
 
-	public int GetKart(string kartID)
+	public int GetKartIndex(string kartID)
 	{
 		for (int i = 0; i < this.karts.Count; i++)
 		{
@@ -85,7 +85,7 @@ public class KartManager : MonoSingleton<KartManager>
 		User.Me.ChangeUserData("KART", PlayerDataHelper.GetKartJson(kartID, skinID, upgradeLevels));
 	}
 
-	public int GetSelectedKartID()
+	public int GetSelectedKartIndex()
 	{
 		return this.selectedKart;
 	}

@@ -36,7 +36,7 @@ public class KartSelector : MonoBehaviour
         
 
 
-        currentKart = MonoSingleton<KartManager>.Instance.GetKart(savedKart);
+        currentKart = MonoSingleton<KartManager>.Instance.GetKartIndex(savedKart);
 
         UpdateKart();
         SelectCurrent();
@@ -209,7 +209,7 @@ public class KartSelector : MonoBehaviour
     {
 
         if (!MenuStateController.Instance.IsMenuStateOpen("KART_SKIN_MENU"))
-            this.currentKart = MonoSingleton<KartManager>.Instance.GetSelectedKartID();
+            this.currentKart = MonoSingleton<KartManager>.Instance.GetSelectedKartIndex();
 
         if (MenuStateController.Instance.IsMenuStateOpen("KART_MENU") || MenuStateController.Instance.IsMenuStateOpen("KART_SKIN_MENU"))
             UpdateKart();
