@@ -87,12 +87,12 @@ public class BigRocketController : BaseSpawnable
             GameObject initKart = player.Kart;
             // The launch direction is the kart velocity plus a fixed forward, upward and rightward
             // push, normalized; only its direction is used for the rotation.
-            Vector3 velocity = initKart.GetComponent<KartPhysicsController>().GetVelocity() +
+            Vector3 launchDirection = initKart.GetComponent<KartPhysicsController>().GetVelocity() +
                 initKart.transform.forward * 55f + initKart.transform.up * 17f + initKart.transform.right * 8f;
-            velocity = velocity.normalized;
+            launchDirection = launchDirection.normalized;
 
             transform.position = initKart.transform.position + initKart.transform.up * 1.5f;
-            transform.rotation = Quaternion.LookRotation(velocity, initKart.transform.up);
+            transform.rotation = Quaternion.LookRotation(launchDirection, initKart.transform.up);
         }
 
         if (player.IsMe)
@@ -180,7 +180,7 @@ public class BigRocketController : BaseSpawnable
         // The percent only moves forward, so the aim point never jumps back along the track.
         if (res.GetPercent() > previousValue)
         {
-            previousValue = (float)res.GetPercent();
+            previousValue = res.GetPercent();
             aimPositionSpline = res.GetPosition() + res.GetDirection() * 15f + Vector3.up * yOffset;
         }
 
@@ -414,11 +414,11 @@ public class BigRocketController : BaseSpawnable
         Player newTarget = null;
         List<Player> clients = GameHelper.Instance.GetRoom().Clients;
 
-        foreach (var kv in clients)
+        foreach (var client in clients)
         {
-            if (!kv.IsGhost && kv != player)
+            if (!client.IsGhost && client != player)
             {
-                GameObject kart = kv.Kart;
+                GameObject kart = client.Kart;
                 // Only the kart in position 0 can be targeted.
                 if (kart.GetComponent<LapCheck>().GetCurrentPosition() == 0)
                 {
@@ -458,7 +458,7 @@ public class BigRocketController : BaseSpawnable
                     if (sqrDist < minDist && sqrDist < maxTargetRadius * maxTargetRadius && sqrDist > minTargetRadius * minTargetRadius)
                     {
                         minDist = sqrDist;
-                        newTarget = kv;
+                        newTarget = client;
                     }
                 }
             }
@@ -468,7 +468,7 @@ public class BigRocketController : BaseSpawnable
         {
             // The hit time is given as server time, so every client works out the same remaining
             // flight time.
-            SetTarget(newTarget, GameHelper.Instance.ServerTimeTcp + (double)lockTime, true);
+            SetTarget(newTarget, GameHelper.Instance.ServerTimeTcp + lockTime, true);
         }
         else
         {
@@ -542,11 +542,11 @@ public class BigRocketController : BaseSpawnable
     {
         // The previous and current tick poses are handed to the interpolator; the order matters,
         // as old must be stored after it is read.
-        InterpolateData id = GetComponent<InterpolateData>();
-        id.interpolateRotationFrom = oldRotation;
-        id.interpolateRotationTo = transform.rotation;
-        id.interpolatePositionFrom = oldPosition;
-        id.interpolatePositionTo = transform.position;
+        InterpolateData interpolateData = GetComponent<InterpolateData>();
+        interpolateData.interpolateRotationFrom = oldRotation;
+        interpolateData.interpolateRotationTo = transform.rotation;
+        interpolateData.interpolatePositionFrom = oldPosition;
+        interpolateData.interpolatePositionTo = transform.position;
 
         oldPosition = transform.position;
         oldRotation = transform.rotation;
@@ -579,7 +579,7 @@ public class BigRocketController : BaseSpawnable
             transform.position + transform.forward * 20f, 0f, 1f, true);
         }
 
-        previousValue = (float)res.GetPercent();
+        previousValue = res.GetPercent();
         // Starts aiming 20 units down the track from the point ahead of the rocket.
         aimPositionSpline = res.GetPosition() + res.GetDirection() * 20f + Vector3.up * yOffset;
 
