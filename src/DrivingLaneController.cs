@@ -14,7 +14,7 @@ public class DrivingLaneController : MonoBehaviour
     private float targetDifficulty = 0f;
     private float originalDifficulty = 0f;
     private float difficultyVariance = 0f;
-    private float difficultyRef;
+    private float transitionStartDifficulty;
     [SerializeField]
     public float transitionTime = 2f;
 
@@ -22,7 +22,7 @@ public class DrivingLaneController : MonoBehaviour
     private float targetOffset = 0f;
     private float offsetVariance = 0f;
     private float minOffsetVariance = 0.2f;
-    private float offsetRef;
+    private float transitionStartOffset;
 
     float timer;
     float difficultyRecalculateTime;
@@ -80,8 +80,8 @@ public class DrivingLaneController : MonoBehaviour
             offsetAndDifficultyTransition = true;
             targetDifficulty = Mathf.Clamp01(originalDifficulty + UnityEngine.Random.Range(-difficultyVariance, difficultyVariance));
             targetOffset = Mathf.Clamp(UnityEngine.Random.Range(-offsetVariance, offsetVariance), -1f, 1f);
-            offsetRef = offset;
-            difficultyRef = difficulty;
+            transitionStartOffset = offset;
+            transitionStartDifficulty = difficulty;
             difficultyRecalculateTime = UnityEngine.Random.Range(5f, 15f);
             timer = 0f;
         }
@@ -90,8 +90,8 @@ public class DrivingLaneController : MonoBehaviour
         {
 
             transitionTimer += Time.deltaTime / transitionTime;
-            difficulty = Mathf.Lerp(difficultyRef, targetDifficulty, transitionTimer);
-            offset = Mathf.Lerp(offsetRef, targetOffset, transitionTimer);
+            difficulty = Mathf.Lerp(transitionStartDifficulty, targetDifficulty, transitionTimer);
+            offset = Mathf.Lerp(transitionStartOffset, targetOffset, transitionTimer);
             if (transitionTimer >= 1f) {
                 offsetAndDifficultyTransition = false;
                 transitionTimer = 0f;
