@@ -45,11 +45,11 @@ public class FrameDistributor : MonoSingleton<FrameDistributor>
 
     public void AddFixedMethod(Action methodCall, int updateInterval)
     {
-        DistributedMethod m = new DistributedMethod();
-        m.methodCall += methodCall;
+        DistributedMethod distributedMethod = new DistributedMethod();
+        distributedMethod.methodCall += methodCall;
 
-        m.Init(updateInterval);
-        fixedMethods.Add(m);
+        distributedMethod.Init(updateInterval);
+        fixedMethods.Add(distributedMethod);
     }
 
     /// <summary>
@@ -64,11 +64,11 @@ public class FrameDistributor : MonoSingleton<FrameDistributor>
 
     public void AddUpdateMethod(Action methodCall, int updateInterval)
     {
-        DistributedMethod m = new DistributedMethod();
-        m.methodCall += methodCall;
+        DistributedMethod distributedMethod = new DistributedMethod();
+        distributedMethod.methodCall += methodCall;
 
-        m.Init(updateInterval);
-        updateMethods.Add(m);
+        distributedMethod.Init(updateInterval);
+        updateMethods.Add(distributedMethod);
     }
 
     public void RemoveUpdateMethod(Action method)
@@ -81,10 +81,10 @@ public class FrameDistributor : MonoSingleton<FrameDistributor>
 
     public void AddLateUpdateMethod(Action methodCall, int updateInterval)
     {
-        DistributedMethod m = new DistributedMethod();
-        m.Init(updateInterval);
-        m.methodCall += methodCall;
-        lateUpdateMethods.Add(m);
+        DistributedMethod distributedMethod = new DistributedMethod();
+        distributedMethod.Init(updateInterval);
+        distributedMethod.methodCall += methodCall;
+        lateUpdateMethods.Add(distributedMethod);
     }
 
     public void RemoveLateUpdateMethod(Action method)
