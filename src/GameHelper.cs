@@ -21,12 +21,12 @@ public class GameHelper : NetHelper<GameHelper>
     {
         get
         {
-            var o = GetCurrentRoomPlayers();
+            var roomKarts = GetCurrentRoomPlayers();
             // The list is rebuilt only when the kart count changes, so a change that keeps the
             // count the same needs ClearKartCache.
-            if (_karts == null || _karts.Count != o.Count())
+            if (_karts == null || _karts.Count != roomKarts.Count())
             {
-                _karts = o.ToList();
+                _karts = roomKarts.ToList();
             }
             return _karts;
         }
@@ -435,7 +435,7 @@ public class GameHelper : NetHelper<GameHelper>
 
         // set spawn order
         var ids = new List<uint>();
-        var ids2 = new List<uint>();
+        var ghostIds = new List<uint>();
         // Racers (player and bots) are reversed and ghosts go last. E.g. clients P, G, B1, B2 give
         // B2, B1, P, G.
         for (int i = 0; i < offlineRoom.Clients.Count; i++)
@@ -446,14 +446,14 @@ public class GameHelper : NetHelper<GameHelper>
             }
             else
             {
-                ids2.Add(offlineRoom.Clients[i].ID);
+                ghostIds.Add(offlineRoom.Clients[i].ID);
             }
         }
         ids.Reverse();
         // move ghosts to the end
-        for (int i = 0; i < ids2.Count; i++)
+        for (int i = 0; i < ghostIds.Count; i++)
         {
-            ids.Add(ids2[i]);
+            ids.Add(ghostIds[i]);
         }
 
         // Not shuffled, so offline starts are repeatable.
