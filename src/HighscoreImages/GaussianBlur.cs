@@ -13,8 +13,8 @@ namespace HighscoreImages
         public static Texture2D BlurTexture(Texture2D tex, int kernelSize = 5, float sigma = 1f)
         {
             // GetPixels needs a CPU-readable texture. The loops cost width × height × kernelSize².
-            Color[] pix1 = tex.GetPixels();
-            Color[] pix2 = new Color[pix1.Length];
+            Color[] sourcePixels = tex.GetPixels();
+            Color[] blurredPixels = new Color[sourcePixels.Length];
 
             float[,] gkernel = CalculateKernel(kernelSize, sigma);
 
@@ -37,7 +37,7 @@ namespace HighscoreImages
                             // 25 weights.
                             if (offx >= 0 && offx < tex.width && offy >= 0 && offy < tex.height)
                             {
-                                pix2[x + y * tex.width] += pix1[offx + offy * tex.width] * gkernel[ky, kx];
+                                blurredPixels[x + y * tex.width] += sourcePixels[offx + offy * tex.width] * gkernel[ky, kx];
                             }
                         }
                     }
@@ -46,7 +46,7 @@ namespace HighscoreImages
 
             // Apply is not called here, so the caller must call it before the texture is drawn.
             Texture2D blurTex = new Texture2D(tex.width, tex.height);
-            blurTex.SetPixels(pix2);
+            blurTex.SetPixels(blurredPixels);
 
             return blurTex;
         }
@@ -65,8 +65,8 @@ namespace HighscoreImages
             float sigmaSq = sigma * sigma;
 
             // This factor cancels out in the normalization below.
-            float f1 = 1 / (2 * Mathf.PI * sigmaSq);
-            float f2 = 0, r = 0;
+            float scale = 1 / (2 * Mathf.PI * sigmaSq);
+            float exponent = 0, weight = 0;
             float total = 0;
 
             //create gaussian kernel
@@ -75,10 +75,10 @@ namespace HighscoreImages
                 {
                     // Squared distance from the kernel center over 2σ². For example, a corner of a
                     // 5×5 kernel with σ = 1 gives 8 / 2 = 4.
-                    f2 = (Mathf.Pow(x - halfsize, 2) + Mathf.Pow(y - halfsize, 2)) / (2 * sigmaSq);
-                    r = f1 * Mathf.Exp(-f2);
-                    ret_kernel[y, x] = r;
-                    total += r;
+                    exponent = (Mathf.Pow(x - halfsize, 2) + Mathf.Pow(y - halfsize, 2)) / (2 * sigmaSq);
+                    weight = scale * Mathf.Exp(-exponent);
+                    ret_kernel[y, x] = weight;
+                    total += weight;
                 }
 
             //normalize kernel
