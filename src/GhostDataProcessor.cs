@@ -19,8 +19,8 @@ public static class GhostDataProcessor
     /// </summary>
     public static GhostData ParseJSON(JObject ghostData)
     {
-        string Base64 = ghostData.GetValue<string>("Data");
-        var gZipBuffer = Convert.FromBase64String(Base64);
+        string base64 = ghostData.GetValue<string>("Data");
+        var gZipBuffer = Convert.FromBase64String(base64);
         gZipBuffer = Decompress(gZipBuffer);
         // Both directions take the sample size from Marshal.SizeOf, so the struct layout must stay
         // the same between saving and loading or every sample shifts.
@@ -97,22 +97,22 @@ public static class GhostDataProcessor
     {
         SerializableGhostDataSample[] packedData = PackData(ghostData);
         int sample_size = Marshal.SizeOf(typeof(SerializableGhostDataSample));
-        byte[] CSharpData = new byte[packedData.Length * sample_size];
-        Debug.Log(CSharpData.Length);
+        byte[] sampleBytes = new byte[packedData.Length * sample_size];
+        Debug.Log(sampleBytes.Length);
 
         for (int i = 0; i < packedData.Length; i++)
         {
 
             IntPtr ptr = Marshal.AllocHGlobal(sample_size);
             Marshal.StructureToPtr(packedData[i], ptr, true);
-            Marshal.Copy(ptr, CSharpData, i * sample_size, sample_size);
+            Marshal.Copy(ptr, sampleBytes, i * sample_size, sample_size);
             Marshal.FreeHGlobal(ptr);
 
         }
 
-        CSharpData = Compress(CSharpData);
+        sampleBytes = Compress(sampleBytes);
 
-        var base64 = Convert.ToBase64String(CSharpData);
+        var base64 = Convert.ToBase64String(sampleBytes);
         var finalJson = new JObject();
         JObject meta = new JObject();
         JObject driveZone = new JObject();
