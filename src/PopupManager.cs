@@ -60,13 +60,13 @@ public class PopupManager : MonoSingleton<PopupManager>
         actionHandler.ClearActions();
         // The background fade and input blocking start unless a popup is open and not closing;
         // opening over an open popup just swaps content.
-        bool oldState = canvas.enabled && canvasGroup.blocksRaycasts;
+        bool popupAlreadyOpen = canvas.enabled && canvasGroup.blocksRaycasts;
         camera.enabled = true;
         canvas.enabled = true;
 
         PopupController popup = null;
 
-        if (!oldState)
+        if (!popupAlreadyOpen)
         {
             canvasGroup.interactable = true;
             canvasGroup.blocksRaycasts = true;
@@ -79,9 +79,9 @@ public class PopupManager : MonoSingleton<PopupManager>
         {
             // The prefab name must exist under Resources/Popups and carry a PopupController, or
             // this throws.
-            GameObject p = Instantiate(Resources.Load("Popups/" + popupName) as GameObject);
-            p.transform.SetParent(popupRoot);
-            popup = p.GetComponent<PopupController>();
+            GameObject popupObject = Instantiate(Resources.Load("Popups/" + popupName) as GameObject);
+            popupObject.transform.SetParent(popupRoot);
+            popup = popupObject.GetComponent<PopupController>();
             popupsDict.Add(popupName, popup);
         }
 
