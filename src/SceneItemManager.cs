@@ -53,18 +53,18 @@ public class SceneItemManager : MonoBehaviour
 
     void InitCoins()
     {
-        CoinController[] c  = FindObjectsOfType<CoinController>();
+        CoinController[] sceneCoins  = FindObjectsOfType<CoinController>();
 
-        for(int i = 0; i < c.Length; i++)
+        for(int i = 0; i < sceneCoins.Length; i++)
         {
-            c[i].Set(actionHandler);
-            coins.Add(c[i]);
+            sceneCoins[i].Set(actionHandler);
+            coins.Add(sceneCoins[i]);
         }
     }
 
     void InitItemBoxes()
     {
-        ItemBoxController[] b = FindObjectsOfType<ItemBoxController>();
+        ItemBoxController[] sceneItemBoxes = FindObjectsOfType<ItemBoxController>();
 
         // In timed and challenge modes only boxes with an override item survive, and only in
         // TIME_TRIAL or GHOST; in CHALLENGE and DRIFT_CHALLENGE every box is hidden.
@@ -73,21 +73,21 @@ public class SceneItemManager : MonoBehaviour
             GameManager.gameType == GameType.CHALLENGE || 
             GameManager.gameType == GameType.DRIFT_CHALLENGE)
         {
-            for (int i = 0; i < b.Length; i++)
+            for (int i = 0; i < sceneItemBoxes.Length; i++)
             {
-                if (b[i].overrideItemID.Length>0 && 
+                if (sceneItemBoxes[i].overrideItemID.Length>0 && 
                     (GameManager.gameType==GameType.TIME_TRIAL ||
                      GameManager.gameType == GameType.GHOST))
                 {
-                    b[i].Set(actionHandler);
-                    itemBoxes.Add(b[i]);
+                    sceneItemBoxes[i].Set(actionHandler);
+                    itemBoxes.Add(sceneItemBoxes[i]);
                 }
                 else
                 {
                     // The shadow is switched off separately, so it may not sit under the box in
                     // the hierarchy.
-                    b[i].shadow.gameObject.SetActive(false);
-                    b[i].gameObject.SetActive(false);
+                    sceneItemBoxes[i].shadow.gameObject.SetActive(false);
+                    sceneItemBoxes[i].gameObject.SetActive(false);
                 }
             }
         }
@@ -95,17 +95,17 @@ public class SceneItemManager : MonoBehaviour
         {
             // In the remaining modes the rule flips: override boxes are hidden and plain boxes are
             // kept.
-            for (int i = 0; i < b.Length; i++)
+            for (int i = 0; i < sceneItemBoxes.Length; i++)
             {
-                if(b[i].overrideItemID.Length > 0)
+                if(sceneItemBoxes[i].overrideItemID.Length > 0)
                 {
-                    b[i].shadow.gameObject.SetActive(false);
-                    b[i].gameObject.SetActive(false);
+                    sceneItemBoxes[i].shadow.gameObject.SetActive(false);
+                    sceneItemBoxes[i].gameObject.SetActive(false);
                 }
                 else
                 {
-                    b[i].Set(actionHandler);
-                    itemBoxes.Add(b[i]);
+                    sceneItemBoxes[i].Set(actionHandler);
+                    itemBoxes.Add(sceneItemBoxes[i]);
                 }
             }
         }
@@ -114,35 +114,35 @@ public class SceneItemManager : MonoBehaviour
 
     void InitClocks()
     {
-        ClockItemController[] c = FindObjectsOfType<ClockItemController>();
+        ClockItemController[] sceneClocks = FindObjectsOfType<ClockItemController>();
 
         if (GameManager.gameType == GameType.CHALLENGE)
         {
-            for (int i = 0; i < c.Length; i++)
+            for (int i = 0; i < sceneClocks.Length; i++)
             {
-                clocks.Add(c[i]);
+                clocks.Add(sceneClocks[i]);
             }
         }
         else
         {
-            for (int i = 0; i < c.Length; i++)
+            for (int i = 0; i < sceneClocks.Length; i++)
             {
                 // Clocks are destroyed rather than hidden outside CHALLENGE; the list stays empty,
                 // so they get no updates.
-                Destroy(c[i].gameObject);
+                Destroy(sceneClocks[i].gameObject);
             }
         }
     }
 
     void InitDriftChallengeSurfaces()
     {
-        DriftChallengeSurface[] c = FindObjectsOfType<DriftChallengeSurface>();
+        DriftChallengeSurface[] surfaces = FindObjectsOfType<DriftChallengeSurface>();
 
         if (GameManager.gameType != GameType.DRIFT_CHALLENGE)
         {
-            for (int i = 0; i < c.Length; i++)
+            for (int i = 0; i < surfaces.Length; i++)
             {
-                Destroy(c[i].gameObject);
+                Destroy(surfaces[i].gameObject);
             }
         }
 
