@@ -12,9 +12,9 @@ public class SceneMeshCombinerHelper : MonoBehaviour
     /// </summary>
     void Awake()
     {
-        foreach(MeshRenderer mesh in GetComponentsInChildren<MeshRenderer>())
+        foreach(MeshRenderer meshRenderer in GetComponentsInChildren<MeshRenderer>())
         {
-            mesh.lightmapIndex = 0;
+            meshRenderer.lightmapIndex = 0;
         }
     }
 }

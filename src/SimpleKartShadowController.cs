@@ -44,9 +44,9 @@ public class SimpleKartShadowController : MonoBehaviour
         }
     }
 
-    void OnGroundStateChanged(bool obj)
+    void OnGroundStateChanged(bool isGrounded)
     {
-        if (obj)
+        if (isGrounded)
         {
             fadingOut = false;
             fadingIn = true;
