@@ -51,13 +51,13 @@ public class TutorialOverlay : MaskableGraphic
             return;
         }
 
-        Vector2 topLeft = Vector2.zero;
-        Vector2 bottomRight = Vector2.zero;
+        Vector2 rectMin = Vector2.zero;
+        Vector2 rectMax = Vector2.zero;
 
-        // topLeft and bottomRight hold this rect's min and max corners in local space.
-        Rect r = GetPixelAdjustedRect();
-        topLeft = r.min;
-        bottomRight = r.max;
+        // rectMin and rectMax hold this rect's min and max corners in local space.
+        Rect pixelRect = GetPixelAdjustedRect();
+        rectMin = pixelRect.min;
+        rectMax = pixelRect.max;
 
         // With no sprite both UV sets are zero, so every vertex samples the same point of the
         // white texture.
@@ -69,22 +69,22 @@ public class TutorialOverlay : MaskableGraphic
 
         // Vertex order is fixed because the AddTriangle indices below refer to it. Vertices 0-3
         // are this rect's corners.
-        v.position = new Vector2(topLeft.x, topLeft.y);
+        v.position = new Vector2(rectMin.x, rectMin.y);
         v.uv0 = new Vector2(uvOuter.x, uvOuter.y);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(topLeft.x, bottomRight.y);
+        v.position = new Vector2(rectMin.x, rectMax.y);
         v.uv0 = new Vector2(uvOuter.x, uvOuter.w);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(bottomRight.x, bottomRight.y);
+        v.position = new Vector2(rectMax.x, rectMax.y);
         v.uv0 = new Vector2(uvOuter.z, uvOuter.w);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(bottomRight.x, topLeft.y);
+        v.position = new Vector2(rectMax.x, rectMin.y);
         v.uv0 = new Vector2(uvOuter.z, uvOuter.y);
         v.color = color;
         vh.AddVert(v);
@@ -97,23 +97,23 @@ public class TutorialOverlay : MaskableGraphic
         holeMin = rectTransform.InverseTransformPoint(holeRect.TransformPoint(holeMin));
         // Clamped into this rect so the frame quads do not fold over when the target sticks out
         // past an edge.
-        if (holeMin.x < topLeft.x)
+        if (holeMin.x < rectMin.x)
         {
-            holeMin.x = topLeft.x;
+            holeMin.x = rectMin.x;
         }
-        if (holeMin.y < topLeft.y)
+        if (holeMin.y < rectMin.y)
         {
-            holeMin.y = topLeft.y;
+            holeMin.y = rectMin.y;
         }
 
         holeMax = rectTransform.InverseTransformPoint(holeRect.TransformPoint(holeMax));
-        if (holeMax.x > bottomRight.x)
+        if (holeMax.x > rectMax.x)
         {
-            holeMax.x = bottomRight.x;
+            holeMax.x = rectMax.x;
         }
-        if (holeMax.y > bottomRight.y)
+        if (holeMax.y > rectMax.y)
         {
-            holeMax.y = bottomRight.y;
+            holeMax.y = rectMax.y;
         }
 
 
@@ -140,42 +140,42 @@ public class TutorialOverlay : MaskableGraphic
 
         // Vertices 8-15 lie on this rect's edges, level with the hole's sides, and split the frame
         // into eight quads.
-        v.position = new Vector2(topLeft.x, holeMin.y);
+        v.position = new Vector2(rectMin.x, holeMin.y);
         v.uv0 = new Vector2(uvOuter.x, uvOuter.y);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(topLeft.x, holeMax.y);
+        v.position = new Vector2(rectMin.x, holeMax.y);
         v.uv0 = new Vector2(uvOuter.x, uvOuter.w);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(holeMin.x, bottomRight.y);
+        v.position = new Vector2(holeMin.x, rectMax.y);
         v.uv0 = new Vector2(uvOuter.x, uvOuter.w);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(holeMax.x, bottomRight.y);
+        v.position = new Vector2(holeMax.x, rectMax.y);
         v.uv0 = new Vector2(uvOuter.z, uvOuter.w);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(bottomRight.x, holeMax.y);
+        v.position = new Vector2(rectMax.x, holeMax.y);
         v.uv0 = new Vector2(uvOuter.z, uvOuter.w);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(bottomRight.x, holeMin.y);
+        v.position = new Vector2(rectMax.x, holeMin.y);
         v.uv0 = new Vector2(uvOuter.z, uvOuter.y);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(holeMax.x, topLeft.y);
+        v.position = new Vector2(holeMax.x, rectMin.y);
         v.uv0 = new Vector2(uvOuter.z, uvOuter.y);
         v.color = color;
         vh.AddVert(v);
 
-        v.position = new Vector2(holeMin.x, topLeft.y);
+        v.position = new Vector2(holeMin.x, rectMin.y);
         v.uv0 = new Vector2(uvOuter.x, uvOuter.y);
         v.color = color;
         vh.AddVert(v);
