@@ -191,10 +191,10 @@ public class PopupManager : MonoSingleton<PopupManager>
 
     public PopupController InputPopup(string message, string header, Action<string> closeCallback)
     {
-        PopupController _popup = null;
+        PopupController openedPopup = null;
         return OpenPopup("InputPopup", popup =>
         {
-            _popup = popup;
+            openedPopup = popup;
             popup.SetHeader(header);
             popup.SetContentText(message);
         }, ok =>
@@ -203,7 +203,7 @@ public class PopupManager : MonoSingleton<PopupManager>
             {
                 // An OK with no input field yields an empty string; dismissal yields null so
                 // callers can tell cancel from empty input.
-                closeCallback(_popup != null && _popup.input != null ? _popup.input.text : "");
+                closeCallback(openedPopup != null && openedPopup.input != null ? openedPopup.input.text : "");
             }
             else
                 closeCallback(null);
