@@ -9,7 +9,7 @@ public class AIPathDef : MonoBehaviour
 {
     /// <summary>
     /// A recorded racing line point with its spline percent t. Offset is filled in by
-    /// ProccessPoints as the point's position minus the spline position at t.
+    /// ProcessPoints as the point's position minus the spline position at t.
     /// </summary>
     [System.Serializable]
     public class AIPathPoint
@@ -49,10 +49,10 @@ public class AIPathDef : MonoBehaviour
     public void SetPoints(List<AIPathPoint> unprocessedPoints)
     {
         points = unprocessedPoints;
-        ProccessPoints();
+        ProcessPoints();
     }
 
-    private void ProccessPoints()
+    private void ProcessPoints()
     {
         // An empty or null list leaves canDraw unchanged.
         if (points == null || points.Count == 0)
