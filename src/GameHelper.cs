@@ -36,7 +36,7 @@ public class GameHelper : NetHelper<GameHelper>
     {
         var clients = GetRoom().Clients;
         // Only clients holding the Player item count as racing karts.
-        var alive = clients.Where(c => c.PlayerItems.ContainsKey((long)ItemIDs.Player));
+        var alive = clients.Where(c => c.PlayerItems.ContainsKey(ItemIDs.Player));
         return alive.Select(c => c.Kart.GetComponent<LapCheck>());
     }
 
