@@ -167,7 +167,6 @@ public class KartVisualController : MonoBehaviour
             euler.y = 0;
 
             positionFrom = positionTo;
-            positionFrom = positionTo;
 
             // Only the flip animation offset drives the visual root position. Both from and to are
             // zero when idle.
