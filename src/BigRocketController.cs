@@ -355,8 +355,8 @@ public class BigRocketController : BaseSpawnable
                         WeaponManager.Instance.ClearItem(player.ID, itemId, gameObject);
                     }
 
-                    // On other clients the rocket is cleared 0.2 s past the allowed explosion time
-                    // in case the hit message never arrives.
+                    // Here a rocket 0.2 s past the allowed explosion time is only logged; other
+                    // clients clear theirs then, in case the hit message never arrives.
                     if (explodeTimer - 0.2f > minExplodeTime)
                     {
                         Debug.LogError("Rocket kusee");

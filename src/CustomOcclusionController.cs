@@ -80,7 +80,7 @@ public class CustomOcclusionController : MonoBehaviour
 		if (Input.GetKeyDown(KeyCode.O))
 		{
 			isEnabled = !isEnabled;
-			// Turning culling back on keeps everything shown until the next segment change.
+			// Turning culling off shows everything; turned back on, it stays shown until the next segment change.
 			if (!isEnabled)
 			{
 				for (int i = 0; i < allRenderers.Count; i++)
