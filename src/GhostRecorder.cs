@@ -124,7 +124,7 @@ public class GhostRecorder : MonoBehaviour
 	{
 		LapCheck.PlayerResult playerResult = GetComponent<LapCheck>().GetPlayerResult();
 		PlayerDataHelper.GetCharacterJson(characterDef);
-		// frameInterval must match the step used in FixedUpdate, or playback timing is wrong.
+		// The ghost keeps the step FixedUpdate records with (frameInterval); playback timing rests on it.
 		GhostData ghostData = new GhostData
 		{
 			trackName = LevelManager.Instance.GetCurrentLevel().trackID,
